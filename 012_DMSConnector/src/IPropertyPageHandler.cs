@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
-using DMSNetCommon;
 
 namespace DMSConnector
 {
