@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
+using TraceSource_decorated = DmsNetCommon.TraceSourceDecorated;
 
 namespace BoxConnector
 {

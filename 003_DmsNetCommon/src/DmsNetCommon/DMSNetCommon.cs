@@ -27,6 +27,15 @@ namespace DmsNetCommon
         CONNECT = 9
     }
 
+    /// <summary>
+    /// Menu indexes the host passes for its own entries; they differ from every ItemId.
+    /// </summary>
+    public enum Enter
+    {
+        EBCB_OPEN_NO_LOCK_MENU_ITEM = 101,
+        EBCB_OPEN_NO_LOCK_TOOLBAR = 102
+    }
+
     public enum DNCLogLevel
     {
         /// <summary>

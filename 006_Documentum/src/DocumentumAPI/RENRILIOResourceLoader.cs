@@ -18,7 +18,7 @@ namespace DocumentumAPI
         /// </summary>
         private static MenuItemDefinition[] menuDefinitions =
         {
-            new MenuItemDefinition( ItemId.ITEM_OPEN, 
+            new MenuItemDefinition( ItemId.OPEN, 
                 "strBtnOpen", 
                 "strOpenFrom",
                 true,
@@ -31,7 +31,7 @@ namespace DocumentumAPI
                 "renrilio_open_16_200",
                 true
                 ),
-            new MenuItemDefinition(ItemId.ITEM_SAVE, 
+            new MenuItemDefinition(ItemId.SAVE, 
                 "strBtnSave", 
                 "strSaveTo",
                 true, 

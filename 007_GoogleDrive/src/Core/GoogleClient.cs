@@ -4,7 +4,6 @@ using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using Google.Apis.Auth.OAuth2;
 using GoogleDrive;
-using DMSNetCommon;
 using GoogleDrive.Core;
 using System.Diagnostics.CodeAnalysis;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 using Galtarix.PowerPDF.DMSCore.base_entities;
-using DMSNetCommon;
 using Google.Apis.Util;
 
 namespace GoogleDrive.Core

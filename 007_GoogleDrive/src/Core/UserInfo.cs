@@ -1,4 +1,3 @@
-using DMSNetCommon;
 using System;
 
 namespace GoogleDrive.Core

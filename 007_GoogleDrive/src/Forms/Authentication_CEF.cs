@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using GoogleDrive.Tracer;
+using DmsNetCommon;
 using Newtonsoft.Json;
 using Galtarix.PowerPDF.globals;
 using System.Web;

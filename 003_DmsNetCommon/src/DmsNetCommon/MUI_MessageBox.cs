@@ -1,0 +1,28 @@
+using System.Windows.Forms;
+
+namespace DmsNetCommon
+{
+    /// <summary>
+    /// The connectors' message box, in the language of the current UI culture.
+    /// </summary>
+    public static class MUI_MessageBox
+    {
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons,
+                                        MessageBoxDefaultButton defaultButton)
+        {
+            return Show(owner, text, caption, buttons, MessageBoxIcon.None, defaultButton);
+        }
+
+        public static DialogResult Show(string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon,
+                                        MessageBoxDefaultButton defaultButton)
+        {
+            return MessageBox.Show(text, caption, buttons, icon, defaultButton);
+        }
+
+        public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons,
+                                        MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
+        {
+            return MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
+        }
+    }
+}
