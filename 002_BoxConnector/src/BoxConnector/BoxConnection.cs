@@ -172,7 +172,7 @@ namespace BoxConnector
                 // Only these fields are requested, so every BoxItem property read below must be
                 // among them.
                 string[] fields = { box_globals.ITEM_ID, box_globals.ITEM_NAME, box_globals.ITEM_PARENT, box_globals.ITEM_TYPE, box_globals.ITEM_ITEM_STATUS, box_globals.ITEM_SIZE,
-                    box_globals.ITEM_MODIFIED_AT, box_globals.ITEM_MODIFIED_BY, box_globals.ITEM_OWNED_BY, box_globals.ITEM_LOCK };
+                    box_globals.ITEM_MODIFIED_AT, box_globals.ITEM_MODIFIED_BY, box_globals.ITEM_OWNED_BY, box_globals.ITEM_LOCK, box_globals.ITEM_FILE_VERSION };
                 do
                 {
                     task1 = Task.Run(() => client.FoldersManager.GetFolderItemsAsync(folderId, limit, offset, fields));
@@ -214,9 +214,9 @@ namespace BoxConnector
                                     {
                                         lockedByUserName = (folderitem as BoxFile).Lock.CreatedBy.Name;
                                         // The tooltip text comes from a resource format string
-                                        // that takes the locking user's name as its single
-                                        // argument.
-                                        toolTipText = String.Format(Properties.Resources.ResourceManager.GetString("ToolTipDocIsLockedBy"), lockedByUserName);
+                                        // that takes the document's name and the locking user's
+                                        // name.
+                                        toolTipText = String.Format(Properties.Resources.ResourceManager.GetString("ToolTipDocIsLockedBy"), folderitem.Name, lockedByUserName);
                                     }
                                     string parentId = "";
                                     if ((folderitem.Parent != null) && (folderitem.Parent.Id != null))

@@ -418,7 +418,7 @@ namespace BoxConnector
                                                     if (progressWindow != null)
                                                         progressWindow.Close();
 
-                                                    workResult = e.Result;
+                                                    workResult = e.Error == null ? e.Result : null;
                                                     if (doCompleted != null)
                                                         doCompleted(sender, e);
                                                 });

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 
 namespace DmsNetCommon
@@ -22,6 +23,9 @@ namespace DmsNetCommon
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons,
                                         MessageBoxIcon icon, MessageBoxDefaultButton defaultButton)
         {
+            // A window with no handle owns nothing: the box then has no owner.
+            if (owner == null || owner.Handle == IntPtr.Zero)
+                return Show(text, caption, buttons, icon, defaultButton);
             return MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
         }
     }

@@ -110,26 +110,6 @@ namespace Security.Tests.DmsNetCommonTests
             return content.ToDictionary(i => i.Id);
         }
 
-        private static bool? Drive(ContentPickerWindow picker, Action<Func<string, Control>> actions)
-        {
-            Exception failure = null;
-            picker.Shown += (s, e) => picker.BeginInvoke(new Action(() =>
-            {
-                try { actions(name => picker.Controls.Find(name, true)[0]); }
-                catch (Exception ex) { failure = ex; picker.Close(); }
-            }));
-            bool? result = picker.ShowDialog();
-            if (failure != null)
-                throw failure;
-            return result;
-        }
-
-        private static void Select(ListView list, string text)
-        {
-            foreach (ListViewItem row in list.Items)
-                row.Selected = row.Text == text;
-        }
-
         [Fact]
         public void PickerMovesDownAndUpAndReturnsChosenFile()
         {
@@ -138,17 +118,17 @@ namespace Security.Tests.DmsNetCommonTests
                 () => new Dictionary<string, string> { { "c1", "first" }, { "c2", "second" } }, Content);
             var seen = new List<string>();
 
-            bool? result = Drive(picker, find =>
+            bool? result = Ui.Answer<ContentPickerWindow, bool?>(picker.ShowDialog, w =>
             {
-                var list = (ListView)find("items");
+                var list = (ListView)w.Find("items");
                 seen.AddRange(list.Items.Cast<ListViewItem>().Select(i => i.Text));
-                Select(list, "[Sub]");
-                ((Button)find("ok")).PerformClick();
+                list.Select("[Sub]");
+                w.Press("Open");
                 seen.AddRange(list.Items.Cast<ListViewItem>().Select(i => i.Text));
-                seen.Add(find("path").Text);
-                ((Button)find("up")).PerformClick();
-                Select(list, "a.txt");
-                ((Button)find("ok")).PerformClick();
+                seen.Add(w.Find("path").Text);
+                w.Press("Up");
+                list.Select("a.txt");
+                w.Press("Open");
             });
 
             Assert.True(result);
@@ -164,11 +144,11 @@ namespace Security.Tests.DmsNetCommonTests
             var path = new PathItemCollection("0", "All Files", "/");
             var picker = new ContentPickerWindow("Box", IconName.icoPerspTiff, true, "c1", ref path, "new.pdf", false, false,
                 () => new Dictionary<string, string> { { "c1", "first" } }, Content);
-            bool? result = Drive(picker, find =>
+            bool? result = Ui.Answer<ContentPickerWindow, bool?>(picker.ShowDialog, w =>
             {
-                Select((ListView)find("items"), "[Sub]");
-                ((Button)find("ok")).PerformClick();
-                ((Button)find("ok")).PerformClick();
+                ((ListView)w.Find("items")).Select("[Sub]");
+                w.Press("Save");
+                w.Press("Save");
             });
             Assert.True(result);
             DMSItem chosen = picker.SelectedItems.Single();
@@ -177,12 +157,12 @@ namespace Security.Tests.DmsNetCommonTests
 
             picker = new ContentPickerWindow("Box", IconName.icoPerspTiff, true, "c1", ref path, "B.TXT", false, false,
                 () => new Dictionary<string, string> { { "c1", "first" } }, Content);
-            Assert.True(Drive(picker, find => ((Button)find("ok")).PerformClick()));
+            Assert.True(Ui.Answer<ContentPickerWindow, bool?>(picker.ShowDialog, w => w.Press("Save")));
             Assert.Equal("3", picker.SelectedItems.Single().Id);
 
             picker = new ContentPickerWindow("Box", IconName.icoPerspTiff, true, "c1", ref path, "x", false, false,
                 () => new Dictionary<string, string> { { "c1", "first" } }, Content);
-            Assert.False(Drive(picker, find => ((Button)find("cancel")).PerformClick()));
+            Assert.False(Ui.Answer<ContentPickerWindow, bool?>(picker.ShowDialog, w => w.Press("Cancel")));
         }
     }
 }

@@ -1,0 +1,38 @@
+using System;
+using System.Linq;
+
+namespace Host
+{
+    /// <summary>
+    /// Does the host application's part for the connectors and libraries: each command calls one
+    /// of their jobs and prints what comes back.
+    /// </summary>
+    public static class Program
+    {
+        [STAThread]
+        public static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("usage: Host.exe <box> <command> [arguments]");
+                return 2;
+            }
+            string[] rest = args.Skip(2).ToArray();
+            try
+            {
+                switch (args[0])
+                {
+                    case "box":
+                        return BoxCommands.Run(args[1], rest);
+                }
+            }
+            catch (IndexOutOfRangeException)
+            {
+                Console.Error.WriteLine("missing argument for " + args[0] + " " + args[1]);
+                return 2;
+            }
+            Console.Error.WriteLine("unknown command: " + string.Join(" ", args.Take(2)));
+            return 2;
+        }
+    }
+}
