@@ -14,7 +14,7 @@ namespace Host
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: Host.exe <box> <command> [arguments]");
+                Console.Error.WriteLine("usage: Host.exe <box|otrest> <command> [arguments]");
                 return 2;
             }
             string[] rest = args.Skip(2).ToArray();
@@ -24,12 +24,19 @@ namespace Host
                 {
                     case "box":
                         return BoxCommands.Run(args[1], rest);
+                    case "otrest":
+                        return OTRestCommands.Run(args[1], rest);
                 }
             }
             catch (IndexOutOfRangeException)
             {
                 Console.Error.WriteLine("missing argument for " + args[0] + " " + args[1]);
                 return 2;
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.GetType().Name + ": " + e.Message);
+                return 1;
             }
             Console.Error.WriteLine("unknown command: " + string.Join(" ", args.Take(2)));
             return 2;
