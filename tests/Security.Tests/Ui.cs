@@ -9,29 +9,51 @@ using Xunit;
 namespace Security.Tests
 {
     /// <summary>
-    /// Plays the user of a modal dialog: once a visible form of type TForm is open, acts on it on
-    /// the UI thread.
+    /// Plays the user of modal dialogs: each step acts, on the UI thread, on the next visible
+    /// form (of type TForm) that opens while show() runs.
     /// </summary>
     internal static class Ui
     {
-        public static T Answer<TForm, T>(Func<T> show, Action<TForm> act) where TForm : Form
+        public static T Answer<TForm, T>(Func<T> show, params Action<TForm>[] steps) where TForm : Form
         {
             Exception failure = null;
+            var handled = new HashSet<Form>();
+            int next = 0;
+            DateTime lastStep = DateTime.Now;
             var timer = new Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                TForm form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible);
+                if (next == steps.Length)
+                {
+                    // A dialog still open long after the last step would hang the run: close it.
+                    if ((DateTime.Now - lastStep).TotalSeconds > 10)
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
+                        {
+                            failure = failure ?? new Exception("dialog left open: " + open.Text);
+                            open.Close();
+                        }
+                    return;
+                }
+                TForm form = Application.OpenForms.OfType<TForm>().FirstOrDefault(f => f.Visible && !handled.Contains(f));
                 if (form == null)
                     return;
-                timer.Stop();
-                try { act(form); }
-                catch (Exception ex) { failure = ex; form.Close(); }
+                handled.Add(form);
+                lastStep = DateTime.Now;
+                Action<TForm> step = steps[next++];
+                // Run after this tick returns, so that a dialog the step opens gets its own turn.
+                form.BeginInvoke(new Action(() =>
+                {
+                    try { step(form); }
+                    catch (Exception ex) { failure = failure ?? ex; form.Close(); }
+                }));
             };
             timer.Start();
-            T result = show();
-            timer.Dispose();
+            T result;
+            try { result = show(); }
+            finally { timer.Dispose(); }
             if (failure != null)
                 throw failure;
+            Assert.Equal(steps.Length, next);
             return result;
         }
 

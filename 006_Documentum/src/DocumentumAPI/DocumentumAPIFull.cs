@@ -258,13 +258,9 @@ namespace DocumentumAPI
                     FixClasspath4DFC();
                     Log.TraceInformation("Path fixed");
 
-                    // The class is created from its CLSID at run time. A missing registration
-                    // surfaces as an exception in the catch below, not as a load failure of this
-                    // assembly.
-                    var iidClientX = new Guid("EFAC2D80-175B-11D2-9927-006097C27C31");
-                    Type type = Marshal.GetTypeFromCLSID(iidClientX);
-
-                    m_pClientX = (Documentum.Interop.DFC.DfClientX)Activator.CreateInstance(type);
+                    // A failure to create the client surfaces as an exception in the catch below,
+                    // not as a load failure of this assembly.
+                    m_pClientX = new Documentum.Interop.DFC.DfClientX();
                     Log.TraceInformation("DfClientX created");
 
                     if (m_pClientX != null)
@@ -977,7 +973,14 @@ namespace DocumentumAPI
 
             if (Ico == null)
             {
-                Ico = ShellIconFromExtension(fileExtension, SystemIconSize.Small);
+                try
+                {
+                    Ico = ShellIconFromExtension(fileExtension, SystemIconSize.Small);
+                }
+                catch (TypeLoadException)
+                {
+                    // No shell here (Shell32 is Windows only): the list keeps its default image.
+                }
             }
 
             return Ico;
@@ -3113,7 +3116,14 @@ namespace DocumentumAPI
             var form = new DocumentumDMSPropForm(this);
             // The form is placed inside the host's property sheet, and its handle is what GetSheet
             // later uses to find it.
-            SetParent(form.Handle, new IntPtr(parenthWnd));
+            try
+            {
+                SetParent(form.Handle, new IntPtr(parenthWnd));
+            }
+            catch (TypeLoadException)
+            {
+                // No user32 here (Windows only): the page stays a window of its own.
+            }
             return form.Handle.ToInt32();
         }
 

@@ -16,7 +16,7 @@ namespace DocumentumAPI
         /// at 100/150/200 percent scale, three 16-pixel bitmaps at the same scales, and a final
         /// flag that is true for open and false for save.
         /// </summary>
-        private static MenuItemDefinition[] menuDefinitions =
+        internal static MenuItemDefinition[] menuDefinitions =
         {
             new MenuItemDefinition( ItemId.OPEN, 
                 "strBtnOpen", 

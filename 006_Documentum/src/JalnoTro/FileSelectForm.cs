@@ -208,9 +208,13 @@ namespace JalnoTro
 
         private void btnSubscriptions_Click(object sender, EventArgs e)
         {
-            Tuple<string, string>[] cabs = m_API.GetCabinets(DocumentumAPI.CabType.CabTypePubAndUser, "", 0);
             ResetView();
-            AppendToItemCache(cabs, ImgIdxCabinet, DocItemMetaInfo.ItemTypes.Folder, string.Empty);
+            // Each subscribed folder is listed under its own parent path.
+            foreach (string path in m_API.GetSubscriptions())
+            {
+                int idx = path.LastIndexOf('/');
+                AppendToItemCache(new[] { Tuple.Create(path.Substring(idx + 1), string.Empty) }, ImgIdxFolder, DocItemMetaInfo.ItemTypes.Folder, path.Substring(0, idx));
+            }
             SetupView();
 
             m_curFolder = JalnoTro.Resources.StringResources.strSubscriptions;
@@ -470,7 +474,7 @@ namespace JalnoTro
                 if (listView1.SelectedIndices.Count > 0)
                 {
                     DocItemMetaInfo ind = (DocItemMetaInfo)ItemCache[listView1.SelectedIndices[0]].Tag;
-                    HandleOpen(ind, cbLock.Checked ? DMSConnector.OpenMode.OpenModeWrite : DMSConnector.OpenMode.OpenModeRead);   
+                    HandleOpen(ind, cbLock.Checked ? DMSConnector.OpenMode.OPEN_READWRITE : DMSConnector.OpenMode.OPEN_READONLY);   
                 }
             }
             else
@@ -532,11 +536,12 @@ namespace JalnoTro
                 // Remember this folder as the start path for the next dialog.
                 ms_startPath = m_curFullPath;
                 m_selectedDoc = docItem.ObjectID;
+                m_selectedPath = docItem.fullPath;
                 m_selectedDocItem = docItem;
                 // Read mode is forced whenever locking is turned off for the dialog, the folder is
                 // not writable or the box is unchecked. The openMode argument only matters when
                 // none of these holds.
-                m_selectedDocItem.openMode = (m_bNoFileLock || !m_isCurrFolderWritable || !cbLock.Checked) ? DMSConnector.OpenMode.OpenModeRead : openMode;
+                m_selectedDocItem.openMode = (m_bNoFileLock || !m_isCurrFolderWritable || !cbLock.Checked) ? DMSConnector.OpenMode.OPEN_READONLY : openMode;
 
                 DialogResult = DialogResult.OK;
                 Close();
@@ -654,7 +659,7 @@ namespace JalnoTro
                     if (item != null)
                     {
                         DocItemMetaInfo docItem = (DocItemMetaInfo)item.Tag;
-                        HandleOpen(docItem, cbLock.Checked ? DMSConnector.OpenMode.OpenModeWrite : DMSConnector.OpenMode.OpenModeRead);
+                        HandleOpen(docItem, cbLock.Checked ? DMSConnector.OpenMode.OPEN_READWRITE : DMSConnector.OpenMode.OPEN_READONLY);
                     }
                 }
                 else
