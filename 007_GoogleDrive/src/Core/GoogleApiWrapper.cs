@@ -171,7 +171,7 @@ namespace GoogleDrive.Core
                 // Clearing the service makes every later Drive call throw NoService until sign-in
                 // succeeds again.
                 service = null;
-                throw new GoogleDriveCoreException(GoogleDriveCoreException.Types.Authentication, exp.Message, exp.InnerException);
+                throw new GoogleDriveCoreException(GoogleDriveCoreException.Types.Authentication, exp.Message, exp);
             }
         }
         /// <summary>
@@ -215,7 +215,7 @@ namespace GoogleDrive.Core
             //----- Create the authentication url -----
             Connector.Log.TraceData(TraceEventType.Verbose, "Core.AskUserToAuthenticate(). Make auth url.");
 
-            StringBuilder sbAuthUrl = new StringBuilder("https://accounts.google.com/o/oauth2/v2/auth?");
+            StringBuilder sbAuthUrl = new StringBuilder((Environment.GetEnvironmentVariable("GOOGLE_AUTH_URL") ?? "https://accounts.google.com/o/oauth2/v2/auth") + "?");
             StringBuilder sbUrlParams = new StringBuilder();
             sbUrlParams.Append("response_type=code&");                                      // which keys do we require back
             sbUrlParams.Append("client_id=" + GoogleClient.ClientId + "&");
@@ -1162,7 +1162,7 @@ namespace GoogleDrive.Core
             }
             catch (Exception exp)
             {
-                throw new GoogleDriveCoreException(GoogleDriveCoreException.Types.MetaData, exp.Message, exp.InnerException);
+                throw new GoogleDriveCoreException(GoogleDriveCoreException.Types.MetaData, exp.Message, exp);
             }
         }
         /// <summary>

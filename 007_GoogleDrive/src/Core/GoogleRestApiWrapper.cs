@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
-using Galtarix.PowerPDF.DMSCore.base_entities;
 using Google.Apis.Util;
 
 namespace GoogleDrive.Core
@@ -19,7 +18,7 @@ namespace GoogleDrive.Core
         /// </summary>
         public static async Task<Dictionary<string, string>> UserInfo(string access_token)
         {
-            string url = @"https://www.googleapis.com/oauth2/v3/userinfo";
+            string url = Environment.GetEnvironmentVariable("GOOGLE_USERINFO_URL") ?? @"https://www.googleapis.com/oauth2/v3/userinfo";
             string userinfoResponseText = string.Empty;
             var userinfoDictionary = new Dictionary<string, string>();
             try
@@ -30,7 +29,7 @@ namespace GoogleDrive.Core
                 // and the call fails into the empty result.
                 req.Headers.Add(string.Format("Authorization: Bearer {0}", access_token));
                 req.ContentType = "application/x-www-form-urlencoded";
-                req.Accept = "Accept=text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+                req.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
                 var response = await req.GetResponseAsync();
                 using (StreamReader userinfoResponseReader = new StreamReader(response.GetResponseStream()))
                 {
@@ -56,7 +55,7 @@ namespace GoogleDrive.Core
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
-                string url = @"https://www.googleapis.com/oauth2/v4/token";
+                string url = Environment.GetEnvironmentVariable("GOOGLE_TOKEN_URL") ?? @"https://www.googleapis.com/oauth2/v4/token";
                 var param = new StringBuilder();
                 // Only redirect_uri is percent-escaped; the code, client id, verifier and secret
                 // are appended as given.
@@ -74,7 +73,7 @@ namespace GoogleDrive.Core
                 var tokenRequest = (HttpWebRequest)WebRequest.Create(url);
                 tokenRequest.Method = "POST";
                 tokenRequest.ContentType = "application/x-www-form-urlencoded";
-                tokenRequest.Accept = "Accept=text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+                tokenRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
 
                 // ContentLength must equal the ASCII byte count written below, or the request is
                 // rejected locally.
