@@ -57,6 +57,28 @@ namespace Security.Tests
             return result;
         }
 
+        /// <summary>
+        /// Runs the action with this thread's own WinForms synchronization context, as the host's
+        /// UI thread has. (Mono keeps one process-wide context control, bound to the first thread
+        /// that used WinForms, so later test threads would never see their posts run.)
+        /// </summary>
+        public static void OnUiContext(Action action)
+        {
+            var previous = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new ThreadContext());
+            try { action(); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        private class ThreadContext : System.Threading.SynchronizationContext
+        {
+            private readonly Control control = new Control();
+
+            public ThreadContext() => control.CreateControl();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) => control.BeginInvoke(d, state);
+            public override void Send(System.Threading.SendOrPostCallback d, object state) => control.Invoke(d, state);
+        }
+
         public static Control Find(this Form form, string name) => form.Controls.Find(name, true)[0];
 
         public static void Press(this Control form, string text) =>

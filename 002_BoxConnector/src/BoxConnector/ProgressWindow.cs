@@ -48,13 +48,13 @@ namespace BoxConnector
         }
 
         /// <summary>
-        /// Without a window manager the window is never activated, so being shown counts as the
-        /// first activation, which starts the work.
+        /// Without a window manager the window is never activated, so being loaded counts as the
+        /// first activation, which starts the work once the dialog runs.
         /// </summary>
-        protected override void OnShown(EventArgs e)
+        protected override void OnLoad(EventArgs e)
         {
-            base.OnShown(e);
-            OnActivated(e);
+            base.OnLoad(e);
+            BeginInvoke(new Action(() => OnActivated(e)));
         }
 
         public new DialogResult ShowDialog()

@@ -260,21 +260,24 @@ namespace Security.Tests.Box
         [Fact]
         public void LongProcessReportsProgressAndSurvivesFailure()
         {
-            var seen = new List<int>();
-            object result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) =>
+            Ui.OnUiContext(() =>
             {
-                var data = (ProgressData)e.Argument;
-                for (int p = 0; p <= 100; p += 50)
-                    data.UpdateProgress(p);
-                e.Result = "done";
-            }, new ProgressData(), indeterminate: false);
-            Assert.Equal("done", result);
+                var seen = new List<int>();
+                object result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) =>
+                {
+                    var data = (ProgressData)e.Argument;
+                    for (int p = 0; p <= 100; p += 50)
+                        data.UpdateProgress(p);
+                    e.Result = "done";
+                }, new ProgressData(), indeterminate: false);
+                Assert.Equal("done", result);
 
-            Exception error = null;
-            result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) => throw new IOException("disk"), null,
-                                                       doCompleted: (s, e) => error = e.Error);
-            Assert.Null(result);
-            Assert.IsType<IOException>(error);
+                Exception error = null;
+                result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) => throw new IOException("disk"), null,
+                                                           doCompleted: (s, e) => error = e.Error);
+                Assert.Null(result);
+                Assert.IsType<IOException>(error);
+            });
         }
     }
 }
