@@ -58,16 +58,25 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Runs the action with this thread's own WinForms synchronization context, as the host's
-        /// UI thread has. (Mono keeps one process-wide context control, bound to the first thread
-        /// that used WinForms, so later test threads would never see their posts run.)
+        /// Runs the action on a thread of its own whose posts run in its own message loop, as on
+        /// the host's UI thread. (Mono's WinForms context posts to the first thread that used
+        /// WinForms in the process, which a later test thread would never see run.)
         /// </summary>
         public static void OnUiContext(Action action)
         {
-            var previous = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new ThreadContext());
-            try { action(); }
-            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+            Exception failure = null;
+            var thread = new System.Threading.Thread(() =>
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(new ThreadContext());
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                try { action(); }
+                catch (Exception ex) { failure = ex; }
+                finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
+            });
+            thread.Start();
+            thread.Join();
+            if (failure != null)
+                throw failure;
         }
 
         private class ThreadContext : System.Threading.SynchronizationContext

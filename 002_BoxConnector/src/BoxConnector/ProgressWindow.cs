@@ -48,13 +48,13 @@ namespace BoxConnector
         }
 
         /// <summary>
-        /// Without a window manager the window is never activated, so being loaded counts as the
-        /// first activation, which starts the work once the dialog runs.
+        /// Without a window manager the window is never activated, so being shown counts as the
+        /// first activation, which starts the work.
         /// </summary>
-        protected override void OnLoad(EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
-            base.OnLoad(e);
-            BeginInvoke(new Action(() => OnActivated(e)));
+            base.OnShown(e);
+            OnActivated(e);
         }
 
         public new DialogResult ShowDialog()
