@@ -51,7 +51,7 @@ namespace Galtarix.Licensing
     }
 
     /// <summary>
-    /// Compares sets by their activation codes through LicenseListComparer with the given types.
+    /// Compares sets by the licenses of their activation codes through LicenseListComparer with the given types.
     /// </summary>
     internal class LicenseComparer : IComparer<LicenseSet>
     {
@@ -97,7 +97,7 @@ namespace Galtarix.Licensing
             }
 
             var comparer = new LicenseListComparer(this._types);
-            return comparer.Compare(a.ActivationCode, b.ActivationCode);
+            return comparer.Compare(a.Licenses, b.Licenses);
         }
     }
 

@@ -101,21 +101,21 @@ namespace Galtarix.Licensing
         {
             var originalInformation = new LicenseSet(key, (IDictionary<int, string>)null, utcNow);
             // A key with no dated term is returned as parsed, without re-encoding.
-            var hasDatedLicenseFile = originalInformation.GetLicenseTypes().OfType<LicenseWithTerms>().Any(i => i.GetAllTermLicenses().OfType<TermLicenseType>().Any());
+            var hasDatedLicenseFile = originalInformation.Licenses.OfType<LicenseWithTerms>().Any(i => i.GetAllTermLicenses().OfType<TermLicenseType>().Any());
             if (!hasDatedLicenseFile)
                 return originalInformation; // No action needs to be taken. The information is free of dated licenses
 
             var convertedInformation = new LicenseSet((string)null, (IDictionary<int, string>)null, utcNow);
-            var allTerms = originalInformation.GetLicenseTypes().OfType<LicenseWithTerms>().Select(i => (i is VolumeLicense) ? i.GetAllTermLicenses().Where(x => !(x.IsExpired(utcNow))).ToList() : i.GetActiveTermLicenses(utcNow)).SelectMany(i => i).OfType<TermLicenseType>().ToList();
+            var allTerms = originalInformation.Licenses.OfType<LicenseWithTerms>().Select(i => (i is VolumeLicense) ? i.GetAllTermLicenses().Where(x => !(x.IsExpired(utcNow))).ToList() : i.GetActiveTermLicenses(utcNow)).SelectMany(i => i).OfType<TermLicenseType>().ToList();
             // When every term is expired or inactive, licenses are still filtered but no expiry or
             // unlock entry is added.
             var convert = allTerms.Any();
-            originalInformation.GetLicenseTypes().ToList().ForEach(i => ConvertLicenses(i, convert, convertedInformation, utcNow, from, to));
+            originalInformation.Licenses.ToList().ForEach(i => ConvertLicenses(i, convert, convertedInformation, utcNow, from, to));
             if (convert)
             {
                 // An evaluation or temporary license already limits the key, so no expiry entry is
                 // added then.
-                if (!convertedInformation.GetLicenseTypes().Any(y => LicenseType.IsEvaluationLicense(y.LicenseID) || LicenseType.IsTempLicense(y.LicenseID)))
+                if (!convertedInformation.Licenses.Any(y => LicenseType.IsEvaluationLicense(y.LicenseID) || LicenseType.IsTempLicense(y.LicenseID)))
                 {
                     // The expiry takes the latest end date among kept terms, so the key stays
                     // valid as long as any of them.
@@ -124,7 +124,7 @@ namespace Galtarix.Licensing
                 }
                 // Only added when no unlock entry was carried over; carried ones are rewritten
                 // with the same range in ConvertLicenses.
-                if (!convertedInformation.GetLicenseTypes().OfType<DateUnlock>().Any())
+                if (!convertedInformation.Licenses.OfType<DateUnlock>().Any())
                 {
                     convertedInformation.LicenseList.Add(new DateUnlock(0, string.Format(StringDecoder.Decode("ᓤᒙᓦᓄᓤᒚᓦᒖᓤᒛᓦᓆ"), StringDecoder.Decode("ᒽᓎᓛᓖᓜᒽᓛᓊᓗᓜᓏᓘᓛᓖᓎᓍᒿᒚᒜ"), from, to)));
                 }

@@ -14,7 +14,7 @@ namespace Host
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: Host.exe <box|otrest|documentum|gdrive> <command> [arguments]");
+                Console.Error.WriteLine("usage: Host.exe <box|otrest|documentum|gdrive|licensing> <command> [arguments]");
                 return 2;
             }
             string[] rest = args.Skip(2).ToArray();
@@ -30,6 +30,8 @@ namespace Host
                         return DocumentumCommands.Run(args[1], rest);
                     case "gdrive":
                         return GoogleDriveCommands.Run(args[1], rest);
+                    case "licensing":
+                        return LicensingCommands.Run(args[1], rest);
                 }
             }
             catch (IndexOutOfRangeException)
