@@ -218,7 +218,7 @@ namespace Galtarix.Licensing
           command.CommandText = "WriteLicPossibleUsageTerms";
           command.Parameters.Add(new SqlParameter("SystemActivationId", systemActivationId));
           // Sent as a table-valued parameter built from the usage lines.
-          command.Parameters.Add(new SqlParameter("LicPossibleUsageTerms", LicenseUsageRepository.ConvertTo(possibleLines)));
+          command.Parameters.Add(new SqlParameter("LicPossibleUsageTerms", LicenseUsageRepository.ToDataTable(possibleLines)));
           connection.ExecuteCommand(command);
           IsBusy = true;
         }
@@ -302,7 +302,7 @@ namespace Galtarix.Licensing
           command.Transaction = transaction;
           // Needs the system activation id returned by the names write, so this step must follow
           // it.
-          LicenseContext.GetCurrent(ConnectionString).WriteLicenseTypes(command, result.SystemActivationId, types, dbServerDateTime);
+          LicenseContext.GetCurrent(ConnectionString).WriteLicenseUsage(command, result.SystemActivationId, types, dbServerDateTime);
         }
 
         transaction.Commit();

@@ -22,7 +22,7 @@ namespace Galtarix.Licensing
         {
             // The key is lower-cased, so codes differing only in case share one instance. A null
             // tenant or deployment type throws NullReferenceException.
-            var cacheKey = MakeCacheKey(tenantCode, deploymentType);
+            var cacheKey = MakeCacheKey(deploymentType, tenantCode);
             var cacheItem = MemoryCache.Default.GetCacheItem(cacheKey);
 
             LicenseCache instance = null;
@@ -105,7 +105,7 @@ namespace Galtarix.Licensing
         {
             // When the sum is wider than int, the modulo keeps a non-negative value within int
             // range before the cast. For example, Int32.MaxValue + 5 becomes 5.
-            get { return (int) ((m_dataProvider.Base62MachineId + m_license.Checksum()) % Int32.MaxValue); }
+            get { return (int) ((m_dataProvider.Base62MachineId + m_license.MaxNumberOfUsagesOnCachedLine) % Int32.MaxValue); }
         }
 
         private void SetServiceTimeout(TimeSpan ts)
@@ -134,7 +134,7 @@ namespace Galtarix.Licensing
                 var licenseId = lic.LicenseID;
 
                 // The usage details are queried again for each license.
-                var licDetails = m_license.LicenseUsageDetailsList().Where(i => i.LicenseId == licenseId);
+                var licDetails = m_license.Cache.Where(i => i.LicenseId == licenseId);
 
                 var expDate = DateUtility.UninitializedDate;
 
@@ -427,7 +427,7 @@ namespace Galtarix.Licensing
         public bool TryUseLicense(int id, ref int challengeResponse, out Exception exception)
         {
             // On a validation error the response is left unchanged and false is returned.
-            ValidateLicenseId(id, out exception);
+            ValidateDeviceId(id, out exception);
             if (exception != null)
             {
                 return false;

@@ -26,6 +26,28 @@ namespace Galtarix.Licensing
 		}
 	}
 
+	/// <summary>
+	/// Holds a read lock for the lifetime of a using block.
+	/// </summary>
+	internal class ReadLockScope : IDisposable
+	{
+		private readonly ReaderWriterLockSlim _lock;
+
+		internal ReadLockScope(ReaderWriterLockSlim readLock)
+		{
+			this._lock = readLock;
+			this._lock.EnterReadLock();
+		}
+
+		public void Dispose()
+		{
+			if (this._lock.IsReadLockHeld)
+			{
+				this._lock.ExitReadLock();
+			}
+		}
+	}
+
 	internal class WriteLockScope : IDisposable
 	{
 		private readonly ReaderWriterLockSlim _lock;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Galtarix.Licensing.Activation;
+using LicenseTypes = Galtarix.Licensing.Activation.LicenseTypes;
 using ACLicInf;
 using Galtarix.SAL.Common;
 
@@ -306,14 +307,13 @@ namespace Galtarix.Licensing
          // returned.
          if ( items < available )
          {
-            // The setter stores this sum, which includes the reserved counts, back into the raw
-            // usage field, so reserved amounts are added in again on the next read.
-            CurrentUsage += items;
+            // Added to the raw usage field, so reserved counts stay counted once.
+            currentUsage += items;
             return 0;
          }
          else
          {
-            CurrentUsage += available;
+            currentUsage += available;
             return items - available;
          }
       }

@@ -137,9 +137,9 @@ namespace Galtarix.Licensing
 				// Example: stored max -1 plus terms of 5 and 3 gives 8. The int cast can wrap sums
 				// above int range.
 				maxCount = (long)((int)(Math.Max(0L, maxCount) + (from term in termLicenses
-																   select Math.Max(0L, term.Units)).Sum<long>()));
+																   select Math.Max(0L, term.Units)).Sum()));
 				currentCount = (long)((int)(Math.Max(0L, currentCount) + (from term in termLicenses
-																		   select Math.Max(0L, term.CurrentUsage)).Sum<long>()));
+																		   select Math.Max(0L, term.CurrentUsage)).Sum()));
 				return true;
 			}
 			return false;

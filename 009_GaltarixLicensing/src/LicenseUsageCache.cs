@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Galtarix.Licensing.Activation;
+using LicenseTypes = Galtarix.Licensing.Activation.LicenseTypes;
 using Galtarix.Licensing.SharedData;
 using Galtarix.SAL.Common;
 
@@ -68,7 +69,7 @@ namespace Galtarix.Licensing
             // MNT-16312
             // this approach is not thread safe and can cause that some TA instance does not increment proper license
             // to avoid that value from cache is updated out of the critical section
-            var newCache = LicenseContext.GetCurrent(connectionString).UseCachedLicenses(activation);
+            var newCache = LicenseContext.GetCurrent(connectionString).ReadLicenseUsage(activation);
 
             // Only the reference swap and timestamp sit inside the write lock, so readers never
             // see a new collection paired with an old timestamp.
@@ -231,7 +232,7 @@ namespace Galtarix.Licensing
         private LicenseUsageDetailCollection BatchUsageDetailsForSingleLicense(LicenseUsageDetailCollection licUsageCache, LicenseTypes.VolumeLicense oLicense, ref long million)
         {
             var updatedLines = new LicenseUsageDetailCollection();
-            foreach (var activationDetail in LicenseUsageDetailData.GetPossibleDetailLines(activation.CurrentDate(), activation.CurrentDate(), oLicense))
+            foreach (var activationDetail in LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.CurrentDate(), oLicense))
             {
 
                 // A cached line matches only if license, period, expiry, volume type and system
@@ -268,7 +269,7 @@ namespace Galtarix.Licensing
                 // editing it.
                 updatedLines.Add(new LicenseUsageDetailData(
                     Guid.NewGuid(),
-                    activation.CurrentDate(),
+                    activation.SystemActivationId(),
                     activationDetail.LicenseId,
                     activationDetail.VolumeType,
                     activationDetail.ExpirationDate,

@@ -86,7 +86,7 @@ namespace Galtarix.Licensing
 		{
 			// Only station licences are offered as possible lines for shared use.
 			var sharedLicenses = activation.Licenses().OfType<StationLicense>().ToList();
-			LicenseUsageDetailCollection possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), licenseId, activation.SystemActivationId(), sharedLicenses);
+			LicenseUsageDetailCollection possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), licenseId, activation.DatabaseServerDateTime(), sharedLicenses);
 			LicenseUsageRepository.DelayedUsageUpdate = false;
 			var retryPolicy = ConnectionSettings.CreateRetryPolicy();
 			using (var cnn = new ReliableSqlConnection(this.connectionString, retryPolicy, new RetryPolicy(new SqlErrorDetectionStrategy(), retryPolicy.RetryStrategy)))
@@ -97,7 +97,7 @@ namespace Galtarix.Licensing
 					cmd.CommandText = StringLookup.Get("ᓍᓋᓘᒗᓕᓒᓌᒾᓙᓍᓊᓝᓎᒾᓜᓊᓐᓎᒭᓎᓝᓊᓒᓕᒼᓝᓊᓝᓒᓘᓗᒸᓗᒹᓛᓎᓖᓀᓒᓝᓑᒽᓎᓛᓖᓜ");
 					cmd.CommandType = CommandType.StoredProcedure;
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒼᓢᓜᓝᓎᓖᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId());
-					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId().ActivationId);
+					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.GetActivation().ActivationId);
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒵᓒᓌᓎᓗᓜᓎᒲᓍ"), licenseId);
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒾᓜᓊᓐᓎᒬᓘᓞᓗᓝ"), usageCount);
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒭᓎᓙᓕᓘᓢᓖᓎᓗᓝᒽᓢᓙᓎ"), deploymentType);
@@ -144,9 +144,9 @@ namespace Galtarix.Licensing
 		/// <param name="reserveUsageCount">Reserve usage count</param>
 		public virtual SharedData.LicenseUsageDetailCollection UseSharedStation(ActivationContext activation, int licenseId, long usageCount, StationLicense reserveLicense, long reserveUsageCount)
 		{
-			var possibleReserveLines = LicenseReserveUsageDetailData.GetPossibleReserveDetailLines(activation.SystemActivationId(), activation.SystemActivationId(), reserveLicense);
+			var possibleReserveLines = LicenseReserveUsageDetailData.GetPossibleReserveDetailLines(activation.SystemActivationId(), activation.DatabaseServerDateTime(), reserveLicense);
 			var sharedLicenses = activation.Licenses().OfType<StationLicense>().ToList();
-			LicenseUsageDetailCollection possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), licenseId, activation.SystemActivationId(), sharedLicenses);
+			LicenseUsageDetailCollection possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), licenseId, activation.DatabaseServerDateTime(), sharedLicenses);
 			LicenseUsageRepository.DelayedUsageUpdate = false;
 			var retryPolicy = ConnectionSettings.CreateRetryPolicy();
 			using (var cnn = new ReliableSqlConnection(this.connectionString, retryPolicy, new RetryPolicy(new SqlErrorDetectionStrategy(), retryPolicy.RetryStrategy)))
@@ -157,7 +157,7 @@ namespace Galtarix.Licensing
 					cmd.CommandText = StringLookup.Get("ᓍᓋᓘᒗᓕᓒᓌᒾᓙᓍᓊᓝᓎᒾᓜᓊᓐᓎᒭᓎᓝᓊᓒᓕᒼᓝᓊᓝᓒᓘᓗᓀᓒᓝᓑᒽᓎᓛᓖᓜ");
 					cmd.CommandType = CommandType.StoredProcedure;
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒼᓢᓜᓝᓎᓖᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId());
-					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId().ActivationId);
+					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.GetActivation().ActivationId);
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒵᓒᓌᓎᓗᓜᓎᒲᓍ"), licenseId);
 					cmd.Parameters.AddWithValue(StringLookup.Get("ᒩᓙᒾᓜᓊᓐᓎᒬᓘᓞᓗᓝ"), usageCount);
 					// With no reserve licence, id, days and occurrences go as 0.
@@ -204,13 +204,13 @@ namespace Galtarix.Licensing
 			LicenseUsageDetailCollection possibleLines = null;
 			if (licenseType != null)
 			{
-				possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.SystemActivationId(), licenseType);
+				possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.DatabaseServerDateTime(), licenseType);
 			}
 
 			DataTable usageDetailData;
 			if (rolloverType != null)
 			{
-				var rolloverLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.SystemActivationId(), rolloverType);
+				var rolloverLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.DatabaseServerDateTime(), rolloverType);
 				if (possibleLines == null)
 				{
 					possibleLines = rolloverLines;
@@ -260,7 +260,7 @@ namespace Galtarix.Licensing
 							cmd.CommandText = StringLookup.Get("ᓍᓋᓘᒗᓕᓒᓌᒾᓙᓍᓊᓝᓎᒾᓜᓊᓐᓎᒭᓎᓝᓊᓒᓕᒲᓗᓌᓛᓎᓖᓎᓗᓝ");
 							cmd.CommandType = CommandType.StoredProcedure;
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒼᓢᓜᓝᓎᓖᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId()));
-							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId().ActivationId.ToString().ToUpper()));
+							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.GetActivation().ActivationId.ToString().ToUpper()));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒹᓘᓜᓜᓒᓋᓕᓎᒵᓒᓗᓎᓜ"), usageDetailData));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒾᓜᓊᓐᓎᒲᓗᓌᓛᓎᓖᓎᓗᓝ"), usageIncrement));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒲᓍ"), exceptionHandler.ConcurrencyExceptionNumber));
@@ -317,12 +317,12 @@ namespace Galtarix.Licensing
 			LicenseUsageDetailCollection possibleLines = null;
 			if (licenseType != null)
 			{
-				possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.SystemActivationId(), licenseType);
+				possibleLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.DatabaseServerDateTime(), licenseType);
 			}
 
 			if (rolloverType != null)
 			{
-				var rolloverLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.SystemActivationId(), rolloverType);
+				var rolloverLines = LicenseUsageDetailData.GetPossibleDetailLines(activation.SystemActivationId(), activation.DatabaseServerDateTime(), rolloverType);
 				if (possibleLines == null)
 				{
 					possibleLines = rolloverLines;
@@ -370,7 +370,7 @@ namespace Galtarix.Licensing
 							cmd.CommandText = StringLookup.Get("ᓍᓋᓘᒗᓕᓒᓌᒾᓙᓍᓊᓝᓎᒾᓜᓊᓐᓎᒭᓎᓝᓊᓒᓕᒲᓗᓌᓛᓎᓖᓎᓗᓝᓀᓒᓝᓑᒽᓎᓛᓖᓜ");
 							cmd.CommandType = CommandType.StoredProcedure;
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒼᓢᓜᓝᓎᓖᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId()));
-							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.SystemActivationId().ActivationId.ToString().ToUpper()));
+							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒪᓌᓝᓒᓟᓊᓝᓒᓘᓗᒲᓍ"), activation.GetActivation().ActivationId.ToString().ToUpper()));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒹᓘᓜᓜᓒᓋᓕᓎᒵᓒᓗᓎᓜ"), usageDetailData));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒾᓜᓊᓐᓎᒲᓗᓌᓛᓎᓖᓎᓗᓝ"), usageIncrement));
 							cmd.Parameters.Add(new SqlParameter(StringLookup.Get("ᓙᒲᓍ"), exceptionHandler.ConcurrencyExceptionNumber));

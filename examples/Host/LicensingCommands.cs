@@ -11,12 +11,15 @@ namespace Host
     /// <summary>
     /// licensing commands: the licensing model's jobs on an activation code read from a file, as
     /// licensing &lt;command&gt; &lt;file&gt; [arguments]. The code is taken as it stands: its lines are
-    /// separated by the characters LicenseSet splits on.
+    /// separated by the characters LicenseSet splits on. The runtime's jobs take a tenant's licensing
+    /// database instead: licensing &lt;summary|use|units&gt; &lt;connectionString&gt; &lt;tenant&gt; &lt;deploymentType&gt; [licenseId].
     /// </summary>
     internal static class LicensingCommands
     {
         public static int Run(string command, string[] a)
         {
+            if (command == "summary" || command == "use" || command == "units")
+                return RunOnDatabase(command, a);
             string code = File.ReadAllText(a[0]);
             DateTime now = DateTime.UtcNow;
             switch (command)
@@ -73,6 +76,32 @@ namespace Host
             }
             Console.Error.WriteLine("unknown licensing command: " + command);
             return 2;
+        }
+
+        private static int RunOnDatabase(string command, string[] a)
+        {
+            LicenseCache cache = LicenseCache.GetOrCreate(a[0], a[1], a[2]);
+            int response = 0;
+            switch (command)
+            {
+                case "summary":
+                    // One license a line: ID, name, units and their usage, periodic volume and its usage, expiry.
+                    foreach (var info in cache.GetLicenseInfos())
+                        Console.WriteLine(string.Join("\t", info.ID, info.Name, info.FeatureCountMax, info.FeatureCountCurrent, info.PeriodicVolumeMax, info.PeriodicVolumeCurrent, DateUtility.ConvertDateToString(info.Expires)));
+                    return 0;
+                case "use":
+                    Exception error;
+                    if (cache.TryUseLicense(int.Parse(a[3], CultureInfo.InvariantCulture), ref response, out error))
+                    {
+                        Console.WriteLine("used, response " + response);
+                        return 0;
+                    }
+                    Console.WriteLine("refused: " + error.Message);
+                    return 1;
+                default:
+                    Console.WriteLine(cache.GetAvailableUnits(int.Parse(a[3], CultureInfo.InvariantCulture), 0, ref response));
+                    return 0;
+            }
         }
 
         private static string[] Lines(string text)

@@ -15,10 +15,13 @@ namespace Galtarix.Licensing.Activation.LicenseTypes
 		/// </summary>
 		public enum PeriodEnum
 		{
+			NA = -3,
+			Invalid = -2,
 			None = -1,
 			Unknown = 0,
 			Monthly = 2,
-			Yearly = 3
+			Yearly = 3,
+			NumPeriod = 4
 		}
 
 		public PeriodEnum PeriodicVolumeTime { get; set; }
