@@ -9,7 +9,6 @@ using System.Windows;
 using Autorun.Configuration;
 using Autorun.Tool;
 using Autorun.Tool.Logging;
-using Autorun.Tool.Language;
 
 namespace Autorun
 {

@@ -111,14 +111,14 @@ namespace Autorun
         {
             ActionMode = ActionModes.Error;
             afterWindow.SetErrorMode(state);
-            Logging.Log.WriteError("App was set to error mode.");
+            Log.WriteError("App was set to error mode.");
         }
         
 
         private void SetWarningMode(StackPanel panelToShow)
         {
             InitMessagePanel(panelToShow);
-            Logging.Log.WriteWarning("App was set to warning mode.");
+            Log.WriteWarning("App was set to warning mode.");
         }
 
         /// <summary>
@@ -657,7 +657,7 @@ namespace Autorun
                 // panel and button.
                 SetActionMode();
                 afterWindow.ShowDialog();
-                if (afterWindow.ButtonAction == ButtonModes.Launch)
+                if (afterWindow.ButtonAction == AfterWindow.ButtonActions.Launch)
                 {
                     AfterWindow_Launch_Click();
                 }
