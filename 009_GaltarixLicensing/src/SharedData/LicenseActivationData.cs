@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 namespace Galtarix.Licensing.SharedData
 {
     /// <summary>
-    /// One tenant's activation as the database holds it, with the database-wide values read beside it.
+    /// One tenant's activation as the database holds it; of the values read with it, the runtime keeps what it uses.
     /// </summary>
     [DataContract]
     internal class LicenseActivationData
@@ -36,37 +36,19 @@ namespace Galtarix.Licensing.SharedData
             ActivationId = activationId;
             TenantCode = tenantCode;
             DeploymentType = deploymentType;
-            LatestSystemActivationCode = latestSystemActivationCode;
-            DatabaseSystemName = databaseSystemName;
-            Expiration = expiration;
-            DatabaseEngineEdition = databaseEngineEdition;
-            DatabaseProductVersion = databaseProductVersion;
-            DatabaseSystemId = databaseSystemId;
-            SystemActivationDateTime = systemActivationDateTime;
-            SystemActivationNumber = systemActivationNumber;
             SystemActivationCode = systemActivationCode;
             SystemActivationId = systemActivationId;
-            NamesCode = namesCode;
         }
 
         [DataMember] public Guid ActivationId { get; private set; }
         [DataMember] public string TenantCode { get; private set; }
         [DataMember] public string DeploymentType { get; private set; }
         [DataMember] public string SerialNumber { get; set; }
-        [DataMember] public string LatestSystemActivationCode { get; private set; }
-        [DataMember] public string DatabaseSystemName { get; private set; }
-        [DataMember] public DateTime Expiration { get; private set; }
-        [DataMember] public DbEngineEditionEnum DatabaseEngineEdition { get; private set; }
-        [DataMember] public DbProductVersionEnum DatabaseProductVersion { get; private set; }
-        [DataMember] public string DatabaseSystemId { get; private set; }
-        [DataMember] public DateTime SystemActivationDateTime { get; private set; }
-        [DataMember] public int SystemActivationNumber { get; private set; }
         [DataMember] public string SystemActivationCode { get; private set; }
 
         /// <summary>
         /// The system activation's sequence id, which keys its usage lines.
         /// </summary>
         [DataMember] public Guid SystemActivationId { get; private set; }
-        [DataMember] public string NamesCode { get; private set; }
     }
 }
