@@ -36,7 +36,7 @@ namespace Host
                         Console.WriteLine((int)response.StatusCode + " " + response.ResponseUri);
                     return 0;
                 case "signin":
-                    UserInfo user = drive.AskUserToAuthenticate(null).Result;
+                    UserInfo user = drive.AskUserToAuthenticate(null).GetAwaiter().GetResult();
                     if (user == null)
                         return 1;
                     Console.WriteLine("signed in as " + user.OwnerName + " <" + user.Email + ">, account " + user.LocalUserId);

@@ -114,6 +114,10 @@ namespace GoogleDrive.Core
         /// </summary>
         private const string DataStoreName = "GoogleDrive";
         /// <summary>
+        ///  The sign-in page's address, also the authorization server of the token flows.
+        /// </summary>
+        private static string AuthUrl => Environment.GetEnvironmentVariable("GOOGLE_AUTH_URL") ?? "https://accounts.google.com/o/oauth2/v2/auth";
+        /// <summary>
         ///  Path of the local application data store for the connector.
         /// </summary>
         public static string DataStoreFolder { get => Path.Combine(Galtarix.PowerPDF.globals.globals.appdata_folder, DataStoreName); }
@@ -215,7 +219,7 @@ namespace GoogleDrive.Core
             //----- Create the authentication url -----
             Connector.Log.TraceData(TraceEventType.Verbose, "Core.AskUserToAuthenticate(). Make auth url.");
 
-            StringBuilder sbAuthUrl = new StringBuilder((Environment.GetEnvironmentVariable("GOOGLE_AUTH_URL") ?? "https://accounts.google.com/o/oauth2/v2/auth") + "?");
+            StringBuilder sbAuthUrl = new StringBuilder(AuthUrl + "?");
             StringBuilder sbUrlParams = new StringBuilder();
             sbUrlParams.Append("response_type=code&");                                      // which keys do we require back
             sbUrlParams.Append("client_id=" + GoogleClient.ClientId + "&");
@@ -370,10 +374,10 @@ namespace GoogleDrive.Core
                 Connector.Log.TraceData(TraceEventType.Verbose, $"Core.AuthWithCode() launch the sevice");
 
                 // Create Drive API service.
-                GoogleAuthorizationCodeFlow.Initializer gacfinit = new GoogleAuthorizationCodeFlow.Initializer();
+                AuthorizationCodeFlow.Initializer gacfinit = new AuthorizationCodeFlow.Initializer(AuthUrl, GoogleRestApiWrapper.TokenUrl);
                 gacfinit.ClientSecrets = GoogleClient.Get();
                 gacfinit.Scopes = Scopes.ScopeRequiredArray;
-                GoogleAuthorizationCodeFlow gacf = new GoogleAuthorizationCodeFlow(gacfinit);
+                AuthorizationCodeFlow gacf = new AuthorizationCodeFlow(gacfinit);
 
                 Connector.Log.TraceData(TraceEventType.Verbose, $"Core.AuthWithCode() UserCredential");
                 // The credential holds the refresh token, so the library can renew the access
@@ -421,10 +425,10 @@ namespace GoogleDrive.Core
 
             try
             {
-                GoogleAuthorizationCodeFlow.Initializer gacfinit = new GoogleAuthorizationCodeFlow.Initializer();
+                AuthorizationCodeFlow.Initializer gacfinit = new AuthorizationCodeFlow.Initializer(AuthUrl, GoogleRestApiWrapper.TokenUrl);
                 gacfinit.ClientSecrets = GoogleClient.Get();
                 gacfinit.Scopes = Scopes.ScopeRequiredArray;
-                GoogleAuthorizationCodeFlow gacf = new GoogleAuthorizationCodeFlow(gacfinit);
+                AuthorizationCodeFlow gacf = new AuthorizationCodeFlow(gacfinit);
 
                 TokenSerializer ts = new TokenSerializer(DataStoreFolder, userId);
                 // A missing token file, an unreadable token file or any other error makes the
@@ -1215,7 +1219,9 @@ namespace GoogleDrive.Core
                     // test the scope right
                     foreach (string pair in Scopes.ScopeRequiredStr.Split(' '))
                     {
-                        if (sScopes == null || !sScopes.Contains(pair))
+                        // Whole scopes are compared; Google reports profile and email granted
+                        // as .../auth/userinfo.profile and .../auth/userinfo.email.
+                        if (sScopes == null || !sScopes.Split(' ').Any(granted => granted == pair || granted.EndsWith("/userinfo." + pair)))
                         {
                             res = AuthResults.NoGrantedAccess;
                             break;

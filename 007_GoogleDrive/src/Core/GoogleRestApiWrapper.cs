@@ -12,6 +12,9 @@ namespace GoogleDrive.Core
 {
     static class GoogleRestApiWrapper
     {
+        /// <summary>The token server: the code exchange and the library's token refresh.</summary>
+        public static string TokenUrl => Environment.GetEnvironmentVariable("GOOGLE_TOKEN_URL") ?? @"https://www.googleapis.com/oauth2/v4/token";
+
         /// <summary>
         /// Returns an empty dictionary when the request or read fails. A non-empty body that is not
         /// a flat JSON object still throws to the caller, because parsing is outside the try.
@@ -55,7 +58,7 @@ namespace GoogleDrive.Core
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
-                string url = Environment.GetEnvironmentVariable("GOOGLE_TOKEN_URL") ?? @"https://www.googleapis.com/oauth2/v4/token";
+                string url = TokenUrl;
                 var param = new StringBuilder();
                 // Only redirect_uri is percent-escaped; the code, client id, verifier and secret
                 // are appended as given.

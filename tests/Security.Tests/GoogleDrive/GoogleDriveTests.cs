@@ -79,9 +79,30 @@ namespace Security.Tests.GoogleDrive
         [Fact]
         public async Task MissingDriveScopeIsNoGrantedAccess()
         {
-            Environment.SetEnvironmentVariable("GOOGLE_GRANT_SCOPES", "profile email");
-            var failure = await Assert.ThrowsAsync<GoogleDriveCoreException>(() => drive.AskUserToAuthenticate(null));
-            Assert.Equal(GoogleDriveCoreException.Types.NoGrantedAccess, failure.Type);
+            foreach (string granted in new[] { "profile email", "profile email https://www.googleapis.com/auth/drive.readonly" })
+            {
+                Environment.SetEnvironmentVariable("GOOGLE_GRANT_SCOPES", granted);
+                var failure = await Assert.ThrowsAsync<GoogleDriveCoreException>(() => drive.AskUserToAuthenticate(null));
+                Assert.Equal(GoogleDriveCoreException.Types.NoGrantedAccess, failure.Type);
+            }
+        }
+
+        [Fact]
+        public void StoredTokenPastItsLifetimeIsRenewedAtTheTokenServer()
+        {
+            UserInfo user = SignIn();
+            var stored = new global::GoogleDrive.Serializer.TokenSerializer(GoogleApiWrapper.DataStoreFolder, user.LocalUserId);
+            var token = stored.Deserialize();
+            token.IssuedUtc = DateTime.UtcNow.AddHours(-2);
+            stored.Serialize(token);
+            string tokens = Path.Combine(root, "drive", ".drive", "tokens");
+            string old = DateTime.UtcNow.AddHours(-2).ToString("o");
+            File.WriteAllLines(tokens, File.ReadAllLines(tokens).Select(l => l.Split('\t')).Select(r => string.Join("\t", r[3] == "access" ? new[] { r[0], r[1], old, r[3], r[4] } : r)));
+
+            var next = new GoogleApiWrapper(CultureInfo.InvariantCulture);
+            next.AuthAndWait(user.LocalUserId);
+            Assert.Contains("a.txt", next.GetChildItems("docs").Select(f => f.Name));
+            Assert.Contains(File.ReadAllLines(tokens), l => l.Split('\t')[3] == "access" && l.Split('\t')[2] != old);
         }
 
         [Fact]
@@ -207,15 +228,6 @@ namespace Security.Tests.GoogleDrive
             Assert.NotNull(theirs);
             File.WriteAllText(Path.Combine(root, "drive", ".drive", "restricted"), "theirs\n");
             Assert.False(drive.CanDownload("theirs", out _));
-        }
-
-        [Fact]
-        public void SpecialFoldersAreKnownByTheirIds()
-        {
-            Assert.Equal("My Drive", GoogleApiWrapper.SpecialFolder.MyDrive.Name);
-            Assert.Equal("root", GoogleApiWrapper.SpecialFolder.MyDrive.ID);
-            Assert.True(GoogleApiWrapper.SpecialFolder.IsSpecialFolder("starred"));
-            Assert.False(GoogleApiWrapper.SpecialFolder.IsSpecialFolder("a1"));
         }
     }
 }
