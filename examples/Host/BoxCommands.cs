@@ -74,7 +74,7 @@ namespace Host
                     Console.WriteLine(folderName + ": " + can);
                     return 0;
                 case "can-lock":
-                    return Answer(c.CanLockDocument(a[0], c.GetDocItemData(a[0]).OwnedBy));
+                    return Answer(c.CanLockDocument(a[0], c.GetDocItemData(a[0])?.OwnedBy ?? new DMSUser[0]));
                 case "changed":
                     return Answer(c.HasDocumentChanged(a[0], DateTimeOffset.Parse(a[1]).UtcDateTime));
                 case "moved":

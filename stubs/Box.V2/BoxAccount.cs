@@ -189,14 +189,16 @@ namespace Box.V2
 
         public bool Delete(string id)
         {
-            File.Delete(Full(Row(id, false)[1]));
+            string[] file = Row(id, false);
+            CheckWritable(file);
+            File.Delete(Full(file[1]));
             Forget(id);
             return true;
         }
 
         public bool DeleteVersion(string id, string versionId)
         {
-            Row(id, false);
+            CheckWritable(Row(id, false));
             string[] version = versions.Rows.FirstOrDefault(v => v[0] == id && v[1] == versionId);
             if (version == null || version == Current(id)) throw Error(HttpStatusCode.NotFound, $"Not found: old version '{versionId}' of file '{id}'.");
             versions.Rows.Remove(version);

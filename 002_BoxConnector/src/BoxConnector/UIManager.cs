@@ -418,7 +418,7 @@ namespace BoxConnector
                                                     if (progressWindow != null)
                                                         progressWindow.Close();
 
-                                                    workResult = e.Error == null ? e.Result : null;
+                                                    workResult = e.Error == null && !e.Cancelled ? e.Result : null;
                                                     if (doCompleted != null)
                                                         doCompleted(sender, e);
                                                 });

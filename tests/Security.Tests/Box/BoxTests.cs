@@ -266,17 +266,39 @@ namespace Security.Tests.Box
                 object result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) =>
                 {
                     var data = (ProgressData)e.Argument;
+                    var window = (Form)data.UpdateProgress.Target;
                     for (int p = 0; p <= 100; p += 50)
+                    {
                         data.UpdateProgress(p);
+                        seen.Add((int)window.Invoke(new Func<int>(() => window.Controls.OfType<ProgressBar>().Single().Value)));
+                    }
                     e.Result = "done";
                 }, new ProgressData(), indeterminate: false);
                 Assert.Equal("done", result);
+                Assert.Equal(new[] { 0, 50, 100 }, seen);
 
                 Exception error = null;
                 result = UIManager.Instance.RunLongProcess("Box", "Working", (s, e) => throw new IOException("disk"), null,
                                                            doCompleted: (s, e) => error = e.Error);
                 Assert.Null(result);
                 Assert.IsType<IOException>(error);
+            });
+        }
+
+        [Fact]
+        public void CancelledLongProcessEndsWithoutResult()
+        {
+            Ui.OnUiContext(() =>
+            {
+                var cancel = new System.Threading.ManualResetEventSlim();
+                bool? cancelled = null;
+                object result = Ui.Answer<ProgressWindow, object>(() => UIManager.Instance.RunLongProcess("Box", "Working", (s, e) =>
+                {
+                    cancel.Wait();
+                    e.Cancel = true;
+                }, null, (s, e) => cancel.Set(), (s, e) => cancelled = e.Cancelled), w => w.Press("Cancel"));
+                Assert.Null(result);
+                Assert.True(cancelled);
             });
         }
     }

@@ -22,7 +22,7 @@ namespace DmsNetCommon.Forms.ContentPicker
         private readonly Func<string, string, Dictionary<string, DMSItem>> getFolderContent;
         private readonly ComboBox connections = new ComboBox { Name = "connections", DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Top };
         private readonly Label pathLabel = new Label { Name = "path", Dock = DockStyle.Top };
-        private readonly ListView items = new ListView { Name = "items", View = View.Details, FullRowSelect = true, HideSelection = false, Dock = DockStyle.Fill };
+        private readonly ListView items = new ListView { Name = "items", View = View.Details, FullRowSelect = true, HideSelection = false, Dock = DockStyle.Fill, ShowItemToolTips = true };
         private readonly TextBox nameBox = new TextBox { Name = "name", Dock = DockStyle.Bottom };
 
         public ContentPickerWindow(string connectorName, IconName icon, bool saveMode, string connectionId,
