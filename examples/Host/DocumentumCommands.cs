@@ -4,8 +4,8 @@ using System.Linq;
 using System.Windows.Forms;
 using DMSConnector;
 using DmsNetCommon;
-using DmsNetCommon.Security;
 using DocumentumAPI;
+using JalnoTro;
 
 namespace Host
 {
@@ -48,13 +48,13 @@ namespace Host
                         Console.Error.WriteLine("sign-in refused");
                         return 1;
                     }
-                    // Saved where the connector's settings page keeps them, so the next commands
-                    // sign in without a dialog.
-                    var settings = new RegistrySettings("RENRILIODocumentum.Connector").RegistryHome();
-                    settings.SetValue("Repository", auth.docbase);
-                    settings.SetValue("UserName", auth.user);
-                    settings.SetValue("Password", DataProtection.Protect(auth.password));
-                    settings.SetValue("Domain", auth.domain);
+                    // Saved through the connector's settings, as its page does, so the next
+                    // commands sign in without a dialog.
+                    RENRILIODocumentumProperties.Repository = auth.docbase;
+                    RENRILIODocumentumProperties.UserName = auth.user;
+                    RENRILIODocumentumProperties.Jelszo = auth.password;
+                    RENRILIODocumentumProperties.Domain = auth.domain;
+                    RENRILIODocumentumProperties.SaveToRegistry();
                     Console.WriteLine("signed in as " + api.CurrentRepositoryUser());
                     return 0;
             }
@@ -93,6 +93,11 @@ namespace Host
                     return 0;
                 case "attribute":
                     AttributeInfo info = api.GetAttributeInfo(a[0], a[1]);
+                    if (info == null)
+                    {
+                        Console.Error.WriteLine("no attribute " + a[1] + " of type " + a[0]);
+                        return 1;
+                    }
                     Console.WriteLine(string.Join("\t", info.Name, info.DisplayName, info.Type, info.Length, info.Repeating,
                                                   info.Required, info.ReadOnly, info.ValueAssisted, info.DefValue));
                     var depends = new ValAssistMap();
@@ -117,7 +122,7 @@ namespace Host
                     Console.WriteLine(string.Join("\n", picked));
                     return 0;
                 case "edit":
-                    return Edit(host, a.Length > 0 && a[0] == "ro" ? OpenMode.OPEN_READONLY : OpenMode.OPEN_READWRITE);
+                    return Edit(host, a.Contains("ro") ? OpenMode.OPEN_READONLY : OpenMode.OPEN_READWRITE, a.Contains("close"));
                 case "add":
                     Console.WriteLine(host.DocAddNew(a[0], a.Length > 1 ? a[1] : "", new string[0]));
                     return 0;
@@ -133,9 +138,9 @@ namespace Host
 
         /// <summary>
         /// The host's cycle for one document: pick, open, change the local file, save (the
-        /// connector asks how), close.
+        /// connector asks how; with onClose, as the host's save on close: menu id 0), close.
         /// </summary>
-        private static int Edit(IDocumentumAPI host, OpenMode mode)
+        private static int Edit(IDocumentumAPI host, OpenMode mode, bool onClose)
         {
             host.DocSelectFiles(SelectType.SELECT_DEFAULT, 0, out string[] ids);
             string id = ids[0];
@@ -144,7 +149,7 @@ namespace Host
             Console.WriteLine("opened " + host.DocGetTitle(id) + " as " + host.DocGetOpenMode(id) + ": " + local);
             File.AppendAllText(local, Environment.NewLine + "edited " + DateTime.Now.ToString("o"));
             host.DocModified(id);
-            host.DocPrepareSave(id, (int)ItemId.SAVE, new string[0], out string target);
+            host.DocPrepareSave(id, onClose ? 0 : (int)ItemId.SAVE, new string[0], out string target);
             host.DocSave(id, target, out string newId);
             Console.WriteLine("saved as " + newId);
             host.DocClose(id, DMSConnector.CloseReason.CLOSE_NORMAL);
@@ -153,23 +158,35 @@ namespace Host
         }
 
         /// <summary>
-        /// The host's settings sheet around the connector's page: OK checks and stores its data.
+        /// The host's settings sheet around the connector's page: OK checks the page's data and,
+        /// when the check doesn't fail, stores it and closes the sheet.
         /// </summary>
         private static int Page(DocumentumAPIFull api)
         {
             IPropertyPageHandler handler = api.PropertyPageHandler;
-            int page = handler.Create(0);
-            var sheet = new Form { Text = "Settings", ClientSize = new System.Drawing.Size(340, 180) };
-            Control form = Control.FromHandle(new IntPtr(page));
-            ((Form)form).TopLevel = false;
-            form.Visible = true;
-            sheet.Controls.Add(form);
-            var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+            var sheet = new Form { Text = "Settings", ClientSize = new System.Drawing.Size(340, 60) };
+            int page = handler.Create(sheet.Handle.ToInt32());
+            // Without user32 the page is not made a child of the sheet: it stays a window owned by it.
+            var form = (Form)Control.FromHandle(new IntPtr(page));
+            sheet.Shown += (s, e) => form.Show(sheet);
+            sheet.FormClosed += (s, e) => form.Close();
+            var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
+            ok.Click += (s, e) =>
+            {
+                try
+                {
+                    handler.CheckData(page);
+                }
+                catch (System.Runtime.InteropServices.COMException)
+                {
+                    return;
+                }
+                handler.UpdateData(page);
+                sheet.DialogResult = DialogResult.OK;
+            };
             sheet.Controls.Add(ok);
             if (sheet.ShowDialog() != DialogResult.OK)
                 return 1;
-            handler.CheckData(page);
-            handler.UpdateData(page);
             var settings = new RegistrySettings("RENRILIODocumentum.Connector").RegistryHome();
             Console.WriteLine(string.Join("\t", settings.GetValue("Repository"), settings.GetValue("UserName"), settings.GetValue("Domain")));
             return 0;

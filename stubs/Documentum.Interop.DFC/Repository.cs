@@ -451,6 +451,8 @@ namespace Documentum.Interop.DFC
                 }
                 if (o.All("r_version_label").Count == 0)
                     o.A["r_version_label"] = new List<string> { "1.0", "CURRENT" };
+                if (!IsFolder(o) && o["a_content_type"].Length == 0)
+                    o["a_content_type"] = FormatForFile(o["path"]);
             }
             foreach (var o in Objects.Where(o => o["r_object_id"].Length == 0))
             {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using DmsNetCommon;
 using DocumentumAPI;
@@ -52,14 +53,18 @@ namespace JalnoTro
         }
 
         /// <summary>
-        /// Signs in with the page's data, and tells when that fails.
+        /// Signs in with the page's data; when that fails, tells the user and fails toward the
+        /// host, so that the sheet stays open and nothing is stored.
         /// </summary>
         public void CheckData()
         {
             var auth = new AuthenticationStrings { docbase = repository.Text, user = user.Text, password = password.Text, domain = domain.Text };
             if (!api.StartSession(auth))
+            {
                 MUI_MessageBox.Show(Resources.StringResources.strLoginFailed, DocumentumAPIFull.m_ConnectorName,
                                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
+                throw new COMException("Operation failed", HResults.EBC_OPERATION_FAILED);
+            }
         }
 
         public void UpdateData()

@@ -244,12 +244,12 @@ namespace Security.Tests.Documentum
             Assert.Equal("bob", Properties((DocumentumAPIFull)ann, "/Projects/Plans/plan.pdf").Attributes["checkedoutby"]);
         }
 
-        private static string SaveAs(IDocumentumAPI host, string id, string choice, Action<Form> more = null)
+        private static string SaveAs(IDocumentumAPI host, string id, string choice, Action<Form> more = null, int menuItemId = (int)ItemId.SAVE)
         {
             var steps = new Action<Form>[] { f => { ((RadioButton)f.Find(choice)).Checked = true; f.Press("OK"); } };
             if (more != null)
                 steps = steps.Append(more).ToArray();
-            Ui.Answer<Form, int>(() => { host.DocPrepareSave(id, (int)ItemId.SAVE, new string[0], out _); return 0; }, steps);
+            Ui.Answer<Form, int>(() => { host.DocPrepareSave(id, menuItemId, new string[0], out _); return 0; }, steps);
             host.DocSave(id, host.DocGetLocalFile(id), out string newId);
             return newId;
         }
@@ -274,6 +274,22 @@ namespace Security.Tests.Documentum
             host.DocOpen(id, OpenMode.OPEN_READWRITE);
             string major = SaveAs(host, id, "major");
             Assert.Equal((major, "2.0,CURRENT"), (id = Properties(api, "/Projects/Plans/plan.pdf").DocumentID, Properties(api, "/Projects/Plans/plan.pdf").Attributes["version"]));
+        }
+
+        [Fact]
+        public void UndoCheckOutOnCloseReleasesTheLockAndKeepsTheDocument()
+        {
+            DocumentumAPIFull api = Connector();
+            IDocumentumAPI host = api;
+            string id = PickPlan(host);
+            host.DocOpen(id, OpenMode.OPEN_READWRITE);
+            File.WriteAllText(host.DocGetLocalFile(id), "%PDF changed");
+            Assert.Equal(id, SaveAs(host, id, "undo", menuItemId: 0));
+            host.DocClose(id, DMSConnector.CloseReason.CLOSE_NORMAL);
+
+            DocumentumDocument doc = Properties(api, "/Projects/Plans/plan.pdf");
+            Assert.Equal((id, "1.0,CURRENT", ""), (doc.DocumentID, doc.Attributes["version"], doc.Attributes["checkedoutby"]));
+            Assert.Equal("%PDF plan", File.ReadAllText(Path.Combine(root, "repository", "Main", "Projects", "Plans", "plan.pdf")));
         }
 
         [Fact]
@@ -330,23 +346,28 @@ namespace Security.Tests.Documentum
         }
 
         [Fact]
-        public void PropertyPageStoresTheSignIn()
+        public void PropertyPageInTheHostsSheetStoresACheckedSignIn()
         {
-            IPropertyPageHandler page = new DocumentumAPIFull().PropertyPageHandler;
-            int handle = page.Create(0);
-            var form = (Form)Control.FromHandle(new IntPtr(handle));
-            Assert.Equal("ann", form.Find("user").Text);
-            form.Find("user").Text = "bob";
-            form.Find("password").Text = "pw";
-            page.CheckData(handle);
-            page.UpdateData(handle);
-
+            int shown = Ui.Answer<DocumentumDMSPropForm, int>(() => global::Host.Program.Main(new[] { "documentum", "page" }), form =>
+            {
+                Assert.Equal("ann", form.Find("user").Text);
+                form.Find("user").Text = "bob";
+                form.Find("password").Text = "pw";
+                form.Owner.Press("OK");
+            });
+            Assert.Equal(0, shown);
             RENRILIODocumentumProperties.LoadFromRegistry();
             Assert.Equal(("bob", "pw", "Main"), (RENRILIODocumentumProperties.UserName, RENRILIODocumentumProperties.Jelszo, RENRILIODocumentumProperties.Repository));
             Assert.NotEqual("pw", new RENRILIORegistry().Jelszo);
+            var next = new DocumentumAPIFull();
+            next.Init(null, "en-US");
+            Assert.True(next.Login());
+            Assert.Equal("bob", next.CurrentRepositoryUser());
 
-            form.Find("password").Text = "wrong";
-            Ui.Answer<Form, int>(() => { page.CheckData(handle); return 0; }, box => box.Press("OK"));
+            IPropertyPageHandler page = next.PropertyPageHandler;
+            int handle = page.Create(0);
+            ((Form)Control.FromHandle(new IntPtr(handle))).Find("password").Text = "wrong";
+            Ui.Answer<Form, int>(() => { Assert.Throws<COMException>(() => page.CheckData(handle)); return 0; }, box => box.Press("OK"));
         }
     }
 }
