@@ -39,19 +39,19 @@ namespace Autorun
         }
 
         /// <summary>
-        /// A component is to be installed unless it is found installed.
+        /// A component this system supports is to be installed unless it is found installed.
         /// </summary>
         public static bool IsInstallRequired(Component component)
         {
-            return !IsInstalled(component);
+            return IsSystemSupported(component) && !IsInstalled(component);
         }
 
         /// <summary>
-        /// A repair runs only the components found installed.
+        /// A repair runs only the components this system supports that are found installed.
         /// </summary>
         public static bool IsRepairRequired(Component component)
         {
-            return IsInstalled(component);
+            return IsSystemSupported(component) && IsInstalled(component);
         }
 
         /// <summary>

@@ -66,6 +66,11 @@ namespace Security.Tests.Autorun
                 Assert.True(Components.IsInstallRequired(component));
                 Assert.False(Components.IsRepairRequired(component));
             }
+
+            // A component made for another architecture is not run, nor missing (InstallLauncher.IsAllComponentsInstalled,
+            // WPF-bound, counts one missing by IsInstallRequired).
+            var unsupported = new Component { Type = Component.Types.Prereq, SystemArchitecture = arch == SystemEx.OSArchs.X86 ? Component.Architecture.X64 : Component.Architecture.X86 };
+            Assert.False(Components.IsInstallRequired(unsupported));
         }
 
         private static string[] RunCommandLine(string arguments)
