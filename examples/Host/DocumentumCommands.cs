@@ -168,7 +168,12 @@ namespace Host
             int page = handler.Create(sheet.Handle.ToInt32());
             // Without user32 the page is not made a child of the sheet: it stays a window owned by it.
             var form = (Form)Control.FromHandle(new IntPtr(page));
-            sheet.Shown += (s, e) => form.Show(sheet);
+            sheet.Shown += (s, e) =>
+            {
+                form.StartPosition = FormStartPosition.Manual;
+                form.Location = new System.Drawing.Point(sheet.Left, sheet.Bottom);
+                form.Show(sheet);
+            };
             sheet.FormClosed += (s, e) => form.Close();
             var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
             ok.Click += (s, e) =>
@@ -183,9 +188,11 @@ namespace Host
                 }
                 handler.UpdateData(page);
                 sheet.DialogResult = DialogResult.OK;
+                sheet.Close();
             };
             sheet.Controls.Add(ok);
-            if (sheet.ShowDialog() != DialogResult.OK)
+            Application.Run(sheet);
+            if (sheet.DialogResult != DialogResult.OK)
                 return 1;
             var settings = new RegistrySettings("RENRILIODocumentum.Connector").RegistryHome();
             Console.WriteLine(string.Join("\t", settings.GetValue("Repository"), settings.GetValue("UserName"), settings.GetValue("Domain")));
