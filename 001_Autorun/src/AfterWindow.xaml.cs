@@ -219,8 +219,7 @@ namespace Autorun
         void FitWidthOfTitleLabel()
         {
             // Shrinks the font one point per pass until the measured title fits MaxWidth. For
-            // example, at a start size of 28 and a fit found at 20, the label is set to 19, one
-            // point below the last size measured.
+            // example, at a start size of 28 and a fit found at 20, the label is set to 20.
             bool abort = false;
             double itterations = 0;
             double fontSize = labelTitle.FontSize;
@@ -237,8 +236,8 @@ namespace Autorun
                                        fontSize,
                                        Brushes.Black,
                                        new NumberSubstitution());
-                // Runs before the width check, so the size applied is always one point smaller
-                // than the size that was measured to fit.
+                // Runs before the width check, so the loop ends one point below the size
+                // measured to fit; that point is added back after it.
                 fontSize--;
                 // The itterations counter is never incremented, so in practice only fontSize<1
                 // stops a title that never fits.
@@ -248,8 +247,9 @@ namespace Autorun
                     break;
                 }
             } while (ft.Width > labelTitle.MaxWidth);
+            fontSize++;
             // Stays at the XAML size when the loop aborted or the fitted size would be 10 or
-            // smaller; a title that already fits at 28 is still set to 27.
+            // smaller.
             if (fontSize>10 && abort==false)
             {
                 labelTitle.FontSize = fontSize;

@@ -182,7 +182,7 @@ namespace Autorun
 
                             //---------------------------------
                             // start installation
-                            var process = new Process();
+                            using var process = new Process();
 
                             //Start installation
                             process.StartInfo.FileName = fullPath;

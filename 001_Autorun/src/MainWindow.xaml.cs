@@ -300,8 +300,8 @@ namespace Autorun
         public System.Windows.Application m_app = Application.Current;
         /// <summary>
         /// Setup order: flow direction first, then the title, then the icons, because SetIcons
-        /// reads the title labels. Only a missing setup file is handled as an error here; other
-        /// exceptions during setup are caught and ignored.
+        /// reads the title labels. A missing setup file ends the run with its own message; any
+        /// other exception during setup ends it with the error message.
         /// </summary>
         public MainWindow()
         {
@@ -350,6 +350,14 @@ namespace Autorun
                     }
                     return;
                 }
+                Log.WriteError(ex);
+                SetErrorMode(AfterWindow.MessagePanelStates.Error);
+                if (CommandLine.IsSilentRun == false)
+                {
+                    afterWindow.ShowDialog();
+                }
+                Application.Current.Shutdown(AutorunReturnCodes.Error);
+                return;
             }
 
             if (CommandLine.IsSilentRun == true)
@@ -360,6 +368,7 @@ namespace Autorun
                 LaunchInstall(true, false, false);
                 Log.WriteInfo("Finished. Exit.");
                 Application.Current.Shutdown(iLauncher.InstallResult);
+                return;
             }
 
             // Order matters. FillLanguages switches the UI language before buttons are set.

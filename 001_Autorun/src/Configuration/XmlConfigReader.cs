@@ -160,9 +160,9 @@ namespace Autorun.Configuration
                 // are ignored.
                 foreach (XmlNode cNode in node.SelectSingleNode(parentNode).ChildNodes)
                 {
-                    // Comparison is case-sensitive, and a child lacking the condition attribute
-                    // throws and ends the whole search with an empty result.
-                    if (cNode.Attributes[conditionValue].Value == conditionData)
+                    // Comparison is case-sensitive; a comment or a child lacking the condition
+                    // attribute is passed over.
+                    if (cNode.Attributes?[conditionValue]?.Value == conditionData)
                     {
                         Autorun.Tool.Logging.Log.WriteInfo("XmlConfigReader.GetTextDataCondition return='{0}'.", cNode.Attributes[value].Value);
                         return cNode.Attributes[value].Value;
@@ -193,10 +193,11 @@ namespace Autorun.Configuration
             {
                 Autorun.Tool.Logging.Log.WriteInfo("The required attribures are '{0}' and '{1}'", value1, value2);
                 XmlNode node = xmldoc.DocumentElement;
-                // A child missing either attribute stops the loop, so the list keeps only the
-                // pairs read before it.
+                // A comment or a child missing either attribute is passed over.
                 foreach (XmlNode cNode in node.SelectSingleNode(parentNode).ChildNodes)
                 {
+                    if (cNode.Attributes?[value1] == null || cNode.Attributes[value2] == null)
+                        continue;
                     String[] data = new string[2];
                     data[0] = cNode.Attributes[value1].Value;
                     data[1] = cNode.Attributes[value2].Value;
@@ -235,9 +236,8 @@ namespace Autorun.Configuration
                 // attributes, ignoring case.
                 foreach (XmlNode cNode in node.SelectSingleNode(parentNode).ChildNodes)
                 {
-                    // A child without either attribute ends the check with false, even if an
-                    // earlier child matched.
-                    if ((cNode.Attributes[value1].Value.ToLower() == data1.ToLower()) && (cNode.Attributes[value2].Value.ToLower() == data2.ToLower()))
+                    // A comment or a child without either attribute does not match.
+                    if ((cNode.Attributes?[value1]?.Value.ToLower() == data1.ToLower()) && (cNode.Attributes?[value2]?.Value.ToLower() == data2.ToLower()))
                     {
                         rtrn = true;
                     }

@@ -494,11 +494,12 @@ namespace Autorun.Tool
                 {
                     return SupportedLanguages.CZH;
                 }
-                // Any "zh" name matches here, including script tags like "zh-hant", which is not
-                // listed and so falls to CHS; only the four names below give CHT.
+                // Any "zh" name matches here; the Traditional names below, with or without the
+                // "zh-hant" script tag, give CHT, the rest CHS.
                 if (language.StartsWith("zh"))
                 {
-                    if ((language == "zh-hk") ||
+                    if ((language.StartsWith("zh-hant")) ||
+                        (language == "zh-hk") ||
                         (language == "zh-mo") ||
                         (language == "zh-tw") ||
                         (language == "zh-cht"))

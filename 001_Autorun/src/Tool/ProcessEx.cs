@@ -45,9 +45,10 @@ namespace Autorun.Tool
                     if (productName != null)
                     {
                         // Reading MainModule can throw for processes of another bitness or higher
-                        // privilege, and the catch then abandons the rest of the scan with
-                        // whatever was collected.
-                        if (p.MainModule.FileVersionInfo.ProductName.ToLower().IndexOf(productName) != -1)
+                        // privilege; such a process, like one without a product name, does not match.
+                        string product = null;
+                        try { product = p.MainModule.FileVersionInfo.ProductName; } catch (Exception ex) { Log.WriteError(ex); }
+                        if (product != null && product.ToLower().IndexOf(productName) != -1)
                         {
                             procs.Add(p);
                             Log.WriteInfo("... and added to the list.");
@@ -73,7 +74,7 @@ namespace Autorun.Tool
 
         public bool LaunchExe(string processName, bool maximized)
         {
-            Process p1 = new Process();
+            using Process p1 = new Process();
             p1.StartInfo.FileName = processName;
             p1.StartInfo.Arguments = "";
             p1.StartInfo.WindowStyle = maximized ? ProcessWindowStyle.Maximized : ProcessWindowStyle.Normal;

@@ -66,7 +66,8 @@ namespace Autorun.Tool
                 { Microsoft.Win32.RegistryHive.ClassesRoot, new UIntPtr(0x80000000) },
                 { Microsoft.Win32.RegistryHive.CurrentConfig, new UIntPtr(0x80000005) },
                 { Microsoft.Win32.RegistryHive.CurrentUser, new UIntPtr(0x80000001) },
-                { Microsoft.Win32.RegistryHive.LocalMachine, new UIntPtr(0x80000002) }
+                { Microsoft.Win32.RegistryHive.LocalMachine, new UIntPtr(0x80000002) },
+                { Microsoft.Win32.RegistryHive.PerformanceData, new UIntPtr(0x80000004) }
         };
     /// <summary>
     /// Maps each view to the flag that forces it, so X64 reads the native 64-bit keys even from a
@@ -162,8 +163,7 @@ namespace Autorun.Tool
           // then FromHandle, since the framework may provide only some of them.
           if (registryKeyConstructor3 != null)
           {
-            // The last flag compares against the PerformanceData entry in _hiveKeys, which has no
-            // such entry, so this lookup throws KeyNotFoundException.
+            // The last flag tells whether the opened hive is PerformanceData.
             result = registryKeyConstructor3.Invoke(new object[] { hkResult, true, false, false, hklm == _hiveKeys[RegistryHive.PerformanceData] });
           }
           else if (registryKeyConstructor2 != null)

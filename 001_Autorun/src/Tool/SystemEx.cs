@@ -90,10 +90,10 @@ namespace Autorun.Tool
             }
       catch
       {
-        // Reached when IsWow64Process2 cannot be found; a 32-bit process on a 64-bit OS is still
-        // reported as 32-bit by this fallback.
+        // Reached when IsWow64Process2 cannot be found; a 32-bit process on a 64-bit OS runs
+        // under WOW64, which IsWow64Process tells.
         Log.WriteInfo("OS is older then Win10 or WinServer2016");
-        if (Is64bitProcess())
+        if (Is64bitProcess() || (IsWow64Process(handle, out bool wow64Process) && wow64Process))
         {
           Log.WriteInfo("The OS is 64bit.");
           return SystemEx.OSArchs.X64;

@@ -41,9 +41,18 @@ namespace Security.Tests.Autorun
             try
             {
                 Assert.Throws<FileNotFoundException>(() => new XmlConfigReader());
+
+                // A comment or a child without the attributes, before or after a match, is passed over.
+                File.WriteAllText(AutorunXml, "<Configuration><Languages><Language DisplayText=\"English\" Tag=\"en-US\" Supported=\"true\" /><!-- more -->" +
+                    "<Language Tag=\"fr-FR\" /><Language DisplayText=\"Deutsch\" Tag=\"de-DE\" LearnMore=\"Readme.de.txt\" /></Languages></Configuration>");
+                var reader = new XmlConfigReader();
+                Assert.Equal(new[] { "English", "Deutsch" }, reader.GetSubNodesData("/Configuration/Languages", "DisplayText", "Tag").Select(l => l[0]).ToArray());
+                Assert.True(reader.CheckSubNotesData("/Configuration/Languages", "DisplayText", "English", "Supported", "true"));
+                Assert.Equal("Readme.de.txt", reader.GetTextDataCondition("/Configuration/Languages", "LearnMore", "Tag", "de-DE"));
             }
             finally
             {
+                File.Delete(AutorunXml);
                 File.Move(moved, AutorunXml);
             }
         }

@@ -65,9 +65,7 @@ namespace Autorun.Tool.Logging
           int managedThreadId = Thread.CurrentThread.ManagedThreadId;
           using (StreamWriter streamWriter = File.AppendText(Log.LogFileName))
           {
-            // The hh pattern is a 12-hour clock without AM/PM, so morning and evening entries look
-            // alike.
-            string str = string.Format("{0}> {1} {2}: {3} {4}", (object) string.Format("{0}", (object) managedThreadId).PadRight(10), (object) DateTime.Now.ToShortDateString(), (object) DateTime.Now.ToString("hh:mm:ss.fff"), (object) Log.LogLevel(level), (object) message);
+            string str = string.Format("{0}> {1} {2}: {3} {4}", (object) string.Format("{0}", (object) managedThreadId).PadRight(10), (object) DateTime.Now.ToShortDateString(), (object) DateTime.Now.ToString("HH:mm:ss.fff"), (object) Log.LogLevel(level), (object) message);
             streamWriter.WriteLine(str);
             streamWriter.Flush();
             Trace.WriteLine(str);
