@@ -135,9 +135,10 @@ namespace BoxConnector
                     LogonEmail = currentUserTask.Result.Login;
                 }
             }
-            catch (BoxException e)
+            catch (AggregateException e)
             {
-                UIManager.Instance.DisplayMessage(e.Message);
+                // Task.Result wraps the API error, so its inner exception carries the message.
+                UIManager.Instance.DisplayMessage(e.InnerException.Message);
                 return false;
             }
 

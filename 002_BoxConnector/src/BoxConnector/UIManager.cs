@@ -82,9 +82,10 @@ namespace BoxConnector
                 string code = UIManager.GetAuthenticationResultFromCEFDialog(Connector.theConnector.ConnectorName, Galtarix.PowerPDF.globals.globals.regKey_login_dlg_size, auth_code_uri, redirectUrl, owner.Handle, 0, 0);
                 if (!string.IsNullOrEmpty(code))
                 {
-                    // Plain substring search, so a parameter whose name ends in "code=" (for
-                    // example "error_code=") matches first.
-                    int index = code.IndexOf("code=");
+                    // The parameter named "code" alone, not one whose name ends in "code=" (for
+                    // example "error_code=").
+                    var match = System.Text.RegularExpressions.Regex.Match(code, "(?<=^|[?&])code=");
+                    int index = match.Success ? match.Index : -1;
                     if (index > -1)
                     {
                         int index1 = code.IndexOf("&", index);
@@ -354,7 +355,7 @@ namespace BoxConnector
                     (prop.Key, DmsNetCommon.DisplayFormat.Numerals.PrintNumerals(prop.Value)));
             }
 
-            var propForm = new DmsNetCommon.Forms.DocPropertiesForm(DmsNetCommon.IconHelper.IconName.icoPerspTiff)
+            using var propForm = new DmsNetCommon.Forms.DocPropertiesForm(DmsNetCommon.IconHelper.IconName.icoPerspTiff)
             {
                 LayoutType = DmsNetCommon.Forms.DocPropertiesForm.LayoutTypes.WithoutOpenUri,
                 Properties = PropCollectionString,

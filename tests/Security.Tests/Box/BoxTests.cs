@@ -61,6 +61,7 @@ namespace Security.Tests.Box
         public void SignInIsSavedAndRestored()
         {
             Assert.False(new BoxConnection().Authenticate(""));
+            Assert.False(AnswerOk(() => new BoxConnection().GetUserInfo()));
             Assert.Equal(("ann", "ann@example.com"), (ann.UserName, ann.LogonEmail));
 
             var manager = ConnectionManager.Instance;
