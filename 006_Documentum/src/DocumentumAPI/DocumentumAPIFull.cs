@@ -123,7 +123,7 @@ namespace DocumentumAPI
 
         ~DocumentumAPIFull()
         {
-            Dispose();
+            Dispose(false);
         }
 
         /// <summary>
@@ -194,12 +194,12 @@ namespace DocumentumAPI
 
             // Only the 32-bit registry view is searched. The ProgID's CLSID must resolve to a
             // class whose default value is exactly "DfClientX Class".
-            var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            RegistryKey key1 = localMachine.OpenSubKey(@"Software\Classes\Documentum.Dfc\CLSID");
+            using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using RegistryKey key1 = localMachine.OpenSubKey(@"Software\Classes\Documentum.Dfc\CLSID");
             if (key1 != null)
             {
                 string clsid = key1.GetValue(string.Empty).ToString();
-                RegistryKey key2 = localMachine.OpenSubKey(@"Software\Classes\CLSID\" + clsid);
+                using RegistryKey key2 = localMachine.OpenSubKey(@"Software\Classes\CLSID\" + clsid);
                 if (key2 != null)
                 {
                     string sValue = key2.GetValue(string.Empty).ToString();
@@ -276,7 +276,7 @@ namespace DocumentumAPI
                             if (pClientRegistry != null)
                             {
                                 m_UserDokuPath = pClientRegistry.getCheckoutDirectory();
-                                m_UserDokuPath.Trim(" \\/".ToCharArray());
+                                m_UserDokuPath = m_UserDokuPath.TrimEnd(" \\/".ToCharArray());
                                 m_UserDokuPath = m_UserDokuPath + "\\";
                                 // The checkout directory ends with a backslash and is shared
                                 // through a static, so every DocItemMetaInfo builds its local
@@ -1040,7 +1040,9 @@ namespace DocumentumAPI
                 Marshal.SizeOf(shinfo),
                 FileInfoFlags.SHGFI_USEFILEATTRIBUTES | FileInfoFlags.SHGFI_ICON | (FileInfoFlags)size);
 
-            return Icon.FromHandle(shinfo.hIcon);
+            Icon icon = (Icon)Icon.FromHandle(shinfo.hIcon).Clone();
+            DestroyIcon(shinfo.hIcon);
+            return icon;
         }
 
         public string GetHomeDir()
@@ -2204,7 +2206,7 @@ namespace DocumentumAPI
                         string sMessage = pError.getMessage();
                         if (!string.IsNullOrEmpty(sMessage))
                         {
-                            builder.Append("\\n");
+                            builder.Append("\n");
                             builder.Append(sMessage);
                         }
                     }
@@ -2317,7 +2319,7 @@ namespace DocumentumAPI
                     documentumDocument.DocumentFormat = document.getContentType();
                     documentumDocument.DocumentID = objectID;
 
-                    documentumDocument.CabinetFolderPath = string.IsNullOrEmpty(strDocPath) ? "" : System.IO.Path.GetDirectoryName(strDocPath);
+                    documentumDocument.CabinetFolderPath = string.IsNullOrEmpty(strDocPath) ? "" : strDocPath.Substring(0, Math.Max(0, strDocPath.LastIndexOf('/')));
                     var formatObj = m_pCurrentSession.getFormat(documentumDocument.DocumentFormat);
                     if (formatObj != null)
                     {
@@ -2376,8 +2378,7 @@ namespace DocumentumAPI
                             }
 
                             string sObjectId = pID.getId();
-                            GetDocumentPropertiesById(sObjectId, ref documentumDocument, strDocPath);
-                            bRet = true;
+                            bRet = GetDocumentPropertiesById(sObjectId, ref documentumDocument, strDocPath);
                         }
                         catch (Exception )
                         {
@@ -2950,7 +2951,9 @@ namespace DocumentumAPI
                 //otherwise calling checkin methods will take no effect
                 newId = currentObj.checkin(false, saveInfo.nextVersion + ",CURRENT").getId();
 
-                currentObj.save();
+                // The checked-in old version is no longer locked and can't be saved again.
+                if (currentObj.isCheckedOut())
+                    currentObj.save();
             }
             catch (Exception )
             {

@@ -28,7 +28,7 @@ namespace DocumentumAPI
             {
                 // A label equal to Name is stored empty, so the getter falls back to Name and
                 // follows later Name changes.
-                if (value.Equals(this.Name))
+                if (Equals(value, this.Name))
                 {
                     m_dispName = string.Empty;
                 }
@@ -47,9 +47,6 @@ namespace DocumentumAPI
             // Must follow the Name assignment, so a label echoing Name is stored empty again.
             this.DisplayName = nameSet.DisplayName;
         }
-        /// <summary>
-        /// dispName must not be null; the setter calls Equals on it.
-        /// </summary>
         public NameSet(string name, string dispName)
         {
             this.Name = name;

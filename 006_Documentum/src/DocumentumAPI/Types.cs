@@ -141,7 +141,20 @@ namespace DocumentumAPI
 				}
 			}
 		}
+		[NonSerialized]
 		private System.Security.SecureString _password = new System.Security.SecureString();
+		// A secure string does not serialize, so the password is carried in this field while the
+		// object is passed by value.
+		private string _serializedPassword;
+
+		[System.Runtime.Serialization.OnSerializing]
+		private void OnSerializing(System.Runtime.Serialization.StreamingContext context) { _serializedPassword = password; }
+
+		[System.Runtime.Serialization.OnSerialized]
+		private void OnSerialized(System.Runtime.Serialization.StreamingContext context) { _serializedPassword = null; }
+
+		[System.Runtime.Serialization.OnDeserialized]
+		private void OnDeserialized(System.Runtime.Serialization.StreamingContext context) { _password = new System.Security.SecureString(); password = _serializedPassword; _serializedPassword = null; }
 
 		public bool result { get; set; }
 	}

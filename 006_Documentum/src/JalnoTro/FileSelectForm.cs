@@ -200,7 +200,8 @@ namespace JalnoTro
         private void btnHome_Click(object sender, EventArgs e)
         {
             String strFullPath = m_API.GetHomeDir();
-            OpenFolder(strFullPath);
+            if (!OpenFolder(strFullPath))
+                return;
 
             m_curFolder = JalnoTro.Resources.StringResources.strHome;
             txtBoxCurrentFolder.Text = m_curFolder;
@@ -233,7 +234,8 @@ namespace JalnoTro
                 DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
                 if (ind.itemType == DocItemMetaInfo.ItemTypes.Folder)
                 {
-                    OpenFolder(ind.fullPath);
+                    if (!OpenFolder(ind.fullPath))
+                        return;
                     int previousIdx = ind.fullPath.LastIndexOf('/');
                     string name = ind.fullPath.Substring(previousIdx + 1);
                     m_curFolder = m_curFolder + "/" + name;
@@ -247,7 +249,7 @@ namespace JalnoTro
             return;
         }
 
-        private void OpenFolder(string strParentFolder)
+        private bool OpenFolder(string strParentFolder)
         {
             this.Cursor = Cursors.WaitCursor;
             // The form is disabled while the repository is queried so no second navigation can
@@ -286,7 +288,7 @@ namespace JalnoTro
                 Tuple<string,string>[] files = m_API.GetFileNames(strParentFolder, string.Empty, comboBox1.SelectedValue.ToString(), 0);
 
                 // Both listings are fetched before the path and the view change, so if either call
-                // throws, the previous folder and its list stay in place.
+                // throws, the previous folder and its list stay in place and false is returned.
                 m_curFullPath = strParentFolder;
 
                 ResetView();
@@ -298,6 +300,7 @@ namespace JalnoTro
             }
             catch (Exception)
             {
+                return false;
             }
             finally
             {
@@ -306,7 +309,7 @@ namespace JalnoTro
 
                 this.ResetCursor();
             }
-            return;
+            return true;
         }
 
         /// <summary>
@@ -460,7 +463,8 @@ namespace JalnoTro
                     {
                         strPath = m_API.GetHomeDir() + strPath;
                     }
-                    OpenFolder(strPath);
+                    if (!OpenFolder(strPath))
+                        return;
 
                     txtBoxCurrentFolder.Text = m_curFolder;
                 }
@@ -515,7 +519,8 @@ namespace JalnoTro
             }
             else
             {
-                OpenFolder(ms_startPath);
+                if (!OpenFolder(ms_startPath))
+                    return;
                 m_curFolder = ms_startPath;
                 txtBoxCurrentFolder.Text = m_curFolder;
             }
@@ -525,7 +530,8 @@ namespace JalnoTro
         {
             if (docItem.itemType == DocItemMetaInfo.ItemTypes.Folder)
             {
-                OpenFolder(docItem.fullPath);
+                if (!OpenFolder(docItem.fullPath))
+                    return false;
                 int previousIdx = docItem.fullPath.LastIndexOf('/');
                 string name = docItem.fullPath.Substring(previousIdx + 1);
                 m_curFolder = m_curFolder + "/" + name;
@@ -553,7 +559,8 @@ namespace JalnoTro
         {
             if (docItem != null && docItem.Value.itemType == DocItemMetaInfo.ItemTypes.Folder)
             {
-                OpenFolder(docItem.Value.fullPath);
+                if (!OpenFolder(docItem.Value.fullPath))
+                    return false;
                 int previousIdx = docItem.Value.fullPath.LastIndexOf('/');
                 string name = docItem.Value.fullPath.Substring(previousIdx + 1);
                 m_curFolder = m_curFolder + "/" + name;
@@ -593,7 +600,8 @@ namespace JalnoTro
             ListViewItem item = ItemCache[listView1.SelectedIndices[0]];
             if (item != null)
             {
-                btnOpen.Enabled = true;
+                // In save mode a folder without write permission keeps Save off for its files.
+                btnOpen.Enabled = m_mode != Mode.SaveMode || m_isCurrFolderWritable || ((DocItemMetaInfo)item.Tag).itemType == DocItemMetaInfo.ItemTypes.Folder;
                 DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
                 if (ind.itemType == DocItemMetaInfo.ItemTypes.File)
                 {
@@ -725,13 +733,13 @@ namespace JalnoTro
             {
                 if (DmsNetCommon.MUI_MessageBox.Show(JalnoTro.Resources.StringResources.strSameNameExists, DocumentumAPI.DocumentumAPIFull.m_ConnectorName, MessageBoxButtons.OKCancel, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1) == DialogResult.OK)
                 {
-                    sameNameItem.BeginEdit();
+                    ItemCache[e.Item].BeginEdit();
                 }
                 else
                 {
-                    // The removal is queued with BeginInvoke so the list is not changed inside its
-                    // own label-edit notification.
-                    listView1.BeginInvoke(new RemoveItemDelegate(RemoveItem), new object[]{ sameNameItem });
+                    // The new folder's row is removed. The removal is queued with BeginInvoke so the
+                    // list is not changed inside its own label-edit notification.
+                    listView1.BeginInvoke(new RemoveItemDelegate(RemoveItem), new object[]{ ItemCache[e.Item] });
                 }
                 e.CancelEdit = true;
             }
@@ -802,7 +810,8 @@ namespace JalnoTro
                         DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
                         if (ind.itemType == DocItemMetaInfo.ItemTypes.Folder)
                         {
-                            OpenFolder(ind.fullPath);
+                            if (!OpenFolder(ind.fullPath))
+                                return;
                             int previousIdx = ind.fullPath.LastIndexOf('/');
                             string name = ind.fullPath.Substring(previousIdx + 1);
                             m_curFolder = m_curFolder + "/" + name;

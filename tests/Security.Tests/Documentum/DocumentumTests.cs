@@ -141,6 +141,14 @@ namespace Security.Tests.Documentum
             Assert.True(api.StartSession(new AuthenticationStrings { docbase = "Main", user = "bob", password = "pw", domain = "" }));
             Assert.Equal("bob", api.CurrentRepositoryUser());
 
+            // Passed by value (the connector is a MarshalByRefObject), the credentials keep the password.
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            var stream = new MemoryStream();
+            formatter.Serialize(stream, new AuthenticationStrings { docbase = "Main", user = "ann", password = "secret", domain = "" });
+            stream.Position = 0;
+            Assert.True(api.StartSession((AuthenticationStrings)formatter.Deserialize(stream)));
+            Assert.Equal("ann", api.CurrentRepositoryUser());
+
             Save("ann", "wrong");
             Assert.False(new AuthenticationForm(api).TryLogin());
             bool signedIn = Ui.Answer<AuthenticationForm, bool>(api.Login, f =>
@@ -200,6 +208,7 @@ namespace Security.Tests.Documentum
             Assert.True(api.GetValueAssistance("contract", "country", depends, ref country));
             Assert.Equal(("DE", "Germany"), (country.ValueList.Single().Name, country.ValueList.Single().DisplayName));
             Assert.True(country.SelOnly);
+            Assert.Null(new NameSet(new NameSet()).DisplayName);
         }
 
         [Fact]
@@ -316,17 +325,38 @@ namespace Security.Tests.Documentum
             DocumentumAPIFull api = Connector();
             string source = Path.Combine(root, "memo.txt");
             File.WriteAllText(source, "memo");
+            Table(Path.Combine(root, "repository", "Main"), "objects", "path\tworld_permit", "/Projects/Plans\t3");
             string id = Ui.Answer<Form, string>(() => ((IDocumentumAPI)api).DocAddNew(source, "", new string[0]), f =>
             {
                 ((Button)f.Find("btnCabinets")).PerformClick();
+                Select(f, "Projects");
                 f.Find("tboxPath").Text = "Projects";
                 Open(f);
+
+                // Plans is read-only for ann: selecting a document there keeps Save off.
+                f.Find("tboxPath").Text = "Plans";
+                Open(f);
+                Select(f, "plan.pdf");
+                Assert.False(f.Find("btnOpen").Enabled);
+                ((Button)f.Find("btnCabinets")).PerformClick();
+                Select(f, "Projects");
+                f.Find("tboxPath").Text = "Projects";
+                Open(f);
+
+                // A new folder named like Plans, then Cancel: the new row goes, Plans stays.
+                var list = (ListView)f.Find("listView1");
+                ((Button)f.Find("btnNewFolder")).PerformClick();
+                typeof(ListView).GetMethod("OnAfterLabelEdit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(list, new object[] { new LabelEditEventArgs(list.VirtualListSize - 1, "Plans") });
+                Application.DoEvents();
+                Assert.NotNull(list.FindItemWithText("Plans", false, 0, false));
+                Assert.Null(list.FindItemWithText("New Folder", false, 0, false));
                 ((ComboBox)f.Find("comboBox1")).SelectedIndex = 1;
                 f.Find("tboxPath").Text = "notes.txt";
                 Open(f);
                 f.Find("tboxPath").Text = "memo";
                 Open(f);
-            }, box => box.Press("OK"));
+            }, box => box.Press("Cancel"), box => box.Press("OK"));
 
             Assert.Equal(id, Properties(api, "/Projects/memo.txt").DocumentID);
             Assert.Equal("memo", File.ReadAllText(Path.Combine(root, "repository", "Main", "Projects", "memo.txt")));
