@@ -634,8 +634,10 @@ namespace GoogleDrive.Core
                     // and only the 100% on completion and the 0% on failure are reported.
                     DownloadSizeInByte = rootF?.Size ?? 0;
 
-                    // download the file
-                    FileDownloadRequest.Download(fstream);
+                    // download the file; a failed download is thrown as a Download exception
+                    IDownloadProgress downloadProgress = FileDownloadRequest.DownloadWithStatus(fstream);
+                    if (downloadProgress.Status == DownloadStatus.Failed)
+                        throw downloadProgress.Exception;
                 }
             }
             catch (Exception exp)
@@ -1252,9 +1254,11 @@ namespace GoogleDrive.Core
         #region IDisposable Support
         protected virtual void Dispose(bool disposing) 
         {  
-            // This only records the first call. The service is not disposed here.
+            // The first call disposes the service and its HTTP client.
             if (!this.disposed)  
             {  
+                if (disposing)
+                    service?.Dispose();
                 this.disposed = true;  
             }  
         }  

@@ -83,7 +83,7 @@ namespace GoogleDrive.Core
                 byte[] _byteVersionPost = Encoding.ASCII.GetBytes(param.ToString());
                 tokenRequest.ContentLength = _byteVersionPost.Length;
 
-                Stream stream = tokenRequest.GetRequestStream();
+                using Stream stream = tokenRequest.GetRequestStream();
                 await stream.WriteAsync(_byteVersionPost, 0, _byteVersionPost.Length);
                 stream.Close();
 
@@ -96,15 +96,15 @@ namespace GoogleDrive.Core
 
                         Dictionary<string, string> tokenEndpointDecoded = JsonConvert.DeserializeObject<Dictionary<string, string>>(responseText);
 
-                        // The indexer throws if a field is absent. The outer catch then returns
-                        // only the entries added before it, so a missing refresh_token leaves just
-                        // AccessToken, TokenType and ExpiresInSeconds.
-                        result.Add("AccessToken", tokenEndpointDecoded["access_token"]);
-                        result.Add("TokenType", tokenEndpointDecoded["token_type"]);
-                        result.Add("ExpiresInSeconds", tokenEndpointDecoded["expires_in"]);
-                        result.Add("RefreshToken", tokenEndpointDecoded["refresh_token"]);
-                        result.Add("Scope", tokenEndpointDecoded["scope"]);
-                        result.Add("IdToken", tokenEndpointDecoded["id_token"]);
+                        // A field the response leaves out (refresh_token on a repeated sign-in,
+                        // id_token) is given as null.
+                        string Field(string name) => tokenEndpointDecoded.TryGetValue(name, out string value) ? value : null;
+                        result.Add("AccessToken", Field("access_token"));
+                        result.Add("TokenType", Field("token_type"));
+                        result.Add("ExpiresInSeconds", Field("expires_in"));
+                        result.Add("RefreshToken", Field("refresh_token"));
+                        result.Add("Scope", Field("scope"));
+                        result.Add("IdToken", Field("id_token"));
                     }
                 }
                 catch (WebException ex)

@@ -74,6 +74,23 @@ namespace Security.Tests.GoogleDrive
             Assert.Equal(GoogleDriveCoreException.Types.Authentication, failure.Type);
             Assert.NotNull(failure.InnerException);
             Assert.Throws<GoogleDriveCoreException>(() => next.GetRootFolderId());
+
+            // A token response without refresh_token and id_token, as on a repeated sign-in, keeps its other fields.
+            var tcp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            tcp.Start();
+            string tokenUrl = "http://127.0.0.1:" + ((System.Net.IPEndPoint)tcp.LocalEndpoint).Port + "/token/";
+            tcp.Stop();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(tokenUrl);
+            listener.Start();
+            Environment.SetEnvironmentVariable("GOOGLE_TOKEN_URL", tokenUrl);
+            Task<Dictionary<string, string>> exchange = GoogleRestApiWrapper.ExchangeAuthCodeToToken("code", null, "http://127.0.0.1/");
+            System.Net.HttpListenerContext answer = listener.GetContext();
+            byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"access_token\":\"a\",\"token_type\":\"Bearer\",\"expires_in\":3599,\"scope\":\"s\"}");
+            answer.Response.OutputStream.Write(body, 0, body.Length);
+            answer.Response.Close();
+            Assert.Equal(("a", "s", null, null), (exchange.Result["AccessToken"], exchange.Result["Scope"], exchange.Result["RefreshToken"], exchange.Result["IdToken"]));
+            listener.Stop();
         }
 
         [Fact]
@@ -164,6 +181,8 @@ namespace Security.Tests.GoogleDrive
             var refused = Assert.Throws<GoogleDriveCoreException>(() => drive.DownloadFile("docs", target));
             Assert.Equal(GoogleDriveCoreException.Types.Download, refused.Type);
             Assert.Equal(GoogleDriveCoreException.Types.NotSupportedFileType, ((GoogleDriveCoreException)refused.InnerException).Type);
+            File.WriteAllText(Path.Combine(root, "drive", ".drive", "restricted"), "theirs\n");
+            Assert.Equal(GoogleDriveCoreException.Types.Download, Assert.Throws<GoogleDriveCoreException>(() => drive.DownloadFile("theirs", target)).Type);
         }
 
         [Fact]
