@@ -15,9 +15,9 @@ namespace Galtarix.Licensing
   internal partial class LicenseActivationRepository
   {
     /// <summary>
-    /// Shared by every instance of the repository, so one call's progress overwrites another's when
-    /// calls overlap.
+    /// Kept per thread, so a call on another thread does not overwrite this call's progress.
     /// </summary>
+    [ThreadStatic]
     private static bool s_mustThrowException;
 
     protected readonly string ConnectionString;

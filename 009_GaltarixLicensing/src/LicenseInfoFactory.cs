@@ -52,9 +52,9 @@ namespace Galtarix.Licensing
 			list2.AddRange(BuildReserveUsages(((ILicenseInfo)i).ID, list, list2.Count));
 			if (!((ILicenseInfo)i).IsSystemLicense() || LicenseType.IsEvaluationLicense(((ILicenseInfo)i).ID) || LicenseType.IsTempLicense(((ILicenseInfo)i).ID) || !i.TermOnly || list.Any<ITermLicense>())
 			{
-				// Callers below version 3 get the V2 shape, which also carries reserve usages and
+				// Callers from version 3 on get the V2 shape, which also carries reserve usages and
 				// the reserve ID.
-				if (version < 3)
+				if (version >= 3)
 				{
 					// Feature counts are narrowed to int here, so totals above int range do not
 					// survive.
@@ -82,9 +82,9 @@ namespace Galtarix.Licensing
 			}
 			termLicenses.ToList<ITermLicense>().ForEach(term =>
 			{
-				// Integer division gives whole years, so a term shorter than 365 days gives zero
-				// years and the next division yields infinity.
-				float years = (term.EndDate - term.StartDate).Days / 365;
+				// Years in fractions, so a term shorter than a year or not a whole number of years
+				// long is counted as it runs.
+				float years = (term.EndDate - term.StartDate).Days / 365f;
 				// Example: 6 reserve features over a 3-year term give 2 per year.
 				int perYear = (int)Math.Ceiling((double)(term.ReserveFeatures.Length / years));
 				// The slot count starts at the stored reserve count and only grows.

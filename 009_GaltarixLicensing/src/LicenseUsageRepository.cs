@@ -444,7 +444,7 @@ namespace Galtarix.Licensing
 					used = newUsageCount - oldUsageCount;
 					if (used < 0)
 					{
-						throw new ApplicationException(string.Format(StringLookup.Get("ᒭᓒᓏᓏᓎᓛᓎᓗᓌᓎᒉᓒᓗᒉᓘᓕᓍᒉᓊᓗᓍᒉᓗᓎᓠᒉᓞᓜᓎᒉᓒᓜᒉᓗᓎᓐᓊᓝᓒᓟᓎᒗᒉᓤᒙᓦᒉᒖᒉᓤᒚᓦᒉᒦᒉᓤᒛᓦ"), newUsageCount, oldPeriod, used));
+						throw new ApplicationException(string.Format(StringLookup.Get("ᒭᓒᓏᓏᓎᓛᓎᓗᓌᓎᒉᓒᓗᒉᓘᓕᓍᒉᓊᓗᓍᒉᓗᓎᓠᒉᓞᓜᓎᒉᓒᓜᒉᓗᓎᓐᓊᓝᓒᓟᓎᒗᒉᓤᒙᓦᒉᒖᒉᓤᒚᓦᒉᒦᒉᓤᒛᓦ"), newUsageCount, oldUsageCount, used));
 					}
 				}
 				else

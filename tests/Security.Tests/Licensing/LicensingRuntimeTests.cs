@@ -92,9 +92,13 @@ namespace Security.Tests.Licensing
         public void FactoryShapesSummariesByVersionAndAddsActiveStationTerms()
         {
             var wire = new WireInfo { ID = 230, FeatureCountMax = 5, FeatureCountCurrent = 2, TermLicenses = new ITermLicense[] { Term(-10, 800, 3, 1), Term(-60, -30, 9, 9) } };
-            var old = Assert.IsType<SALicenseInfoExtV2>(LicenseInfoFactory.BuildLicenseInfoForVersion(wire, 2));
+            var old = Assert.IsType<SALicenseInfoExt>(LicenseInfoFactory.BuildLicenseInfoForVersion(wire, 2));
             Assert.Equal(new[] { 8, 3 }, new[] { old.FeatureCountMax, old.FeatureCountCurrent });
-            Assert.IsType<SALicenseInfoExt>(LicenseInfoFactory.BuildLicenseInfoForVersion(wire, 3));
+            Assert.IsType<SALicenseInfoExtV2>(LicenseInfoFactory.BuildLicenseInfoForVersion(wire, 3));
+
+            // A term shorter than a year still gives its reserve a slot (one reserve over 300 days: two a year).
+            ILicenseInfo2 reserved = LicenseInfoFactory.BuildLicenseInfo(Info(232, 5, 2, -1, -1, -1, -1, false, Term(-10, 290, 3, 1, new ReserveFeature(1, Today.AddDays(5)))));
+            Assert.Equal(new[] { 1L, 0L }, reserved.ReserveFeatures.Select(r => r.FeatureCountCurrent));
 
             Assert.Null(LicenseInfoFactory.BuildLicenseInfoForVersion(new WireInfo { ID = 530, TermOnly = true, TermLicenses = new ITermLicense[] { Term(-60, -30, 1, 0) } }, 3));
             ILicenseInfo2 summary = LicenseInfoFactory.BuildLicenseInfo(Info(231, 5, 2, -1, -1, -1, -1, false, Term(-10, 800, 3, 1)));
