@@ -81,25 +81,26 @@ namespace Galtarix.SAL.Inf {
 		//********************************************************************************
 		public ServerData(ServerData data) {
 			// The cast throws InvalidCastException if the payload is not a T, and a null payload
-			// fails this way when T is a value type.
-			_data = (T)data.Data;
+			// fails this way when T is a value type. A set exception is copied in place of the
+			// payload it hides.
 			Exception = data.Exception;
+			if (Exception == null) _data = (T)data.Data;
 		}
 
 		//********************************************************************************
 		public ServerData(object data) {
 			if (data is ServerData) {
 				var d = data as ServerData;
-				_data = (T)d.Data;
 				Exception = d.Exception;
+				if (Exception == null) _data = (T)d.Data;
 			} else {
 				// A null argument throws NullReferenceException here.
 				var t = data.GetType();
 				// Matching by full name lets a ServerData from another assembly copy over by
 				// reflection; any other type leaves Data at its default and Exception null.
 				if (t.FullName == "Galtarix.SAL.Inf.ServerData") {
-					_data = (T)t.GetProperty("Data").GetValue(data, null);
 					Exception = (Exception)t.GetProperty("Exception").GetValue(data, null);
+					if (Exception == null) _data = (T)t.GetProperty("Data").GetValue(data, null);
 				}
 			}
 		}

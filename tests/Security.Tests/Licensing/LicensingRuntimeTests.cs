@@ -106,6 +106,15 @@ namespace Security.Tests.Licensing
         }
 
         [Fact]
+        public void ServerResultsErrorIsCarriedIntoItsTypedCopy()
+        {
+            var failed = new ServerData("partial") { Exception = new InvalidOperationException("refused") };
+            foreach (var copy in new[] { new ServerData<string>(failed), new ServerData<string>((object)failed) })
+                Assert.Equal("refused", Assert.Throws<InvalidOperationException>(() => copy.Data).Message);
+            Assert.Equal("ok", new ServerData<string>(new ServerData("ok")).Data);
+        }
+
+        [Fact]
         public void WrapperReadsTypedColumnsByName()
         {
             var when = new DateTime(2026, 3, 1, 8, 30, 0, DateTimeKind.Unspecified);
