@@ -45,7 +45,7 @@ namespace EC
 			RegistryKey key64 = null;
 			try
 			{
-				key64 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64).OpenSubKey(valPath);
+				using (var classesRoot64 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64)) key64 = classesRoot64.OpenSubKey(valPath);
 				if (key64 != null)
 				{
 					var sv = key64.GetValue("", "") as string;
@@ -53,7 +53,7 @@ namespace EC
 				}
 				// The 32-bit view is checked even when the 64-bit key exists, so that both paths
 				// get logged.
-				key = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32).OpenSubKey(valPath);
+				using (var classesRoot32 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32)) key = classesRoot32.OpenSubKey(valPath);
 				if (key != null)
 				{
 					var vv = key.GetValue("", "") as string;
@@ -66,6 +66,7 @@ namespace EC
 				// were opened before the failure.
 				Log.TraceEvent(TraceEventType.Error, LogID, "Exception while CheckInstall() " + ex.Message);
 			}
+			finally { key?.Dispose(); key64?.Dispose(); }
 			Log.TraceData(TraceEventType.Verbose, LogID, "CheckInstall out");
 			return key != null || key64!=null;
 		}
