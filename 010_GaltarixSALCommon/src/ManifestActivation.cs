@@ -37,7 +37,10 @@ namespace Galtarix.SAL.Common
       if (ActivateActCtx(_hActCtx, out _lpCookie) == false)
       {
         _lpCookie = IntPtr.Zero;
-        throw new Win32Exception();
+        // The created context is released before the failure is reported.
+        var error = new Win32Exception();
+        Dispose(true);
+        throw error;
       }
     }
 
