@@ -15,7 +15,7 @@ namespace Autorun.Tool.Logging
     /// <summary>
     /// Combines the temp path with the assembly name, e.g. Autorun gives %TEMP%\Autorun.log.
     /// </summary>
-    private static readonly string LogFileName = Path.Combine(Path.GetTempPath(), string.Format("{0}.log", (object) Assembly.GetExecutingAssembly().GetName().Name));
+    private static readonly string LogFileName = Path.Combine(Path.GetTempPath(), string.Format("{0}.log", Assembly.GetExecutingAssembly().GetName().Name));
 
     private static string LogLevel(Log.LOGLEVEL level)
     {
@@ -41,7 +41,7 @@ namespace Autorun.Tool.Logging
 
     public static void WriteError(Exception ex)
     {
-      Log.WriteError("Exception source: '{0}'. Exception message: '{1}'. Inner Exception: '{2}'", (object) ex.Source, (object) ex.Message, (object) ex.InnerException);
+      Log.WriteError("Exception source: '{0}'. Exception message: '{1}'. Inner Exception: '{2}'", ex.Source, ex.Message, ex.InnerException);
     }
 
     public static void WriteError(string format, params object[] args)
@@ -62,10 +62,9 @@ namespace Autorun.Tool.Logging
       {
         try
         {
-          int managedThreadId = Thread.CurrentThread.ManagedThreadId;
           using (StreamWriter streamWriter = File.AppendText(Log.LogFileName))
           {
-            string str = string.Format("{0}> {1} {2}: {3} {4}", (object) string.Format("{0}", (object) managedThreadId).PadRight(10), (object) DateTime.Now.ToShortDateString(), (object) DateTime.Now.ToString("HH:mm:ss.fff"), (object) Log.LogLevel(level), (object) message);
+            string str = string.Format("{0}> {1} {2}: {3} {4}", string.Format("{0}", Thread.CurrentThread.ManagedThreadId).PadRight(10), DateTime.Now.ToShortDateString(), DateTime.Now.ToString("HH:mm:ss.fff"), Log.LogLevel(level), message);
             streamWriter.WriteLine(str);
             streamWriter.Flush();
             Trace.WriteLine(str);
