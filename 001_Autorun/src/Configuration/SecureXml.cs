@@ -24,21 +24,21 @@ namespace Autorun.Configuration
       // one.
       this.RemoveSignature(doc);
       RSACryptoServiceProvider cryptoServiceProvider = new RSACryptoServiceProvider(new CspParameters() { ProviderType = 1 });
-      this.RSAParametersFromXmlString((RSA) cryptoServiceProvider, DEFPRIVATEKEY);
+      this.RSAParametersFromXmlString(cryptoServiceProvider, DEFPRIVATEKEY);
       SignedXml signedXml = new SignedXml(doc);
-      signedXml.SigningKey = (AsymmetricAlgorithm) cryptoServiceProvider;
+      signedXml.SigningKey = cryptoServiceProvider;
       Reference reference = new Reference();
       // An empty URI references the whole document, and the enveloped transform leaves the
       // signature element out of the digest.
       reference.Uri = string.Empty;
       XmlDsigEnvelopedSignatureTransform signatureTransform = new XmlDsigEnvelopedSignatureTransform();
-      reference.AddTransform((Transform) signatureTransform);
+      reference.AddTransform(signatureTransform);
       signedXml.AddReference(reference);
       signedXml.ComputeSignature();
       XmlElement xml = signedXml.GetXml();
       // The signature is appended as the last child of the root element and the file is
       // overwritten.
-      doc.DocumentElement.AppendChild(doc.ImportNode((XmlNode) xml, true));
+      doc.DocumentElement.AppendChild(doc.ImportNode(xml, true));
       doc.Save(xmlToSign);
     }
 
@@ -63,26 +63,26 @@ namespace Autorun.Configuration
 
     public bool Verify(string xmlToVerify)
     {
-      bool flag;
+      bool verified;
       try
       {
         XmlDocument xmlDocument = new XmlDocument();
         xmlDocument.PreserveWhitespace = true;
         xmlDocument.Load(xmlToVerify);
         RSACryptoServiceProvider cryptoServiceProvider = new RSACryptoServiceProvider(new CspParameters() { ProviderType = 1 });
-        this.RSAParametersFromXmlString((RSA) cryptoServiceProvider, DEFPUBLICKEY);
+        this.RSAParametersFromXmlString(cryptoServiceProvider, DEFPUBLICKEY);
         SignedXml signedXml = new SignedXml(xmlDocument);
         XmlNodeList elementsByTagName = xmlDocument.GetElementsByTagName("Signature");
         // Only the first Signature element is checked; a missing one makes the cast or load fail
         // and the result is false.
         signedXml.LoadXml((XmlElement) elementsByTagName[0]);
-        flag = signedXml.CheckSignature((AsymmetricAlgorithm) cryptoServiceProvider);
+        verified = signedXml.CheckSignature(cryptoServiceProvider);
       }
       catch (Exception ex)
       {
-        flag = false;
+        verified = false;
       }
-      return flag;
+      return verified;
     }
 
     /// <summary>
@@ -101,28 +101,28 @@ namespace Autorun.Configuration
           switch (childNode.Name)
           {
             case "D":
-              parameters.D = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.D = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "Modulus":
-              parameters.Modulus = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.Modulus = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "Exponent":
-              parameters.Exponent = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.Exponent = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "P":
-              parameters.P = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.P = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "Q":
-              parameters.Q = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.Q = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "DP":
-              parameters.DP = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.DP = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "DQ":
-              parameters.DQ = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.DQ = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             case "InverseQ":
-              parameters.InverseQ = string.IsNullOrEmpty(childNode.InnerText) ? (byte[]) null : Convert.FromBase64String(childNode.InnerText);
+              parameters.InverseQ = string.IsNullOrEmpty(childNode.InnerText) ? null : Convert.FromBase64String(childNode.InnerText);
               continue;
             default:
               continue;
