@@ -23,17 +23,17 @@ namespace Autorun.Tool
       dataLine = dataLine.Replace("|greater-than-or-equal|", "|>=|");
       dataLine = dataLine.Replace("|equal|", "|=|");
       dataLine = dataLine.Replace("|not-equal|", "|!=|");
-      this.Info.AddRange((IEnumerable<string>) dataLine.Split('|'));
+      this.Info.AddRange(dataLine.Split(cellSplitter));
     }
 
     /// <summary>
     /// An index out of range returns an empty string instead of throwing.
     /// </summary>
-    public string GetInfo(int count)
+    public string GetInfo(int index)
     {
       try
       {
-        return this.Info[count];
+        return this.Info[index];
       }
       catch
       {
