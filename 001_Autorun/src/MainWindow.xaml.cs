@@ -428,9 +428,9 @@ namespace Autorun
                     string displayText = language[0];
                     string langCode = language[1];
                     if ((CommandLine.IsBasicLanguageSupport == false) || 
-                        (Tool.Language.Convert.FromSystemCultureString((string)langCode) == languageBeforeInstall) ||
-                        (Tool.Language.Convert.FromSystemCultureString((string)langCode) == languagePassedWithCommandLine) ||
-                        (Tool.Language.Convert.FromSystemCultureString((string)langCode) == OSLanguage))
+                        (Tool.Language.Convert.FromSystemCultureString(langCode) == languageBeforeInstall) ||
+                        (Tool.Language.Convert.FromSystemCultureString(langCode) == languagePassedWithCommandLine) ||
+                        (Tool.Language.Convert.FromSystemCultureString(langCode) == OSLanguage))
                     { 
                         RadioButton newLangItem = selectLanguageWindow.AddLanguage(displayText,langCode);
                         // UNDEFINED is excluded so that an unparsable tag cannot match a missing
@@ -558,7 +558,7 @@ namespace Autorun
                 {
                     App.Instance.SwitchLanguage((string)selectedLang.Tag);
                     ButtonMode = _ButtonMode;
-                    Log.WriteInfo("The new language is '{0}'", (string)selectedLang.Tag);
+                    Log.WriteInfo("The new language is '{0}'", selectedLang.Tag);
                 }
                 SetFlowDirection();
             }
@@ -738,7 +738,7 @@ namespace Autorun
         private void FitWidthOfTitleLabel()
         {
             Boolean exit = false;
-            Double workaround = 0;
+            Double iterations = 0;
             Double size = labelTitle.FontSize;
             FormattedText formattedText;
             do
@@ -752,7 +752,7 @@ namespace Autorun
                 Brushes.Black,
                 new NumberSubstitution());
                 size--;
-                if ((size < 1) || (workaround > 100))
+                if ((size < 1) || (iterations > 100))
                 {
                     exit = true;
                     break;
