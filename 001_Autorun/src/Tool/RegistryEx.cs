@@ -98,7 +98,7 @@ namespace Autorun.Tool
     /// <returns>64-bit or 32-bit <see cref="Microsoft.Win32.RegistryKey"/> instance equal to the provided hive.</returns>
     public static RegistryKey OpenBaseKey(RegistryHive registryHive, RegistryAccessMask flags, RegistryHiveType registryType)
     {
-      UIntPtr hklm = _hiveKeys[registryHive];
+      UIntPtr hiveKey = _hiveKeys[registryHive];
       // The view flag is added to whatever access the caller asked for, e.g. QueryValue 0x0001
       // with X64 becomes 0x0101.
       flags |= _accessMasks[registryType];
@@ -113,7 +113,7 @@ namespace Autorun.Tool
         IntPtr hkResult = IntPtr.Zero;
         // An empty subkey name opens the hive root itself with the requested view, giving a handle
         // that OpenSubKey can work from.
-        var returnCode = RegOpenKeyEx(hklm, string.Empty, 0, (uint)flags, out hkResult);
+        var returnCode = RegOpenKeyEx(hiveKey, string.Empty, 0, (uint)flags, out hkResult);
         if (returnCode == 0)
         {
           // SafeRegistryHandle is looked up by name in the assembly that holds
@@ -121,7 +121,7 @@ namespace Autorun.Tool
           var registryAssembly = typeof(Microsoft.Win32.SafeHandles.SafeHandleZeroOrMinusOneIsInvalid).Assembly;
           Type safeRegistryHandleType = registryAssembly.GetType("Microsoft.Win32.SafeHandles.SafeRegistryHandle");
 
-          var registryKeyConstructor = safeRegistryHandleType.GetConstructor(
+          var safeHandleConstructor = safeRegistryHandleType.GetConstructor(
               BindingFlags.Instance | BindingFlags.NonPublic,
               null,
               new Type[] { typeof(System.IntPtr), typeof(System.Boolean) },
@@ -129,9 +129,9 @@ namespace Autorun.Tool
 
           // The constructor may be non-public or public depending on the framework, so both are
           // tried.
-          if (registryKeyConstructor == null)
+          if (safeHandleConstructor == null)
           {
-            registryKeyConstructor = safeRegistryHandleType.GetConstructor(
+            safeHandleConstructor = safeRegistryHandleType.GetConstructor(
                 BindingFlags.Instance | BindingFlags.Public,
                 null,
                 new Type[] { typeof(IntPtr), typeof(Boolean) },
@@ -139,19 +139,19 @@ namespace Autorun.Tool
           }
 
           // The true argument makes the safe handle own the native key and close it when disposed.
-          var safeHandle = registryKeyConstructor
+          var safeHandle = safeHandleConstructor
               .Invoke(new Object[] { hkResult, true });
 
           // Create a new Registry key using the private constructor using a
           // safe handle - new RegistryKey(SafeRegistryHandle hkResult, Boolean writable)
-          var registryKeyConstructor2 = typeof(Microsoft.Win32.RegistryKey).GetConstructor(
+          var safeHandleKeyConstructor = typeof(Microsoft.Win32.RegistryKey).GetConstructor(
               BindingFlags.Instance | BindingFlags.NonPublic,
               null,
               new Type[] { safeRegistryHandleType, typeof(Boolean) },
               null);
 
           // Alternative: new RegistryKey(IntPtr hkey, Boolean writable, Boolean systemkey, Boolean remoteKey, Boolean isPerfData)
-          var registryKeyConstructor3 = typeof(Microsoft.Win32.RegistryKey).GetConstructor(
+          var intPtrKeyConstructor = typeof(Microsoft.Win32.RegistryKey).GetConstructor(
               BindingFlags.Instance | BindingFlags.NonPublic,
               null,
               new Type[] { typeof(System.IntPtr), typeof(System.Boolean), typeof(System.Boolean), typeof(System.Boolean), typeof(System.Boolean) },
@@ -161,14 +161,14 @@ namespace Autorun.Tool
           Object result;
           // Constructors are tried in order, five-argument IntPtr form, then the safe-handle form,
           // then FromHandle, since the framework may provide only some of them.
-          if (registryKeyConstructor3 != null)
+          if (intPtrKeyConstructor != null)
           {
             // The last flag tells whether the opened hive is PerformanceData.
-            result = registryKeyConstructor3.Invoke(new object[] { hkResult, true, false, false, hklm == _hiveKeys[RegistryHive.PerformanceData] });
+            result = intPtrKeyConstructor.Invoke(new object[] { hkResult, true, false, false, hiveKey == _hiveKeys[RegistryHive.PerformanceData] });
           }
-          else if (registryKeyConstructor2 != null)
+          else if (safeHandleKeyConstructor != null)
           {
-            result = registryKeyConstructor2.Invoke(new object[] { safeHandle, true });
+            result = safeHandleKeyConstructor.Invoke(new object[] { safeHandle, true });
           }
           else
           {
