@@ -30,10 +30,10 @@ namespace Autorun.Tool
       CreateLink = 0x0020,
       WoW6432 = 0x0200,
       Wow6464 = 0x0100,
-      Write = 0x00020000 | 0x0002 | 0x0004,
-      Read = 0x00020000 | 0x0001 | 0x0008 | 0x0010,
-      Execute = 0x00020000 | 0x0001 | 0x0008 | 0x0010,
-      AllAccess = 0x000F0000 | 0x0001 | 0x0002 | 0x0004 | 0x0008 | 0x0010 | 0x0020,
+      Write = 0x00020000 | SetValue | CreateSubKey,
+      Read = 0x00020000 | QueryValue | EnumerateSubKeys | Notify,
+      Execute = 0x00020000 | QueryValue | EnumerateSubKeys | Notify,
+      AllAccess = 0x000F0000 | QueryValue | SetValue | CreateSubKey | EnumerateSubKeys | Notify | CreateLink,
     } // enum
 
 
