@@ -52,18 +52,18 @@ namespace Autorun.Tool
         {
             // String.Compare gives -1, 0 or 1 in practice, which is why the branches below test
             // those exact values.
-            int number = String.Compare(value1, value2);
+            int comparison = String.Compare(value1, value2);
 
             if ((logic == "=") || (logic == "=="))
             {
-                if (number == 0)
+                if (comparison == 0)
                 {
                     return true;
                 }
             }
             if (logic == ">")
             {
-                if (number == 1)
+                if (comparison == 1)
                 {
                     return true;
                 }
@@ -71,7 +71,7 @@ namespace Autorun.Tool
 
             if (logic == ">=")
             {
-                if ((number == 1) || (number == 0))
+                if ((comparison == 1) || (comparison == 0))
                 {
                     return true;
                 }
@@ -79,7 +79,7 @@ namespace Autorun.Tool
 
             if (logic == "<")
             {
-                if (number == -1)
+                if (comparison == -1)
                 {
                     return true;
                 }
@@ -87,7 +87,7 @@ namespace Autorun.Tool
 
             if (logic == "<=")
             {
-                if ((number == -1) || (number == 0))
+                if ((comparison == -1) || (comparison == 0))
                 {
                     return true;
                 }
@@ -95,7 +95,7 @@ namespace Autorun.Tool
 
             if ((logic == "<>") || (logic == "!="))
             {
-                if (number != 0)
+                if (comparison != 0)
                 {
                     return true;
                 }
@@ -244,16 +244,16 @@ namespace Autorun.Tool
         /// </summary>
         private static bool IsVersion(string param)
         {
-            bool bValueI = true;
+            bool bOk = true;
             try
             {
                 new Version(param);
             }
             catch
             {
-                bValueI = false;
+                bOk = false;
             }
-            return bValueI;
+            return bOk;
         }
     }
 }
