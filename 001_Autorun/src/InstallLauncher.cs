@@ -35,8 +35,7 @@ namespace Autorun
         {
             Log.WriteInfo("InstallLauncher initialization start.");
 
-            var cr = new XmlConfigReader();
-            components = cr.FillComponents();
+            components = new XmlConfigReader().FillComponents();
             this.MainWindow = mainWindow;
 
             Log.WriteInfo("InstallLauncher initialization end.");
@@ -155,8 +154,7 @@ namespace Autorun
                         {
                             Log.WriteInfo("StartInstallation. We need the component '{0}'.", component.ToLog());
 
-                            String componentExe = component.Source;
-                            String fullPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), componentExe);
+                            String fullPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), component.Source);
 
                             // Will show a progress window after installation start?
                             _progress = null;

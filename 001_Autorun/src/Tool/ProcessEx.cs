@@ -23,8 +23,7 @@ namespace Autorun.Tool
 
         public bool IsProcessRunning(string processName, string productName)
         {
-            List<Process> procs = this.FindProcess(processName, productName);
-            return procs.Count > 0;
+            return this.FindProcess(processName, productName).Count > 0;
         }
 
         public List<Process> FindProcess(string processName, string productName)
