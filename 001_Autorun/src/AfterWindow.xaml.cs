@@ -83,15 +83,15 @@ namespace Autorun
             List<Button> buttons = new List<Button>();
             buttons.Add(buttonLaunch);
             buttons.Add(buttonClose);
-            foreach (Button button1 in buttons)
+            foreach (Button btn in buttons)
             {
                 // Either field can be null if this runs before InitializeComponent has created the
                 // controls.
-                if (button1 != null)
+                if (btn != null)
                 {
-                    button1.Visibility = Visibility.Collapsed;
-                    button1.Height = 0;
-                    button1.IsEnabled = false;
+                    btn.Visibility = Visibility.Collapsed;
+                    btn.Height = 0;
+                    btn.IsEnabled = false;
                 }
             }
             if (button != null)

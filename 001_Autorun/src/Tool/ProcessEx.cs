@@ -73,13 +73,13 @@ namespace Autorun.Tool
 
         public bool LaunchExe(string processName, bool maximized)
         {
-            using Process p1 = new Process();
-            p1.StartInfo.FileName = processName;
-            p1.StartInfo.Arguments = "";
-            p1.StartInfo.WindowStyle = maximized ? ProcessWindowStyle.Maximized : ProcessWindowStyle.Normal;
+            using Process process = new Process();
+            process.StartInfo.FileName = processName;
+            process.StartInfo.Arguments = "";
+            process.StartInfo.WindowStyle = maximized ? ProcessWindowStyle.Maximized : ProcessWindowStyle.Normal;
             // Start goes through the shell here, so a document path opens in its associated
             // program, and the result is false when no new process was started.
-            return p1.Start();
+            return process.Start();
         }
 
         public bool LaunchExeWithTaskScheduler(string fileName, string taskName, string taskDescription, bool bRemoveTask)
