@@ -16,7 +16,6 @@ using Autorun.Tool;
 using System.Globalization;
 using Microsoft.Win32;
 using static Autorun.Tool.Language;
-using Autorun.Tool.Framework;
 using System.IO;
 using System.ComponentModel;
 
