@@ -367,7 +367,7 @@ namespace BoxConnector
             // cause; callers only get false.
             if ((result == null) || !result.Success)
             {
-                Connector.Log.TraceData(TraceEventType.Verbose, 2, 
+                Connector.Log.TraceData(TraceEventType.Verbose, LogID, 
                     String.Format("PreflightCheck_NewDoc( itemName: '{0}', parentId: '{1}', fileSize: '{2}') \n\t returned false with message: '{3}'", itemName, parentId, fileSize.ToString(), message)
                     );
             }
@@ -418,7 +418,7 @@ namespace BoxConnector
 
             if ((result == null) || !result.Success)
             {
-                Connector.Log.TraceData(TraceEventType.Verbose, 2,
+                Connector.Log.TraceData(TraceEventType.Verbose, LogID,
                     String.Format("PreflightCheck_ExistingDoc( docId: '{0}', fileSize: '{1}') \n\t returned false with message: '{2}'", docId, fileSize.ToString(), message)
                     );
 
