@@ -772,8 +772,8 @@ namespace BoxConnector
             catch (Exception e)
             {
                 // Frame 1 is the caller of this method, which names the caller in the error log.
-                string foo = new StackTrace().GetFrame(1).GetMethod().ToString();
-                Connector.Log.TraceEvent(TraceEventType.Error, LogID, foo + " -> exception: " + e.Message);
+                string caller = new StackTrace().GetFrame(1).GetMethod().ToString();
+                Connector.Log.TraceEvent(TraceEventType.Error, LogID, caller + " -> exception: " + e.Message);
             }
 
             return changed;

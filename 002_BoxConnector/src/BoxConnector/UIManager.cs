@@ -452,9 +452,9 @@ namespace BoxConnector
 
             // Progress reports from doWork reach the window only when the parameter is a
             // ProgressData.
-            var prokgData = doWorkParameter as DmsNetCommon.Forms.ProgressData;
-            if (prokgData != null)
-                prokgData.UpdateProgress = progressWindow.UpdateProgress;
+            var progressData = doWorkParameter as DmsNetCommon.Forms.ProgressData;
+            if (progressData != null)
+                progressData.UpdateProgress = progressWindow.UpdateProgress;
 
             progressWindow.ShowDialog();
 
