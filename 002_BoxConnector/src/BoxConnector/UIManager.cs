@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using TraceSource_decorated = DmsNetCommon.TraceSourceDecorated;
 
 namespace BoxConnector
 {
@@ -29,7 +28,7 @@ namespace BoxConnector
         #endregion
 
         // shared based, cross-class, service objects:
-        protected TraceSource_decorated Log;
+        protected DmsNetCommon.TraceSourceDecorated Log;
         //localization context:
         protected System.Globalization.CultureInfo CultInfo;
 
@@ -48,7 +47,7 @@ namespace BoxConnector
             }
         }
 
-        public void Init(TraceSource_decorated log)
+        public void Init(DmsNetCommon.TraceSourceDecorated log)
         {
             Log = log;
         }
