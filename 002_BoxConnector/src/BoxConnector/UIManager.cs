@@ -78,27 +78,27 @@ namespace BoxConnector
                     redirectUrl = qsCollection["redirect_uri"];
                 }
 
-                string code = UIManager.GetAuthenticationResultFromCEFDialog(Connector.theConnector.ConnectorName, Galtarix.PowerPDF.globals.globals.regKey_login_dlg_size, auth_code_uri, redirectUrl, owner.Handle, 0, 0);
-                if (!string.IsNullOrEmpty(code))
+                string resultUrl = UIManager.GetAuthenticationResultFromCEFDialog(Connector.theConnector.ConnectorName, Galtarix.PowerPDF.globals.globals.regKey_login_dlg_size, auth_code_uri, redirectUrl, owner.Handle, 0, 0);
+                if (!string.IsNullOrEmpty(resultUrl))
                 {
                     // The parameter named "code" alone, not one whose name ends in "code=" (for
                     // example "error_code=").
-                    var match = System.Text.RegularExpressions.Regex.Match(code, "(?<=^|[?&])code=");
+                    var match = System.Text.RegularExpressions.Regex.Match(resultUrl, "(?<=^|[?&])code=");
                     int index = match.Success ? match.Index : -1;
                     if (index > -1)
                     {
-                        int index1 = code.IndexOf("&", index);
-                        if (index1 > -1)
+                        int codeEnd = resultUrl.IndexOf("&", index);
+                        if (codeEnd > -1)
                         {
                             // Five is the length of "code=". For "...?code=abc&state=x" with index
-                            // 10, index1 is 18, so the result is Substring(15, 3) = "abc".
-                            auth_code = code.Substring(index + 5, index1 - index - 5);
+                            // 10, codeEnd is 18, so the result is Substring(15, 3) = "abc".
+                            auth_code = resultUrl.Substring(index + 5, codeEnd - index - 5);
                         }
                         else
                         {
                             // The code is the last parameter, so everything after "code=" is
                             // taken.
-                            auth_code = code.Substring(index + 5);
+                            auth_code = resultUrl.Substring(index + 5);
                         }
                     }
                 }
