@@ -43,14 +43,14 @@ namespace BoxConnector
         /// <summary>
         /// On true, userLockingDoc names the lock holder, as DoOpenAsReadOnly expects.
         /// </summary>
-        bool IsDocumentLocked(string doId, out string userLockingDoc);
+        bool IsDocumentLocked(string docId, out string userLockingDoc);
         bool LockDocument(string docId);
         bool UnlockDocument(string docId);
         /// <summary>
         /// modifiedAt is the timestamp known when the document was opened; null means none is
         /// known.
         /// </summary>
-        bool HasDocumentChanged(string doId, DateTime? modifiedAt);
+        bool HasDocumentChanged(string docId, DateTime? modifiedAt);
         /// <summary>
         /// On true, currentPath and currentName give the document's present location, and the
         /// caller reports the move.
