@@ -30,7 +30,7 @@ namespace DmsNetCommon
     /// <summary>
     /// Menu indexes the host passes for its own entries; they differ from every ItemId.
     /// </summary>
-    public enum Enter
+    public enum HostMenuIndex
     {
         EBCB_OPEN_NO_LOCK_MENU_ITEM = 101,
         EBCB_OPEN_NO_LOCK_TOOLBAR = 102

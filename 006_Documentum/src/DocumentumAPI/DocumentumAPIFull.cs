@@ -2970,8 +2970,8 @@ namespace DocumentumAPI
             if (Login())
             {
                 // Only one id is returned. If Login fails, the single slot stays null.
-                docIDs[0] = OpenDoc(MenuIndex == (int)Enter.EBCB_OPEN_NO_LOCK_MENU_ITEM || 
-                    MenuIndex == (int)Enter.EBCB_OPEN_NO_LOCK_TOOLBAR);
+                docIDs[0] = OpenDoc(MenuIndex == (int)HostMenuIndex.EBCB_OPEN_NO_LOCK_MENU_ITEM || 
+                    MenuIndex == (int)HostMenuIndex.EBCB_OPEN_NO_LOCK_TOOLBAR);
             }
             docIds = docIDs;
         }
