@@ -82,9 +82,9 @@ namespace EC
 		/// Any exception from Ping is reported as NoRestApi, and any later failure is reported as
 		/// AuthenticationFailed.
 		/// </summary>
-		public static URLTEST_RESULT TestUrl(string RestUrl, string User, string Assword)
+		public static URLTEST_RESULT TestUrl(string RestUrl, string User, string Password)
 		{
-			var api = new OTREST(RestUrl, User, Assword);
+			var api = new OTREST(RestUrl, User, Password);
 			try
 			{
 				api.Ping();
@@ -106,10 +106,10 @@ namespace EC
 			return URLTEST_RESULT.AuthenticationFailed;
 		}
 
-		public static URLTEST_RESULT TestAndGuessUrl(ref string RestUrl, string User, string Assword)
+		public static URLTEST_RESULT TestAndGuessUrl(ref string RestUrl, string User, string Password)
 		{
 			string tmp = RestUrl.Trim(" \t/\\".ToCharArray());
-			URLTEST_RESULT result = TestUrl(tmp, User, Assword);
+			URLTEST_RESULT result = TestUrl(tmp, User, Password);
 			if (result == URLTEST_RESULT.Success || result == URLTEST_RESULT.AuthenticationFailed)
 			{
 				RestUrl = tmp;
@@ -124,7 +124,7 @@ namespace EC
 			{
 				tmp = tmp + "/api/v1";
 			}
-			result = TestUrl(tmp, User, Assword);
+			result = TestUrl(tmp, User, Password);
 			if (result == URLTEST_RESULT.Success || result == URLTEST_RESULT.AuthenticationFailed)
 			{
 				RestUrl = tmp;
