@@ -48,16 +48,16 @@ namespace EC
 				using (var classesRoot64 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64)) key64 = classesRoot64.OpenSubKey(valPath);
 				if (key64 != null)
 				{
-					var sv = key64.GetValue("", "") as string;
-					Log.TraceData(TraceEventType.Information, LogID, "64 bit ECSDK.dll path: " + sv);
+					var dllPath = key64.GetValue("", "") as string;
+					Log.TraceData(TraceEventType.Information, LogID, "64 bit ECSDK.dll path: " + dllPath);
 				}
 				// The 32-bit view is checked even when the 64-bit key exists, so that both paths
 				// get logged.
 				using (var classesRoot32 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry32)) key = classesRoot32.OpenSubKey(valPath);
 				if (key != null)
 				{
-					var vv = key.GetValue("", "") as string;
-					Log.TraceData(TraceEventType.Information, LogID, "32 bit ECSDK.dll path: " + vv);
+					var dllPath = key.GetValue("", "") as string;
+					Log.TraceData(TraceEventType.Information, LogID, "32 bit ECSDK.dll path: " + dllPath);
 				}
 			}
 			catch(Exception ex)
