@@ -117,9 +117,9 @@ namespace OTRest.Api
             return Call<byte[]>("GetDocumentContentUsingGET", "nodes/" + id + "/content", Method.GET);
         }
 
-        public byte[] GetDocumentVersionContentUsingGET(int id, int verion)
+        public byte[] GetDocumentVersionContentUsingGET(int id, int version)
         {
-            return GetDocumentVersionContentUsingGETUsingHttp(id, verion).Data;
+            return GetDocumentVersionContentUsingGETUsingHttp(id, version).Data;
         }
 
         public ApiResponse<byte[]> GetDocumentVersionContentUsingGETUsingHttp(int id, int version)

@@ -20,7 +20,7 @@ namespace OTRest.Api
         /// </summary>
         byte[] GetDocumentContentUsingGET(int id);
         ApiResponse<byte[]> GetDocumentContentUsingGETUsingHttp(int id);
-        byte[] GetDocumentVersionContentUsingGET(int id, int verion);
+        byte[] GetDocumentVersionContentUsingGET(int id, int version);
         ApiResponse<byte[]> GetDocumentVersionContentUsingGETUsingHttp(int id, int version);
     }
 }
