@@ -28,9 +28,8 @@ namespace EC
         public bool Ping()
         {
             IPingApi api = new PingApi(Config);
-            var val = api.PingUsingGet();
             // Any non-empty list of REST API entries counts as a reachable server.
-            return val.rest_api.Count > 0;
+            return api.PingUsingGet().rest_api.Count > 0;
 
         }
 
@@ -109,8 +108,7 @@ namespace EC
         public string GetNodeName(int nodeId)
         {
             INodesApi nodeApi = new NodesApi(Config);
-            var val = nodeApi.GetNodeDataUsingGET(nodeId);
-            return val.name;
+            return nodeApi.GetNodeDataUsingGET(nodeId).name;
         }
 
         public int GetReserver(int nodeId)
