@@ -85,12 +85,12 @@ namespace EC
         public void Download(int nodeId, string localFileName)
         {
             INodesApi nodeApi = new NodesApi(Config);
-            var val = nodeApi.GetDocumentContentUsingGET(nodeId);
+            var content = nodeApi.GetDocumentContentUsingGET(nodeId);
             // FileMode.Create overwrites any existing file; the whole content is held in memory
             // before it is written.
             using (System.IO.FileStream s = new System.IO.FileStream(localFileName, System.IO.FileMode.Create))
             {
-                s.Write(val, 0, val.Length);
+                s.Write(content, 0, content.Length);
             }
 
         }
@@ -98,10 +98,10 @@ namespace EC
         public void DownloadVersion(int nodeId, int version, string localFileName)
         {
             INodesApi nodeApi = new NodesApi(Config);
-            var val = nodeApi.GetDocumentVersionContentUsingGET(nodeId, version);
+            var content = nodeApi.GetDocumentVersionContentUsingGET(nodeId, version);
             using (System.IO.FileStream s = new System.IO.FileStream(localFileName, System.IO.FileMode.Create))
             {
-                s.Write(val, 0, val.Length);
+                s.Write(content, 0, content.Length);
             }
         }
 
