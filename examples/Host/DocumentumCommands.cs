@@ -52,7 +52,7 @@ namespace Host
                     // commands sign in without a dialog.
                     RENRILIODocumentumProperties.Repository = auth.docbase;
                     RENRILIODocumentumProperties.UserName = auth.user;
-                    RENRILIODocumentumProperties.Jelszo = auth.password;
+                    RENRILIODocumentumProperties.Password = auth.password;
                     RENRILIODocumentumProperties.Domain = auth.domain;
                     RENRILIODocumentumProperties.SaveToRegistry();
                     Console.WriteLine("signed in as " + api.CurrentRepositoryUser());

@@ -67,7 +67,7 @@ namespace JalnoTro
             if (string.IsNullOrEmpty(RENRILIODocumentumProperties.UserName) || string.IsNullOrEmpty(RENRILIODocumentumProperties.Repository))
                 return false;
             return api.StartSession(Credentials(RENRILIODocumentumProperties.Repository, RENRILIODocumentumProperties.UserName,
-                                                RENRILIODocumentumProperties.Jelszo, RENRILIODocumentumProperties.Domain));
+                                                RENRILIODocumentumProperties.Password, RENRILIODocumentumProperties.Domain));
         }
 
         private static AuthenticationStrings Credentials(string docbase, string user, string password, string domain)
@@ -86,7 +86,7 @@ namespace JalnoTro
             }
             RENRILIODocumentumProperties.Repository = repository;
             RENRILIODocumentumProperties.UserName = user.Text;
-            RENRILIODocumentumProperties.Jelszo = password.Text;
+            RENRILIODocumentumProperties.Password = password.Text;
             RENRILIODocumentumProperties.Domain = domain.Text;
             RENRILIODocumentumProperties.SaveToRegistry();
             DialogResult = DialogResult.OK;

@@ -37,7 +37,7 @@ namespace JalnoTro
             repository.Items.AddRange(api.GetDocbaseNames());
             RENRILIODocumentumProperties.LoadFromRegistry();
             user.Text = RENRILIODocumentumProperties.UserName;
-            password.Text = RENRILIODocumentumProperties.Jelszo;
+            password.Text = RENRILIODocumentumProperties.Password;
             repository.Text = RENRILIODocumentumProperties.Repository;
             domain.Text = RENRILIODocumentumProperties.Domain;
             sheets.Add(this);
@@ -70,7 +70,7 @@ namespace JalnoTro
         public void UpdateData()
         {
             RENRILIODocumentumProperties.UserName = user.Text;
-            RENRILIODocumentumProperties.Jelszo = password.Text;
+            RENRILIODocumentumProperties.Password = password.Text;
             RENRILIODocumentumProperties.Repository = repository.Text;
             RENRILIODocumentumProperties.Domain = domain.Text;
             RENRILIODocumentumProperties.SaveToRegistry();

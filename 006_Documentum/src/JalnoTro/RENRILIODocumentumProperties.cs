@@ -5,23 +5,23 @@ namespace JalnoTro
     internal class RENRILIODocumentumProperties
     {
         public static string UserName;
-        private static string jelszo;
+        private static string password;
         public static string Repository;
         public static string Domain;
 
         /// <summary>
         /// The field keeps only protected text. Every read unprotects it again.
         /// </summary>
-        public static string Jelszo 
+        public static string Password 
         {
             get
             {
-                return DataProtection.Unprotect(jelszo);
+                return DataProtection.Unprotect(password);
             }
 
             set
             {
-                jelszo = DataProtection.Protect(value);
+                password = DataProtection.Protect(value);
             }
         }
 
@@ -30,8 +30,8 @@ namespace JalnoTro
             var p = new RENRILIORegistry();
             UserName = p.UserName;
             // The registry already holds protected text, so it goes straight into the field
-            // without passing through the Jelszo setter.
-            jelszo = p.Jelszo;
+            // without passing through the Password setter.
+            password = p.Password;
             Repository = p.Repository;
             Domain = p.Domain;
         }
@@ -41,7 +41,7 @@ namespace JalnoTro
             var p = new RENRILIORegistry();
             p.UserName = UserName;
             // Writes the protected form, keeping the registry free of the plain password.
-            p.Jelszo = jelszo;
+            p.Password = password;
             p.Repository = Repository;
             p.Domain = Domain;
         }

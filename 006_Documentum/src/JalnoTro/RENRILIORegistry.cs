@@ -29,7 +29,7 @@ namespace JalnoTro
             }
         }
 
-        public string Jelszo
+        public string Password
         {
             get
             {

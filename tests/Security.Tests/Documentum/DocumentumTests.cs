@@ -55,7 +55,7 @@ namespace Security.Tests.Documentum
         {
             RENRILIODocumentumProperties.Repository = "Main";
             RENRILIODocumentumProperties.UserName = user;
-            RENRILIODocumentumProperties.Jelszo = password;
+            RENRILIODocumentumProperties.Password = password;
             RENRILIODocumentumProperties.Domain = "";
             RENRILIODocumentumProperties.SaveToRegistry();
         }
@@ -160,7 +160,7 @@ namespace Security.Tests.Documentum
             Assert.True(signedIn);
             Assert.Equal("ann", api.CurrentRepositoryUser());
             RENRILIODocumentumProperties.LoadFromRegistry();
-            Assert.Equal("secret", RENRILIODocumentumProperties.Jelszo);
+            Assert.Equal("secret", RENRILIODocumentumProperties.Password);
         }
 
         [Fact]
@@ -387,8 +387,8 @@ namespace Security.Tests.Documentum
             });
             Assert.Equal(0, shown);
             RENRILIODocumentumProperties.LoadFromRegistry();
-            Assert.Equal(("bob", "pw", "Main"), (RENRILIODocumentumProperties.UserName, RENRILIODocumentumProperties.Jelszo, RENRILIODocumentumProperties.Repository));
-            Assert.NotEqual("pw", new RENRILIORegistry().Jelszo);
+            Assert.Equal(("bob", "pw", "Main"), (RENRILIODocumentumProperties.UserName, RENRILIODocumentumProperties.Password, RENRILIODocumentumProperties.Repository));
+            Assert.NotEqual("pw", new RENRILIORegistry().Password);
             var next = new DocumentumAPIFull();
             next.Init(null, "en-US");
             Assert.True(next.Login());
