@@ -709,7 +709,7 @@ namespace DocumentumAPI
                 sbQuery.Append(string.Format(" AND UPPER(object_name) LIKE '{0}'", p));
             }
             sbQuery.Append(" ORDER BY object_name ASC");
-            if (max != 0)
+            if (max != ECPY_RESULTS_ALL)
             {
                 sbQuery.Append(string.Format(" ENABLE (RETURN_TOP {0})", max));
             }
@@ -774,7 +774,7 @@ namespace DocumentumAPI
                 sbQuery.Append(string.Format(" AND UPPER(f.\"dos_extension\") = '{0}'", e));
             }
             sbQuery.Append(" ORDER BY o.\"object_name\" ASC");
-            if (max != 0)
+            if (max != ECPY_RESULTS_ALL)
             {
                 sbQuery.Append(string.Format(" ENABLE (RETURN_TOP {0})", max));
             }
@@ -1615,7 +1615,7 @@ namespace DocumentumAPI
                 }
                 sbQuery.Append(" ORDER BY object_name ASC");
                 // A max of 0 (ECPY_RESULTS_ALL) means no RETURN_TOP limit.
-                if (max != 0)
+                if (max != ECPY_RESULTS_ALL)
                 {
                     sbQuery.Append(string.Format(" ENABLE (RETURN_TOP {0})", max));
                 }
@@ -2293,25 +2293,25 @@ namespace DocumentumAPI
 
                     // Indexes follow the DocAttributes enum order, which DocAttributeNames
                     // mirrors.
-                    documentumDocument.Attributes[DocAttributeNames[0]] = ssTitle;
-                    documentumDocument.Attributes[DocAttributeNames[1]] = ssSubject;
-                    documentumDocument.Attributes[DocAttributeNames[2]] = ssKeyWords;
-                    documentumDocument.Attributes[DocAttributeNames[3]] = ssAuthors;
-                    documentumDocument.Attributes[DocAttributeNames[4]] = ssFileSize;
-                    documentumDocument.Attributes[DocAttributeNames[5]] = ssOwner;
-                    documentumDocument.Attributes[DocAttributeNames[6]] = ssVersion;
-                    documentumDocument.Attributes[DocAttributeNames[7]] = ssCheckedOutDate;
-                    documentumDocument.Attributes[DocAttributeNames[8]] = ssCheckedOutBy;
-                    documentumDocument.Attributes[DocAttributeNames[9]] = ssLifeCycle;//lifecycleID
-                    documentumDocument.Attributes[DocAttributeNames[10]] = ssState;
-                    documentumDocument.Attributes[DocAttributeNames[11]] = ssComment;
-                    documentumDocument.Attributes[DocAttributeNames[12]] = ssCreation;
-                    documentumDocument.Attributes[DocAttributeNames[13]] = ssCreator;
-                    documentumDocument.Attributes[DocAttributeNames[14]] = ssModified;
-                    documentumDocument.Attributes[DocAttributeNames[15]] = ssModifiedBy;
-                    documentumDocument.Attributes[DocAttributeNames[16]] = ssAccessed;
-                    documentumDocument.Attributes[DocAttributeNames[17]] = ssStorage;
-                    documentumDocument.Attributes[DocAttributeNames[18]] = ssRetention;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_TITLE]] = ssTitle;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_SUBJECT]] = ssSubject;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_KEYWORDS]] = ssKeyWords;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_AUTHORS]] = ssAuthors;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_SIZE]] = ssFileSize;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_OWNER]] = ssOwner;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_VERSION]] = ssVersion;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_CHECKEDOUT]] = ssCheckedOutDate;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_CHECKEDOUTBY]] = ssCheckedOutBy;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_LIFECYCLEID]] = ssLifeCycle;//lifecycleID
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_STATE]] = ssState;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_COMMENTS]] = ssComment;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_CREATED]] = ssCreation;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_CREATOR]] = ssCreator;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_MODIFIED]] = ssModified;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_MODIFIEDBY]] = ssModifiedBy;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_ACCESSED]] = ssAccessed;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_STORAGETYPE]] = ssStorage;
+                    documentumDocument.Attributes[DocAttributeNames[(int)DocAttributes.DD_ATTR_RETAINUNTIL]] = ssRetention;
 
                     documentumDocument.FilePath = strDocPath;
                     documentumDocument.DocName = System.IO.Path.GetFileName(documentumDocument.FilePath);

@@ -62,7 +62,7 @@ namespace DocumentumAPI
 		{
 			get
 			{
-				return Convert.ToInt32(Attributes[DocumentumAPIFull.DocAttributeNames[4]]);
+				return Convert.ToInt32(Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_SIZE]]);
 			}
 		}
 
@@ -71,7 +71,7 @@ namespace DocumentumAPI
 			get
 			{
 				// Any permission level below 6 counts as read-only, including the default 0.
-				return CurrentUserPermission < 6;
+				return CurrentUserPermission < (int)DocumentumAPIFull.DFPermissions.Write;
 			}
 		}
 

@@ -72,16 +72,16 @@ namespace JalnoTro
         {
             get { return dd.DosExtension; }
         }
-        public string version { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[6]]; } }
+        public string version { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_VERSION]]; } }
         public string checkedOutDate
         {
-            get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[7]]; }
-            set { dd.Attributes[DocumentumAPIFull.DocAttributeNames[7]] = value; }
+            get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_CHECKEDOUT]]; }
+            set { dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_CHECKEDOUT]] = value; }
         }
 
-        public string checkedOutBy { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[8]]; } }
-        public string owner { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[5]]; } }
-        public string modifiedDate { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[14]]; } }
+        public string checkedOutBy { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_CHECKEDOUTBY]]; } }
+        public string owner { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_OWNER]]; } }
+        public string modifiedDate { get { return dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_MODIFIED]]; } }
         public string FormattedSize
         {
             get
@@ -116,7 +116,7 @@ namespace JalnoTro
         {
             get
             {
-                string displayTitle = dd.Attributes[DocumentumAPIFull.DocAttributeNames[0]];//title
+                string displayTitle = dd.Attributes[DocumentumAPIFull.DocAttributeNames[(int)DocumentumAPIFull.DocAttributes.DD_ATTR_TITLE]];//title
                 if (string.IsNullOrEmpty(displayTitle))
                 {
                     displayTitle = fileName;

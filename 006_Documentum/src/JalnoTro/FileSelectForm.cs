@@ -153,7 +153,7 @@ namespace JalnoTro
 
         private void btnCabinets_Click(object sender, EventArgs e)
         {
-            Tuple<string, string>[] cabs = m_API.GetCabinets(DocumentumAPI.CabType.CabTypeAll, "", 0);
+            Tuple<string, string>[] cabs = m_API.GetCabinets(DocumentumAPI.CabType.CabTypeAll, "", DocumentumAPI.DocumentumAPIFull.ECPY_RESULTS_ALL);
             ResetView();
             AppendToItemCache(cabs, ImgIdxCabinet, DocItemMetaInfo.ItemTypes.Folder, string.Empty);
             SetupView();
@@ -285,7 +285,7 @@ namespace JalnoTro
                 Tuple<string, string>[] folders = m_API.GetFolderNames(strParentFolder, string.Empty, 50);
                 // SelectedValue is the Extension of the chosen FileType, and "All Files" passes an
                 // empty extension.
-                Tuple<string,string>[] files = m_API.GetFileNames(strParentFolder, string.Empty, comboBox1.SelectedValue.ToString(), 0);
+                Tuple<string,string>[] files = m_API.GetFileNames(strParentFolder, string.Empty, comboBox1.SelectedValue.ToString(), DocumentumAPI.DocumentumAPIFull.ECPY_RESULTS_ALL);
 
                 // Both listings are fetched before the path and the view change, so if either call
                 // throws, the previous folder and its list stay in place and false is returned.
