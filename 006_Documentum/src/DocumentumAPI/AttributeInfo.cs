@@ -290,8 +290,7 @@ namespace DocumentumAPI
             bool caseSensitive = false;
             StringComparison strComp = GetStringComparison(caseSensitive);
             // Throws NullReferenceException if any entry has a null Name or DisplayName.
-            NameSet found = ValueList.Where(v => v.Name.Equals(valueName, strComp) && v.DisplayName.Equals(valueDisplayName, strComp)).FirstOrDefault();
-            return found;
+            return ValueList.Where(v => v.Name.Equals(valueName, strComp) && v.DisplayName.Equals(valueDisplayName, strComp)).FirstOrDefault();
         }
 
         /// <summary>
@@ -300,14 +299,13 @@ namespace DocumentumAPI
         /// </summary>
         private NameSet FindValue(string value, bool searchByDisplayName, bool caseSensitive)
         {
-            NameSet found = ValueList.Select(v => new {
+            return ValueList.Select(v => new {
                 v = v,
                 tempValue = searchByDisplayName ? v.DisplayName : v.Name
             })
                                      .Where(a => a.tempValue.Equals(value, GetStringComparison(caseSensitive)))
                                      .Select(a => a.v)
                                      .FirstOrDefault();
-            return found;
         }
 
         private StringComparison GetStringComparison(bool caseSensitive)

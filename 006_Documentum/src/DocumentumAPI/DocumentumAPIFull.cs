@@ -425,7 +425,7 @@ namespace DocumentumAPI
 
                 if (m_pLoginInfo == null)
                 {
-                    m_pLoginInfo = (Documentum.Interop.DFC.IDfLoginInfo)m_pClientX.getLoginInfo();
+                    m_pLoginInfo = m_pClientX.getLoginInfo();
                     if (m_pLoginInfo == null)
                     {
                         return false;
@@ -1002,9 +1002,7 @@ namespace DocumentumAPI
                 if (readIconCount > 0 && hIconEx[0] != IntPtr.Zero)
                 {
                     // Get first icon
-                    Icon extractedIcon = (Icon)System.Drawing.Icon.FromHandle(hIconEx[0]).Clone();
-
-                    return extractedIcon;
+                    return (Icon)System.Drawing.Icon.FromHandle(hIconEx[0]).Clone();
                 }
                 else // No icons found
                     return null;
@@ -1362,8 +1360,7 @@ namespace DocumentumAPI
         private String GetSimpleAttributeDefaultValue(string docTypeName, string attrName)
         {
             // With no default defined, this yields an empty string, never null.
-            string value = GetAttributeDefaultValue(docTypeName, attrName).FirstOrDefault() ?? "";
-            return value;
+            return GetAttributeDefaultValue(docTypeName, attrName).FirstOrDefault() ?? "";
         }
 
         public AttributeInfo GetAttributeInfo(string docTypeName, string attrName)
@@ -1620,8 +1617,7 @@ namespace DocumentumAPI
                     sbQuery.Append(string.Format(" ENABLE (RETURN_TOP {0})", max));
                 }
 
-                Documentum.Interop.DFC.IDfCollection pCollection = ExecuteQuery(m_pCurrentSession, sbQuery.ToString());
-                return pCollection;
+                return ExecuteQuery(m_pCurrentSession, sbQuery.ToString());
             }
             catch (Exception )
             {
@@ -1637,8 +1633,7 @@ namespace DocumentumAPI
             }
 
             // A path that resolves to a non-folder object yields null.
-            Documentum.Interop.DFC.IDfFolder pFolder = m_pCurrentSession.getObjectByPath(path) as Documentum.Interop.DFC.IDfFolder;
-            return pFolder;
+            return m_pCurrentSession.getObjectByPath(path) as Documentum.Interop.DFC.IDfFolder;
         }
 
         private int GetFolderPermission(string path)
@@ -1659,11 +1654,9 @@ namespace DocumentumAPI
             }
             else
             {
-                int nPer = 0;
                 try
                 {
-                    nPer = pFolder.getPermit();
-                    nPermission = nPer;
+                    nPermission = pFolder.getPermit();
                 }
                 catch (Exception )
                 {
@@ -1680,8 +1673,7 @@ namespace DocumentumAPI
                 return null;
             }
             Documentum.Interop.DFC.IDfType pType = m_pCurrentSession.getType(typeName);
-            Documentum.Interop.DFC.IDfValidator pValidator = pType.getTypeValidator(null, null);
-            return pValidator;
+            return pType.getTypeValidator(null, null);
         }
 
         private bool GetAssistValues(string docTypeName, string attrName, ValAssistMap valMap, out List<NameSet> valSets, out bool selectOnly)
@@ -1775,8 +1767,7 @@ namespace DocumentumAPI
                 {
                     return -1;
                 }
-                int nLen = pType.getTypeAttrLength(strAttrName);
-                return nLen;
+                return pType.getTypeAttrLength(strAttrName);
             }
             catch (Exception )
             {
@@ -1798,8 +1789,7 @@ namespace DocumentumAPI
                 {
                     return -1;
                 }
-                int nRet = pType.getTypeAttrDataType(strAttrName);
-                return nRet;
+                return pType.getTypeAttrDataType(strAttrName);
             }
             catch (Exception )
             {
@@ -1810,8 +1800,7 @@ namespace DocumentumAPI
         private bool IsSessionValid()
         {
             // Both the manager and the session must exist.
-            bool bRet = (m_pSessionManager != null) && (m_pCurrentSession != null);
-            return bRet;
+            return (m_pSessionManager != null) && (m_pCurrentSession != null);
         }
 
         private Documentum.Interop.DFC.IDfCollection ExecuteQuery(Documentum.Interop.DFC.IDfSession pSession, string query)
@@ -1835,8 +1824,7 @@ namespace DocumentumAPI
                 throw new Exception(string.Format("Type '{0}' does not exist!", typeName));
             }
 
-            bool bRet = pType.isTypeAttrRepeating(attrName);
-            return bRet;
+            return pType.isTypeAttrRepeating(attrName);
         }
 
         private void SetDocumentSimpleAttribute(Documentum.Interop.DFC.IDfSysObject docObject, Documentum.Interop.DFC.tagDfValueTypes attrType, string attrName, string attrValue)
@@ -1867,9 +1855,7 @@ namespace DocumentumAPI
             string [] delimeter = { "," };
             // Values are split on commas and empty pieces dropped, with no trimming. "a,,b" gives
             // ["a","b"]; "a, b" gives ["a"," b"]. A single value cannot contain a comma.
-            string[] arrStrValue = attrValuesAsString.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
-            
-            return arrStrValue;
+            return attrValuesAsString.Split(delimeter, StringSplitOptions.RemoveEmptyEntries);
         }
 
 

@@ -73,8 +73,7 @@ namespace DocumentumAPI
                 return null;
 
             // Returns null if the resource is missing or is not a Bitmap.
-            Bitmap bmp = Resources.ResourceManager.GetObject(resName) as Bitmap;
-            return bmp;
+            return Resources.ResourceManager.GetObject(resName) as Bitmap;
         }
     }
 }
