@@ -195,14 +195,14 @@ namespace DocumentumAPI
             // Only the 32-bit registry view is searched. The ProgID's CLSID must resolve to a
             // class whose default value is exactly "DfClientX Class".
             using var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            using RegistryKey key1 = localMachine.OpenSubKey(@"Software\Classes\Documentum.Dfc\CLSID");
-            if (key1 != null)
+            using RegistryKey clsidKey = localMachine.OpenSubKey(@"Software\Classes\Documentum.Dfc\CLSID");
+            if (clsidKey != null)
             {
-                string clsid = key1.GetValue(string.Empty).ToString();
-                using RegistryKey key2 = localMachine.OpenSubKey(@"Software\Classes\CLSID\" + clsid);
-                if (key2 != null)
+                string clsid = clsidKey.GetValue(string.Empty).ToString();
+                using RegistryKey classKey = localMachine.OpenSubKey(@"Software\Classes\CLSID\" + clsid);
+                if (classKey != null)
                 {
-                    string sValue = key2.GetValue(string.Empty).ToString();
+                    string sValue = classKey.GetValue(string.Empty).ToString();
                     if (sValue == @"DfClientX Class")
                     {
                         Log.TraceInformation("CheckDFCInstalled out: true");
@@ -1726,18 +1726,18 @@ namespace DocumentumAPI
                 return false;
             }
 
-            Documentum.Interop.DFC.IDfList pList2 = pValAssist.getActualValues();
+            Documentum.Interop.DFC.IDfList pActualValues = pValAssist.getActualValues();
             // A complete list means the user may only pick from it. The caller stores this as
             // SelOnly.
             selectOnly = pValAssist.isListComplete();
-            int nListCount = pList2.getCount();
+            int nListCount = pActualValues.getCount();
 
             // Display only 200 values
             nListCount = Math.Min(nListCount, ECPY_RESULTS_MAX);
 
             for (int i = 0; i < nListCount; ++i)
             {
-                string sValue = pList2.getString(i);
+                string sValue = pActualValues.getString(i);
                 string sDisplayValue = pValAssist.getDisplayValue(sValue);
                 // Values without a display text are shown as their raw value.
                 if (sDisplayValue.Equals(string.Empty))
@@ -2693,7 +2693,7 @@ namespace DocumentumAPI
                 string nextMinorVersion = "-";
                 string nextMajorVersion = "-";
                 bool hasCheckoutFunction = false;
-                bool needNoSight = false;
+                bool noWriteAccess = false;
 
                 DocItemMetaInfo docInfo;
                 if (!m_OpenedDocs.TryGetValue(docId, out docInfo))
@@ -2717,7 +2717,7 @@ namespace DocumentumAPI
                 // && binds tighter than ||. The flag is set when the permit is below Write (6) or
                 // when another user holds the lock. Examples: permit 5 gives true; permit 6 with
                 // no lock owner gives false; permit 7 locked by someone else gives true.
-                needNoSight = ownerPermit < (int)DFPermissions.Write
+                noWriteAccess = ownerPermit < (int)DFPermissions.Write
                     || !String.IsNullOrEmpty(lockOwner) && lockOwner != strUserName;
 
                 // Menu id 0 is the save done on close, as the onClose flag set further down shows.
@@ -2725,7 +2725,7 @@ namespace DocumentumAPI
                 // opens.
                 if (menuItemId == 0)
                 {
-                    if (needNoSight)
+                    if (noWriteAccess)
                     {
                         string noPermissionMsg = string.Format(StringResources.strMsgNoPermission, docInfo.fileName);
                         MUI_MessageBox.Show(noPermissionMsg, m_ConnectorName, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
@@ -2761,7 +2761,7 @@ namespace DocumentumAPI
                 {
                     saveForm.DisableSaveAs();
                 }
-                else if (needNoSight) //not interested with {SaveToNewVersion}
+                else if (noWriteAccess) //not interested with {SaveToNewVersion}
                 {
                     saveForm.EnableOnlySaveAs();
                 }
@@ -2788,7 +2788,7 @@ namespace DocumentumAPI
                     {
                         // The permission check is repeated here because the non-close path reaches
                         // this point without having checked it. Version saves need write access.
-                        if (needNoSight)
+                        if (noWriteAccess)
                         {
                             string noPermissionMsg = string.Format(StringResources.strMsgNoPermission, docInfo.fileName);
                             MUI_MessageBox.Show(noPermissionMsg, m_ConnectorName, MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);

@@ -86,21 +86,21 @@ namespace JalnoTro
         {
             get
             {
-                int t = dd.Size;
+                int size = dd.Size;
                 string retval;
                 // Integer division picks the unit, e.g. 1572864 bytes gives 1 here and shows "1.5
                 // MB", while 2048 bytes falls through to "2 KB".
-                if (t / (1048576) > 0)
+                if (size / (1048576) > 0)
                 {
-                    retval = string.Format("{0:0.##} MB", t / 1048576.0);
+                    retval = string.Format("{0:0.##} MB", size / 1048576.0);
                 }
-                else if (t / (1024) > 0)
+                else if (size / (1024) > 0)
                 {
-                    retval = string.Format("{0:0} KB", t / 1024.0);
+                    retval = string.Format("{0:0} KB", size / 1024.0);
                 }
                 else
                 {
-                    retval = string.Format("{0:0} B", t);
+                    retval = string.Format("{0:0} B", size);
                 }
                 return retval;
             }

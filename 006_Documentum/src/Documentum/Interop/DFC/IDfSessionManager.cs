@@ -12,13 +12,13 @@ namespace Documentum.Interop.DFC
     public interface IDfSessionManager
     {
         /// <summary>
-        /// param0 is the repository name; the identity set here is the one later used by getSession
+        /// docbase is the repository name; the identity set here is the one later used by getSession
         /// for that name.
         /// </summary>
         [DispId(3)]
-        void setIdentity([In, MarshalAs(UnmanagedType.BStr)] string param0, [In, MarshalAs(UnmanagedType.Interface)] IDfLoginInfo param1);
+        void setIdentity([In, MarshalAs(UnmanagedType.BStr)] string docbase, [In, MarshalAs(UnmanagedType.Interface)] IDfLoginInfo loginInfo);
         [DispId(6)]
-        void clearIdentity([In, MarshalAs(UnmanagedType.BStr)] string param0);
+        void clearIdentity([In, MarshalAs(UnmanagedType.BStr)] string docbase);
         [DispId(7)]
         void clearIdentities();
         /// <summary>
@@ -27,8 +27,8 @@ namespace Documentum.Interop.DFC
         /// </summary>
         [DispId(9)]
         [return: MarshalAs(UnmanagedType.Interface)]
-        IDfSession getSession([In, MarshalAs(UnmanagedType.BStr)] string param0);
+        IDfSession getSession([In, MarshalAs(UnmanagedType.BStr)] string docbase);
         [DispId(11)]
-        void release([In, MarshalAs(UnmanagedType.Interface)] IDfSession param0);
+        void release([In, MarshalAs(UnmanagedType.Interface)] IDfSession session);
     }
 }
