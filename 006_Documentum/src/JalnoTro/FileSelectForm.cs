@@ -231,13 +231,13 @@ namespace JalnoTro
             ListViewItem item = listView1.GetItemAt(relativeCursor.X, relativeCursor.Y);
             if (item != null)
             {
-                DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
-                if (ind.itemType == DocItemMetaInfo.ItemTypes.Folder)
+                DocItemMetaInfo docItem = (DocItemMetaInfo)item.Tag;
+                if (docItem.itemType == DocItemMetaInfo.ItemTypes.Folder)
                 {
-                    if (!OpenFolder(ind.fullPath))
+                    if (!OpenFolder(docItem.fullPath))
                         return;
-                    int previousIdx = ind.fullPath.LastIndexOf('/');
-                    string name = ind.fullPath.Substring(previousIdx + 1);
+                    int previousIdx = docItem.fullPath.LastIndexOf('/');
+                    string name = docItem.fullPath.Substring(previousIdx + 1);
                     m_curFolder = m_curFolder + "/" + name;
                     txtBoxCurrentFolder.Text = m_curFolder;
                 }
@@ -319,8 +319,8 @@ namespace JalnoTro
         {
             if ((index >= 0) && (index < ItemCache.Count))
             {
-                DocItemMetaInfo ind = (DocItemMetaInfo)ItemCache[index].Tag;
-                if (ind.itemType == DocItemMetaInfo.ItemTypes.Folder)
+                DocItemMetaInfo docItem = (DocItemMetaInfo)ItemCache[index].Tag;
+                if (docItem.itemType == DocItemMetaInfo.ItemTypes.Folder)
                 {
                     // Folder rows get four empty sub-items so every detail column exists. The
                     // count check keeps repeated retrievals from adding more.
@@ -336,50 +336,50 @@ namespace JalnoTro
                 {
                     // Properties are fetched once per file. If the fetch fails, nothing is added
                     // and the next retrieval tries again.
-                    if (ind.dd.IsRetrieved == false)
+                    if (docItem.dd.IsRetrieved == false)
                     {
-                        if (m_API.GetDocumentPropertiesById(ind.ObjectID, ref ind.dd, ind.fullPath) == true)
+                        if (m_API.GetDocumentPropertiesById(docItem.ObjectID, ref docItem.dd, docItem.fullPath) == true)
                         {
-                            if (ind.IsCheckedOut())
+                            if (docItem.IsCheckedOut())
                             {
                                 ItemCache[index].StateImageIndex = ImgIdxLock;
                             }
-                            ItemCache[index].SubItems.Add(ind.version);
-                            ItemCache[index].SubItems.Add(ind.FormattedSize);
-                            ItemCache[index].SubItems.Add(ind.modifiedDate);
-                            ItemCache[index].SubItems.Add(ind.checkedOutBy);
-                            if (ind.extension.Length > 0)
+                            ItemCache[index].SubItems.Add(docItem.version);
+                            ItemCache[index].SubItems.Add(docItem.FormattedSize);
+                            ItemCache[index].SubItems.Add(docItem.modifiedDate);
+                            ItemCache[index].SubItems.Add(docItem.checkedOutBy);
+                            if (docItem.extension.Length > 0)
                             {
                                 // One icon per extension is kept in the shared image list under
                                 // the extension as key, so each extension is queried once. A null
                                 // icon leaves the default image, and the query repeats next time.
-                                if (!listView1.SmallImageList.Images.ContainsKey(ind.extension))
+                                if (!listView1.SmallImageList.Images.ContainsKey(docItem.extension))
                                 {
-                                    System.Drawing.Icon icon = m_API.GetAssociatedIcon(ind.extension);
+                                    System.Drawing.Icon icon = m_API.GetAssociatedIcon(docItem.extension);
                                     if (icon != null)
                                     {
-                                        listView1.SmallImageList.Images.Add(ind.extension, icon);
-                                        ItemCache[index].ImageIndex = listView1.SmallImageList.Images.IndexOfKey(ind.extension);
+                                        listView1.SmallImageList.Images.Add(docItem.extension, icon);
+                                        ItemCache[index].ImageIndex = listView1.SmallImageList.Images.IndexOfKey(docItem.extension);
                                     }
                                 }
                                 else
                                 {
-                                    ItemCache[index].ImageIndex = listView1.SmallImageList.Images.IndexOfKey(ind.extension);
+                                    ItemCache[index].ImageIndex = listView1.SmallImageList.Images.IndexOfKey(docItem.extension);
                                 }
                             }
 
-                            // DocItemMetaInfo is a value type, so ind is a copy of the boxed Tag;
-                            // the properties filled through ref ind.dd are lost unless the copy is
+                            // DocItemMetaInfo is a value type, so docItem is a copy of the boxed Tag;
+                            // the properties filled through ref docItem.dd are lost unless the copy is
                             // stored back here.
-                            ItemCache[index].Tag = ind;
+                            ItemCache[index].Tag = docItem;
                             // The read-only image replaces the lock image set above, so the
                             // tooltip tells a locked document apart from one without write
                             // permission.
-                            if (ind.CanCheckOut(m_API.CurrentRepositoryUser()) == false)
+                            if (docItem.CanCheckOut(m_API.CurrentRepositoryUser()) == false)
                             {
                                 ItemCache[index].StateImageIndex = ImgIdxReadOnly;
                                 ItemCache[index].ToolTipText = JalnoTro.Resources.StringResources.strDocIsReadOnly;
-                                if (ind.IsReadOnly())
+                                if (docItem.IsReadOnly())
                                 {
                                     ItemCache[index].ToolTipText += " " + JalnoTro.Resources.StringResources.strNoWritePermission;
                                 }
@@ -477,8 +477,8 @@ namespace JalnoTro
             {
                 if (listView1.SelectedIndices.Count > 0)
                 {
-                    DocItemMetaInfo ind = (DocItemMetaInfo)ItemCache[listView1.SelectedIndices[0]].Tag;
-                    HandleOpen(ind, cbLock.Checked ? DMSConnector.OpenMode.OPEN_READWRITE : DMSConnector.OpenMode.OPEN_READONLY);   
+                    DocItemMetaInfo docItem = (DocItemMetaInfo)ItemCache[listView1.SelectedIndices[0]].Tag;
+                    HandleOpen(docItem, cbLock.Checked ? DMSConnector.OpenMode.OPEN_READWRITE : DMSConnector.OpenMode.OPEN_READONLY);   
                 }
             }
             else
@@ -602,13 +602,13 @@ namespace JalnoTro
             {
                 // In save mode a folder without write permission keeps Save off for its files.
                 btnOpen.Enabled = m_mode != Mode.SaveMode || m_isCurrFolderWritable || ((DocItemMetaInfo)item.Tag).itemType == DocItemMetaInfo.ItemTypes.Folder;
-                DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
-                if (ind.itemType == DocItemMetaInfo.ItemTypes.File)
+                DocItemMetaInfo docItem = (DocItemMetaInfo)item.Tag;
+                if (docItem.itemType == DocItemMetaInfo.ItemTypes.File)
                 {
                     // cbLock changes only on an enabled/disabled transition. The user's choice is
                     // saved when a file cannot be locked and restored when a lockable file is
                     // selected again.
-                    if (ind.CanCheckOut(m_API.CurrentRepositoryUser()) && ind.IsValidWorkFile())
+                    if (docItem.CanCheckOut(m_API.CurrentRepositoryUser()) && docItem.IsValidWorkFile())
                     {
                         if (!cbLock.Enabled)
                         {
@@ -627,7 +627,7 @@ namespace JalnoTro
                     }
                     // Files put their file name in the path box. In save mode, selecting a folder
                     // leaves the typed name alone.
-                    tboxPath.Text = ind.fileName;
+                    tboxPath.Text = docItem.fileName;
                 }
                 else
                 {
@@ -745,14 +745,14 @@ namespace JalnoTro
             }
             else
             {
-                DocItemMetaInfo ind = (DocItemMetaInfo)ItemCache[e.Item].Tag;
-                if (m_API.CreateFolder(e.Label, ind.parentFolder))
+                DocItemMetaInfo docItem = (DocItemMetaInfo)ItemCache[e.Item].Tag;
+                if (m_API.CreateFolder(e.Label, docItem.parentFolder))
                 {
                     // On success the stored path is extended with the new folder name.
-                    ind.parentFolder = ind.parentFolder + "/" + e.Label;
-                    // Write the changed copy back into Tag, because ind is a copy of the
+                    docItem.parentFolder = docItem.parentFolder + "/" + e.Label;
+                    // Write the changed copy back into Tag, because docItem is a copy of the
                     // value-type Tag and the new path would otherwise be lost.
-                    ItemCache[e.Item].Tag = ind;
+                    ItemCache[e.Item].Tag = docItem;
                 }
                 else
                 {
@@ -807,13 +807,13 @@ namespace JalnoTro
                     ListViewItem item = ItemCache[listView1.SelectedIndices[0]];
                     if (item != null)
                     {
-                        DocItemMetaInfo ind = (DocItemMetaInfo)item.Tag;
-                        if (ind.itemType == DocItemMetaInfo.ItemTypes.Folder)
+                        DocItemMetaInfo docItem = (DocItemMetaInfo)item.Tag;
+                        if (docItem.itemType == DocItemMetaInfo.ItemTypes.Folder)
                         {
-                            if (!OpenFolder(ind.fullPath))
+                            if (!OpenFolder(docItem.fullPath))
                                 return;
-                            int previousIdx = ind.fullPath.LastIndexOf('/');
-                            string name = ind.fullPath.Substring(previousIdx + 1);
+                            int previousIdx = docItem.fullPath.LastIndexOf('/');
+                            string name = docItem.fullPath.Substring(previousIdx + 1);
                             m_curFolder = m_curFolder + "/" + name;
                             txtBoxCurrentFolder.Text = m_curFolder;
                         }
