@@ -1996,7 +1996,7 @@ namespace DocumentumAPI
             {
                 if (!IsSessionValid() || doc == null)
                 {
-                    throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                    throw new Exception(string.Format("Unknown error (session is invalid)."));
                 }
 
                 Documentum.Interop.DFC.IDfCheckoutOperation op = m_pClientX.getCheckoutOperation();
@@ -2030,7 +2030,7 @@ namespace DocumentumAPI
             {
                 if (!IsSessionValid() || doc == null)
                 {
-                    throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                    throw new Exception(string.Format("Unknown error (session is invalid)."));
                 }
 
                 Documentum.Interop.DFC.IDfCheckinOperation op = m_pClientX.getCheckinOperation();
@@ -2077,7 +2077,7 @@ namespace DocumentumAPI
             {
                 if (!IsSessionValid())
                 {
-                    throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                    throw new Exception(string.Format("Unknown error (session is invalid)."));
                 }
                 Documentum.Interop.DFC.IDfId docIdObj = m_pCurrentSession.getIdByQualification("dm_sysobject where r_object_id='" + docId.Replace("'", "''") + "'");
                 Documentum.Interop.DFC.IDfDocument pDoc = m_pCurrentSession.getObject(docIdObj) as Documentum.Interop.DFC.IDfDocument;
@@ -2104,7 +2104,7 @@ namespace DocumentumAPI
             {
                 if (!IsSessionValid())
                 {
-                    throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                    throw new Exception(string.Format("Unknown error (session is invalid)."));
                 }
 
                 Documentum.Interop.DFC.IDfId docIdObj = m_pCurrentSession.getIdByQualification("dm_sysobject where r_object_id='" + docId.Replace("'", "''") + "'");
@@ -2141,7 +2141,7 @@ namespace DocumentumAPI
             {
                 if (!IsSessionValid())
                 {
-                    throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                    throw new Exception(string.Format("Unknown error (session is invalid)."));
                 }
                 Documentum.Interop.DFC.IDfFile pFile = m_pClientX.getFile(documentumDocument.FilePath);
                 if (!pFile.exists())
@@ -2360,7 +2360,7 @@ namespace DocumentumAPI
                         {
                             if (!IsSessionValid())
                             {
-                                throw new Exception(string.Format("Unknown error (session is invalid).", new object[0]));
+                                throw new Exception(string.Format("Unknown error (session is invalid)."));
                             }
 
                             string sObjectId = pID.getId();
