@@ -1,5 +1,5 @@
 // Stand-in for DFC (Documentum Foundation Classes) and its repository: the interop types that the
-// connector uses but 006_Documentum/src/Documentum/Interop/DFC does not declare. Plain managed
+// connector uses but DocumentumConnector/src/Documentum/Interop/DFC does not declare. Plain managed
 // interfaces; the implementations are in the other files of this folder.
 using System;
 using System.Runtime.InteropServices;
