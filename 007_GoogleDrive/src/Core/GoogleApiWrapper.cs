@@ -199,8 +199,8 @@ namespace GoogleDrive.Core
             // non-empty. Otherwise no challenge is sent and a null verifier goes to the token
             // exchange.
             PKCE.GetValuesForPKCE(ref codeVerifier, ref codeChallenge, ref codeChallengeMethod);
-            bool useProofKeYesForPublicClients = !string.IsNullOrEmpty(codeChallenge) && !string.IsNullOrEmpty(codeChallengeMethod) && !string.IsNullOrEmpty(codeVerifier);
-            if (!useProofKeYesForPublicClients)
+            bool useProofKeyForPublicClients = !string.IsNullOrEmpty(codeChallenge) && !string.IsNullOrEmpty(codeChallengeMethod) && !string.IsNullOrEmpty(codeVerifier);
+            if (!useProofKeyForPublicClients)
             {
                 Connector.Log.TraceData(TraceEventType.Verbose, "Core.AskUserToAuthenticate(). No proof keys were generated.");
             }
@@ -225,7 +225,7 @@ namespace GoogleDrive.Core
             sbUrlParams.Append("client_id=" + GoogleClient.ClientId + "&");
             if (check_state)
                 sbUrlParams.Append("state=" + sAuthState + "&");
-            if (useProofKeYesForPublicClients)
+            if (useProofKeyForPublicClients)
             {
                 sbUrlParams.Append("code_challenge=" + codeChallenge + "&");
                 sbUrlParams.Append("code_challenge_method=" + codeChallengeMethod + "&");
@@ -273,7 +273,7 @@ namespace GoogleDrive.Core
                     // blocking .Result off the UI synchronization context.
                     Connector.Log.TraceData(TraceEventType.Verbose, "Core.AskUserToAuthenticate(). Call AuthWithCode().");
                     // process the new access and refresh tokens
-                    uinfo = Task.Run(() => AuthWithCode(response_query["code"], useProofKeYesForPublicClients ? codeVerifier : null, auth.RedirectUri)).Result;
+                    uinfo = Task.Run(() => AuthWithCode(response_query["code"], useProofKeyForPublicClients ? codeVerifier : null, auth.RedirectUri)).Result;
                     // AuthWithCode returns null for every failure except a JWT error, so null is
                     // turned into an exception here. The method returns null only when the user
                     // cancels.
