@@ -629,10 +629,10 @@ namespace GoogleDrive.Core
                     // reports through it.
                     FileDownloadRequest.MediaDownloader.ChunkSize = 256 * 1024; // shall divide by 256
 
-                    var rootF = GetFileInfo(fileID, "size");
+                    var fileInfo = GetFileInfo(fileID, "size");
                     // The total size drives the percentage. When the file has no size, it stays 0,
                     // and only the 100% on completion and the 0% on failure are reported.
-                    DownloadSizeInByte = rootF?.Size ?? 0;
+                    DownloadSizeInByte = fileInfo?.Size ?? 0;
 
                     // download the file; a failed download is thrown as a Download exception
                     IDownloadProgress downloadProgress = FileDownloadRequest.DownloadWithStatus(fstream);
@@ -1219,11 +1219,11 @@ namespace GoogleDrive.Core
                     }
 
                     // test the scope right
-                    foreach (string pair in Scopes.ScopeRequiredStr.Split(' '))
+                    foreach (string required in Scopes.ScopeRequiredStr.Split(' '))
                     {
                         // Whole scopes are compared; Google reports profile and email granted
                         // as .../auth/userinfo.profile and .../auth/userinfo.email.
-                        if (sScopes == null || !sScopes.Split(' ').Any(granted => granted == pair || granted.EndsWith("/userinfo." + pair)))
+                        if (sScopes == null || !sScopes.Split(' ').Any(granted => granted == required || granted.EndsWith("/userinfo." + required)))
                         {
                             res = AuthResults.NoGrantedAccess;
                             break;
