@@ -247,8 +247,7 @@ namespace GoogleDrive.Core
             
             // This awaits the browser round trip. A null or code-less reply is treated as a
             // cancel, and the method then returns null instead of throwing.
-            var response = await auth.Authentication(sbAuthUrl.ToString());
-            response_query = response;
+            response_query = await auth.Authentication(sbAuthUrl.ToString());
 
             Connector.Log.TraceData(TraceEventType.Verbose, "Core.AskUserToAuthenticate(). Back from DefaultBrowserAuthentication.Authentication().");
 
@@ -792,8 +791,6 @@ namespace GoogleDrive.Core
         /// </param>
         public void UploadFileProgress(object sender, DoWorkEventArgs e)
         {
-            string IdAfterUpdate = string.Empty;
-
             if (e.Argument is UploadProgressData)
             {
                 UploadProgressData myData = e.Argument as UploadProgressData;
@@ -801,13 +798,11 @@ namespace GoogleDrive.Core
                 // store the update progress method
                 this.UpdateProgress = myData.UpdateProgress;
 
-                IdAfterUpdate = UploadFile(myData.SourceFile,
+                // The new or updated file id is handed to the worker's completion handler.
+                e.Result = UploadFile(myData.SourceFile,
                                     myData.DestinationFile,
                                     myData.Parents,
                                     myData.UploadModeCreate ? UploadMode.Create : UploadMode.Update, myData.FileID);
-
-                // The new or updated file id is handed to the worker's completion handler.
-                e.Result = IdAfterUpdate;
             }
         }
         /// <summary>
@@ -938,8 +933,7 @@ namespace GoogleDrive.Core
         {
             // This is not wrapped in a try, so a missing service or a failed request reaches the
             // caller.
-            Google.Apis.Drive.v3.Data.File result = GetFileInfo(fileId, "mimeType, shortcutDetails");
-            return IsShortcut(result);
+            return IsShortcut(GetFileInfo(fileId, "mimeType, shortcutDetails"));
         }
         /// <summary>
         ///  Checks if it is a shortcut.

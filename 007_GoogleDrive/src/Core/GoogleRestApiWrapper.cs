@@ -58,7 +58,6 @@ namespace GoogleDrive.Core
             Dictionary<string, string> result = new Dictionary<string, string>();
             try
             {
-                string url = TokenUrl;
                 var param = new StringBuilder();
                 // Only redirect_uri is percent-escaped; the code, client id, verifier and secret
                 // are appended as given.
@@ -73,7 +72,7 @@ namespace GoogleDrive.Core
                 }
                 param.Append("client_secret=" + GoogleClient.ClientTest + "&");
                 param.Append("grant_type=authorization_code");
-                var tokenRequest = (HttpWebRequest)WebRequest.Create(url);
+                var tokenRequest = (HttpWebRequest)WebRequest.Create(TokenUrl);
                 tokenRequest.Method = "POST";
                 tokenRequest.ContentType = "application/x-www-form-urlencoded";
                 tokenRequest.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
