@@ -23,15 +23,15 @@ namespace Galtarix.Licensing
             var right = y.ToList();
             // Both directions are checked so an entry present only in y is not missed; a missing
             // match on either side yields -1, so the order is not antisymmetric.
-            var leftComparison = CompareSideB(left, right);
+            var leftComparison = CompareOneWay(left, right);
             if (leftComparison != 0)
                 return leftComparison;
 
-            var rightComparison = CompareSideB(right, left);
+            var rightComparison = CompareOneWay(right, left);
             return rightComparison != 0 ? rightComparison : 0;
         }
 
-        private int CompareSideB(IEnumerable<LicenseType> left, IEnumerable<LicenseType> right)
+        private int CompareOneWay(IEnumerable<LicenseType> left, IEnumerable<LicenseType> right)
         {
             // A null x throws in Compare before reaching here, since ToList runs first.
             if (left == null)
