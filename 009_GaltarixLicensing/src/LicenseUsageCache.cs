@@ -73,7 +73,7 @@ namespace Galtarix.Licensing
 
             // Only the reference swap and timestamp sit inside the write lock, so readers never
             // see a new collection paired with an old timestamp.
-            using (new WriteLockScope2(this.cacheLock))
+            using (new SimpleWriteLockScope(this.cacheLock))
             {
                 this.m_licUsageCache = newCache;
                 this.CacheTimestamp = DateUtility.UtcNow();
@@ -114,7 +114,7 @@ namespace Galtarix.Licensing
         {
             var licenseData = LicenseContext.GetCurrent(connectionString).UseSharedStationOnPremise(activation, instanceId, million, activation.AssemblyName, ref sharedLicLines, out inInstance, ref threadId);
 
-            using (new WriteLockScope2(this.cacheLock))
+            using (new SimpleWriteLockScope(this.cacheLock))
             {
                 this.m_licUsageCache = licenseData;
                 CacheTimestamp = DateUtility.UtcNow();
@@ -127,7 +127,7 @@ namespace Galtarix.Licensing
         {
             var licenseData = LicenseContext.GetCurrent(connectionString).UseSharedStation(activation, instanceId, million, stationLicense, overflow);
 
-            using (new WriteLockScope2(this.cacheLock))
+            using (new SimpleWriteLockScope(this.cacheLock))
             {
                 this.m_licUsageCache = licenseData;
                 CacheTimestamp = DateUtility.UtcNow();
@@ -215,7 +215,7 @@ namespace Galtarix.Licensing
             newLines.AddRange(missingNewLines);
 
             // and update the cache with the new lines
-            using (new WriteLockScope2(this.cacheLock))
+            using (new SimpleWriteLockScope(this.cacheLock))
             {
                 this.m_licUsageCache = newLines;
                 CacheTimestamp = DateUtility.UtcNow();
@@ -291,7 +291,7 @@ namespace Galtarix.Licensing
         {
             var licenseData = LicenseContext.GetCurrent(connectionString).UseVolume(activation, Cache, oLicense, oOverflowLicense, million);
 
-            using (new WriteLockScope2(this.cacheLock))
+            using (new SimpleWriteLockScope(this.cacheLock))
             {
                 this.m_licUsageCache = licenseData;
                 CacheTimestamp = DateUtility.UtcNow();

@@ -3,10 +3,10 @@ using System.Threading;
 
 namespace Galtarix.Licensing
 {
-    class WriteLockScope2 : IDisposable
+    class SimpleWriteLockScope : IDisposable
     {
         private readonly ReaderWriterLockSlim m_oWriteLock;
-        internal WriteLockScope2(ReaderWriterLockSlim writeLock)
+        internal SimpleWriteLockScope(ReaderWriterLockSlim writeLock)
         {
             m_oWriteLock = writeLock;
             m_oWriteLock.EnterWriteLock();
