@@ -99,7 +99,7 @@ namespace Galtarix.Licensing
 
                 // Returns null before any data is stored, otherwise a clone, so callers cannot
                 // change the stored lines.
-                return (LicenseUsageDetailCollection)cache.Clone();
+                return cache.Clone();
             }
 
             private set { cache = value; }

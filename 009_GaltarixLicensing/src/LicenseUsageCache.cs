@@ -91,7 +91,7 @@ namespace Galtarix.Licensing
             {
                 using (new ReadLockScope(this.cacheLock))
                 {
-                    return (LicenseUsageDetailCollection)this.m_licUsageCache.Clone();
+                    return this.m_licUsageCache.Clone();
                 }
             }
         }

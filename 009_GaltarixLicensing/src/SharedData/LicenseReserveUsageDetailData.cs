@@ -58,15 +58,13 @@ namespace Galtarix.Licensing.SharedData
 		/// </summary>
 		public override sealed string ToString()
 		{
-			string returnValue =
+			return
 				string.Format(StringLookup.ᐁ("ᓤᒙᓦᒉᓤᒚᒣᓢᓢᓢᓢᒶᒶᓍᓍᓦᓤᒛᓦᒉ"),
 					Key,
 					this.PeriodStart,
 					!PeriodStart.HasValue ? StringLookup.ᐁ("ᒖᒖᓗᓞᓕᓕᒖᒖ") : StringLookup.ᐁ(""))
 				+ string.Format(StringLookup.ᐁ("ᓤᒙᒕᒚᒙᓦᒉᓤᒚᒕᒚᒙᓦᒉᓤᒛᒕᒚᒙᓦᒉᓤᒜᒕᒚᒙᓦ"),
 					this.UsageCount, this.MaxUsage, ReserveOccurrencesPerTerm, ReserveDays);
-
-			return returnValue;
 		}
 
 		/// <summary>
