@@ -79,20 +79,20 @@ namespace Galtarix.Licensing
          return mReader.GetBoolean( ordinal );
       }
 
-      public bool GetBooleanByName( string i )
+      public bool GetBooleanByName( string name )
       {
          // Goes through GetOrdinal so an unknown column name produces the message listing the
          // selected columns.
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return mReader.GetBoolean( ordinal );
       }
 
-      public bool? GetNullableBooleanByName( string i )
+      public bool? GetNullableBooleanByName( string name )
       {
          // Reads by name through the indexer, so DBNull can be detected before the cast. A
          // non-null value must already be a boxed bool, or the unboxing cast throws.
-         object value = mReader[i];
+         object value = mReader[name];
 
          if ( value == DBNull.Value ) return null;
 
@@ -124,9 +124,9 @@ namespace Galtarix.Licensing
          return mReader.GetGuid( ordinal );
       }
 
-      public Guid GetGuidByName( string i )
+      public Guid GetGuidByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return mReader.GetGuid( ordinal );
       }
@@ -141,9 +141,9 @@ namespace Galtarix.Licensing
          return mReader.GetInt32( ordinal );
       }
 
-      public int GetInt32ByName( string i )
+      public int GetInt32ByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return mReader.GetInt32( ordinal );
       }
@@ -153,33 +153,33 @@ namespace Galtarix.Licensing
          return mReader.GetInt64( ordinal );
       }
 
-      public long GetInt64ByName( string i )
+      public long GetInt64ByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return mReader.GetInt64( ordinal );
       }
 
-      public long? GetNullableInt64ByName( string i )
+      public long? GetNullableInt64ByName( string name )
       {
          // The unboxing cast needs a boxed long, so a column holding a 32-bit integer throws here
          // even when it is not null.
-         object value = mReader[i];
+         object value = mReader[name];
 
          if ( value == DBNull.Value ) return null;
 
          return (long)value;
       }
 
-      public LicenseActivationData.DbEngineEditionEnum GetDbEngineEditionByName( string i )
+      public LicenseActivationData.DbEngineEditionEnum GetDbEngineEditionByName( string name )
       {
          // This method will have to be updated if SqlEngineEditionEnum ever gets new items
-         return (LicenseActivationData.DbEngineEditionEnum)mReader[i];
+         return (LicenseActivationData.DbEngineEditionEnum)mReader[name];
       }
-      public LicenseActivationData.DbProductVersionEnum GetDbProductVersionByName( string i )
+      public LicenseActivationData.DbProductVersionEnum GetDbProductVersionByName( string name )
       {
          // This method will have to be updated when new versions of Sql Server are released
-         var engineVersion = new Version( mReader[i].ToString() );
+         var engineVersion = new Version( mReader[name].ToString() );
          var productVersion = LicenseActivationData.DbProductVersionEnum.Unknown;
 
          // Major version 10 maps to SqlServer2008 and any higher major to SqlServer2012, so newer
@@ -193,11 +193,11 @@ namespace Galtarix.Licensing
          return productVersion;
       }
 
-      public VolumeType GetVolumeTypeByName( string i )
+      public VolumeType GetVolumeTypeByName( string name )
       {
          // Casts the raw column value straight to the enum, so the column's underlying type must
          // match the enum's underlying type or the unboxing fails.
-         return (VolumeType)mReader[i];
+         return (VolumeType)mReader[name];
       }
 
       public DateTime GetDateTime( int ordinal )
@@ -215,16 +215,16 @@ namespace Galtarix.Licensing
       /// The kind is set to UTC without converting the value, so the stored clock time is kept
       /// exactly as read.
       /// </summary>
-      public DateTime GetUtcDateTimeByName( string i )
+      public DateTime GetUtcDateTimeByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return DateTime.SpecifyKind( mReader.GetDateTime( ordinal ), DateTimeKind.Utc );
       }
 
-      public DateTime? GetNullableUtcDateTimeByName( string i )
+      public DateTime? GetNullableUtcDateTimeByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          // Checks for DBNull first because GetDateTime on a null column throws.
          if ( IsDBNull( ordinal ) ) return null;
@@ -240,9 +240,9 @@ namespace Galtarix.Licensing
          return mReader.GetString( ordinal );
       }
 
-      public string GetStringByName( string i )
+      public string GetStringByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          // Returns null for a DBNull column instead of letting GetString throw.
          if ( IsDBNull( ordinal ) ) return null;
@@ -265,9 +265,9 @@ namespace Galtarix.Licensing
          return mReader.IsDBNull( ordinal );
       }
 
-      public bool IsDBNullByName( string i )
+      public bool IsDBNullByName( string name )
       {
-         int ordinal = GetOrdinal( i );
+         int ordinal = GetOrdinal( name );
 
          return mReader.IsDBNull( ordinal );
       }
