@@ -129,11 +129,11 @@ namespace Galtarix.Licensing
         #region Static methods
         public static CacheEntry GetOrCreate(string connectionString, ActivationContext activation, int licenseId)
         {
-            var existingInstances = FindEntry(activation, licenseId);
+            var existingEntry = FindEntry(activation, licenseId);
             // An entry left over from a different activation id is replaced, not reused.
-            if (existingInstances != null && existingInstances.activationId == activation.GetActivation().ActivationId)
+            if (existingEntry != null && existingEntry.activationId == activation.GetActivation().ActivationId)
             {
-                return existingInstances;
+                return existingEntry;
             }
 
             var newCacheItem = new CacheEntry(connectionString, activation, licenseId);
@@ -217,7 +217,7 @@ namespace Galtarix.Licensing
         {
             // The non-short-circuit | makes every entry run its backup even after one has reported
             // true.
-            return AllEntries().Aggregate(false, (isLocked, cacheItem) => isLocked | cacheItem.BackupCacheToTablesOnTerminate(false));
+            return AllEntries().Aggregate(false, (pending, cacheItem) => pending | cacheItem.BackupCacheToTablesOnTerminate(false));
         }
         #endregion
     }

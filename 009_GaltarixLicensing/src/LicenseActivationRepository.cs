@@ -18,7 +18,7 @@ namespace Galtarix.Licensing
     /// Kept per thread, so a call on another thread does not overwrite this call's progress.
     /// </summary>
     [ThreadStatic]
-    private static bool s_mustThrowException;
+    private static bool s_isBusy;
 
     protected readonly string ConnectionString;
 
@@ -33,8 +33,8 @@ namespace Galtarix.Licensing
     /// </summary>
     public static bool IsBusy
     {
-      get { return s_mustThrowException; }
-      protected set { s_mustThrowException = value; }
+      get { return s_isBusy; }
+      protected set { s_isBusy = value; }
     }
 
     public virtual IList<LicenseActivationData> ReadAllLicenseActivations(string deploymentType)

@@ -405,10 +405,10 @@ namespace Galtarix.Licensing
       /// Returns the thread's current repository if one is set. Otherwise it returns a new
       /// repository that is not stored, so two calls without SetCurrent give separate instances.
       /// </summary>
-      static internal LicenseUsageRepository GetCurrent( string moduleId )
+      static internal LicenseUsageRepository GetCurrent( string connectionString )
       {
          if ( currentTransaction == null )
-            return new LicenseUsageRepository( moduleId );
+            return new LicenseUsageRepository( connectionString );
 
          return currentTransaction;
       }

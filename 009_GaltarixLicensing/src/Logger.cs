@@ -75,10 +75,10 @@ namespace Galtarix.Licensing
             {
                 if (SAKdbLog.Enabled && !String.IsNullOrEmpty(SAKdbLog.FileName))
                 {
-                    var fileName = Path.GetDirectoryName(SAKdbLog.FileName);
-                    if (!string.IsNullOrEmpty(fileName))
+                    var logFolder = Path.GetDirectoryName(SAKdbLog.FileName);
+                    if (!string.IsNullOrEmpty(logFolder))
                     {
-                        var logFile = Path.Combine(fileName, "KLicLogger.txt");
+                        var logFile = Path.Combine(logFolder, "KLicLogger.txt");
                         if (!string.IsNullOrEmpty(logFile))
                             AppendLogLine(sMessage, logFile);
                     }
