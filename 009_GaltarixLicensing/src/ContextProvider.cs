@@ -30,7 +30,7 @@ namespace Galtarix.Licensing
 	{
 		internal string TenantCode { get; private set; }
 
-		internal static TenantContext ᐁ()
+		internal static TenantContext Current()
 		{
 			return new TenantContext { TenantCode = ConfigurationManager.AppSettings["LicensingTenantCode"] };
 		}

@@ -123,7 +123,7 @@ namespace Galtarix.Licensing
             return licenseData;
         }
 
-        public LicenseUsageDetailCollection UseSharedStation2(int instanceId, long million, LicenseTypes.StationLicense stationLicense, long overflow)
+        public LicenseUsageDetailCollection UseSharedStation(int instanceId, long million, LicenseTypes.StationLicense stationLicense, long overflow)
         {
             var licenseData = LicenseContext.GetCurrent(connectionString).UseSharedStation(activation, instanceId, million, stationLicense, overflow);
 

@@ -59,7 +59,7 @@ namespace Galtarix.Licensing
 				// cached, so a later context change is not seen unless the setter is called again.
 				if (String.IsNullOrEmpty(this.tenantCode))
 				{
-					this.tenantCode = TenantContext.ᐁ().TenantCode;
+					this.tenantCode = TenantContext.Current().TenantCode;
 				}
 
 				return this.tenantCode;
