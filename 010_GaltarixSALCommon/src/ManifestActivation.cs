@@ -19,10 +19,9 @@ namespace Galtarix.SAL.Common
       VerifyExists(manifestFile);
 
       // cbSize must match the marshaled struct size, or CreateActCtxW rejects the call.
-      int size = Marshal.SizeOf(typeof(ActCtx));
       ActCtx actctx = new ActCtx()
       {
-        cbSize = size,
+        cbSize = Marshal.SizeOf(typeof(ActCtx)),
         lpSource = manifestFile
       };
 
